@@ -63,11 +63,6 @@ public class AiSettings
     };
 }
 
-public interface IAiProvider
-{
-    Task<string> AskAsync(string system, string user, CancellationToken ct = default);
-}
-
 public abstract class HttpProvider : IAiProvider
 {
     protected readonly AiSettings S;

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Windows.Forms;
-using Db;
+using static ObriTro.Db;
 namespace ObriTro;
 public static class AsistenUi {
    /// <summary>

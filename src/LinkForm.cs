@@ -132,7 +132,7 @@ public sealed class LinkForm : Form
             if (term != "")
             {
                 await Task.Delay(120);   // biar halaman di-render dulu sebelum di-cari teksnya
-                _pv.FocusTerm(term, occ, snap: false);
+                _pv.FocusTerm(term, occ, protect: false);
 
             }
             else if (p <= 0)
@@ -149,7 +149,7 @@ public sealed class LinkForm : Form
     private async Task BoardAsync(string term)
     {
         // Board Viewer belum tertanam: jalankan, tunggu jendelanya, lalu tanam di panel ini.
-        if (_hwnd == nint.Zero)
+        if (_hwnd == IntPtr.Zero)
         {
             Pesan("Membuka " + _d.Name + " di Board Viewer...");
             var exe = BoardViewerLauncher.FindExe();
@@ -159,7 +159,7 @@ public sealed class LinkForm : Form
             // WaitForMainWindow runs on a pool thread so the UI stays responsive for up to 15000
             // ms; the await resumes on the UI thread before the handle is embedded.
             _hwnd = await Task.Run(() => BoardViewerLauncher.WaitForMainWindow(_proc, 15000));
-            if (_hwnd == nint.Zero) { Pesan("Jendela Board Viewer tidak ditemukan."); return; }
+            if (_hwnd == IntPtr.Zero) { Pesan("Jendela Board Viewer tidak ditemukan."); return; }
             BoardViewerLauncher.EmbedChild(_hwnd, _bv!);
         }
         if (term == "") { Pesan(""); return; }
@@ -188,9 +188,9 @@ public sealed class LinkForm : Form
     {
         // The child window is detached before the process is killed; failures are ignored so the
         // remaining cleanup and list removal still run.
-        try { if (_hwnd != nint.Zero) BoardViewerLauncher.DetachChild(_hwnd); } catch { }
+        try { if (_hwnd != IntPtr.Zero) BoardViewerLauncher.DetachChild(_hwnd); } catch { }
         try { _proc?.Kill(); } catch { }
-        _hwnd = nint.Zero;
+        _hwnd = IntPtr.Zero;
         _pv?.Dispose();
         _bv?.Dispose();
         Terbuka.Remove(this);

@@ -27,7 +27,7 @@ public partial class MainForm : Form
             var pins = PdfTextMap.Words(d.Path, pg, img.Width, img.Height)
                 .Where(w => w.text.Length >= 3 && w.text.Length <= 40 && w.text.Any(char.IsLetter)
                             && !compRx.IsMatch(w.text) && w.text.All(c => char.IsUpper(c) || char.IsDigit(c) || "_+-#@![]".Contains(c)))
-                .Select(w => (w.text, w.box)).ToList();
+                .Select(w => (w.text, w.r)).ToList();
             // Each result reads "Side: Net", and duplicates are dropped. AskChoice later strips
             // everything up to the first ": ", so the side is only a label for the list.
             return WireTrace.Nets(img, loc.Value, pins).Where(w => w.Net != null)
@@ -135,7 +135,7 @@ public partial class MainForm : Form
         try {
             var hits = PdfTextMap.Words(pdfPath, page, img.Width, img.Height)
                 .Where(w => string.Equals(w.text, term, StringComparison.OrdinalIgnoreCase))
-                .GroupBy(w => $"{Math.Round(w.box.X, 2)},{Math.Round(w.box.Y, 2)}").Select(g => g.First()).ToList();
+                .GroupBy(w => $"{Math.Round(w.r.X, 2)},{Math.Round(w.r.Y, 2)}").Select(g => g.First()).ToList();
             if (hits.Count == 0) return null;
             int w = img.Width;
             var copy = (Bitmap)img.Clone();
@@ -150,7 +150,7 @@ public partial class MainForm : Form
             for (int i = 0; i < hits.Count; i++) {
                 // occ is a zero-based index into hits, while the drawn number is i + 1. An occ
                 // outside 0..Count-1 means no box is drawn in gold.
-                var rect = hits[i].box; bool sel = occ == i; var pen = sel ? pSel : p;
+                var rect = hits[i].r; bool sel = occ == i; var pen = sel ? pSel : p;
                 g.DrawRectangle(pen, rect);
                 string num = (i + 1).ToString();
                 // The number tag sits just above the box and is clamped to y = 0 so it stays
@@ -176,7 +176,7 @@ public partial class MainForm : Form
                     // This uses the same position-based duplicate rule as Anotasi. Because the
                     // size passed is 1x1, the rounding happens on coordinates at that scale.
                     tc = PdfTextMap.Words(d.Path, pg, 1, 1).Where(w => string.Equals(w.text, _pendingNetTrace, StringComparison.OrdinalIgnoreCase))
-                        .GroupBy(w => $"{Math.Round(w.box.X, 2)},{Math.Round(w.box.Y, 2)}").Count();
+                        .GroupBy(w => $"{Math.Round(w.r.X, 2)},{Math.Round(w.r.Y, 2)}").Count();
                 }
                 catch { }
             // Pages where no exact whole-word match is counted are left out of the header.

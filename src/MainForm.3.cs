@@ -174,7 +174,7 @@ public partial class MainForm : Form
                 // Datasheet hanya ikut bila nama IC-nya sama dengan istilah.
                 if (d.Doc.Type == "DATASHEET" &&
                     !string.Equals(IcNameOf(d.Doc), term, StringComparison.OrdinalIgnoreCase)) continue;
-                ShowMatchPicker(d, term, jelajah: true, sembunyiBila1: true);
+                ShowMatchPicker(d, term, true, true);
             }
         }
     }
@@ -187,7 +187,7 @@ public partial class MainForm : Form
         => AllSes().Where(x => x != src && x.Link && x.Hwnd != IntPtr.Zero
                                && x.Doc != null && BoardViewerLauncher.IsCadFile(x.Doc.Path)).ToList();
 
-    async Task<(int hit, int total)> KecocokanNamaAsync(long bvDoc, long pdfDoc)
+    async Task<(int Found, int Total)> KecocokanNamaAsync(long bvDoc, long pdfDoc)
     {
         // The cache key is the pair of document ids, and a stored result is returned without
         // scanning again. A failed scan returns (0, 0) and is not stored, so the next call tries

@@ -1,6 +1,6 @@
 namespace ObriTro;
 
-using ZALDELIA.Forms;
+using ZENTATIA_MANAGEMENT.Forms;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
 using System.Runtime.InteropServices;
@@ -175,7 +175,7 @@ public partial class MainForm : Form
         var grp = ses.Grp ?? _grps[0];
         // The embedded board viewer window is detached before its process is killed. Both steps
         // swallow errors, so closing a session always continues.
-        try { if (ses.Hwnd != 0) BoardViewerLauncher.DetachChild(ses.Hwnd); } catch { }
+        try { if (ses.Hwnd != IntPtr.Zero) BoardViewerLauncher.DetachChild(ses.Hwnd); } catch { }
         try { ses.Proc?.Kill(); } catch { }
         grp.Ses.Remove(ses);
         ses.Col.Dispose();
@@ -208,7 +208,7 @@ public partial class MainForm : Form
         // Status and region requests are passed on only while this session is the selected one, so
         // background columns don't write to the shared output.
         ses.Pv.OnStatus += stat => { if (_selSes >= 0 && ReferenceEquals(ses, _sesL[_selSes])) _resBox?.AppendText("SCH/BRD: " + stat + Environment.NewLine); };
-        ses.Pv.OnRegionAsk += req => { if (_selSes >= 0 && ReferenceEquals(ses, _sesL[_selSes])) AskComponent(req); };
+        ses.Pv.OnRegionAsk += req => { if (_selSes >= 0 && ReferenceEquals(ses, _sesL[_selSes])) _ = RegionAskCore(req); };
         ses.Pv.OnBuildMenu = mnu => AddContextMenu(mnu);
         ses.Pv.MouseDown += SelectByMouse;
         ses.Bv.MouseDown += SelectByMouse;
@@ -293,7 +293,7 @@ public partial class MainForm : Form
                 // The translation box is a quarter of the column height, kept between 46 and 70
                 // px.
                 void FitTr() => tr.Height = Math.Min(70, Math.Max(46, ses.Col.Height / 4));
-                tr.Click += (s, e) => { if (_selectedSes != null) OpenWeb(WebKihongCom + "/?q=" + Uri.EscapeDataString(ses.Doc.Name)); };
+                tr.Click += (s, e) => { if (_selSes >= 0) OpenWeb(WebKihongCom + "/?q=" + Uri.EscapeDataString(ses.Doc.Name)); };
                 ses.Col.Resize += (s, e) => FitTr();
                 ses.Col.Controls.Add(tr);
                 FitTr();
@@ -336,7 +336,7 @@ public partial class MainForm : Form
                 // The wait for the window (up to 15000 ms) runs off the UI thread. Embedding then
                 // continues on the UI context.
                 var hwnd = await Task.Run(() => BoardViewerLauncher.WaitForMainWindow(ses.Proc, 15000));
-                if (hwnd == 0) { ses.BvMsg.Text = "Jendela Board Viewer tidak ditemukan."; return; }
+                if (hwnd == IntPtr.Zero) { ses.BvMsg.Text = "Jendela Board Viewer tidak ditemukan."; return; }
                 BoardViewerLauncher.EmbedChild(hwnd, ses.Bv);
                 ses.Hwnd = hwnd;
                 ses.BvMsg.Text = "";

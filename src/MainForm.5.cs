@@ -65,7 +65,7 @@ public partial class MainForm : Form
         {
             string kode = AiAccess.Register(em.Text.Trim(), Secret.AdminKey, tier.Text.Trim().ToUpperInvariant(), until.Text.Trim(), note.Text.Trim());
             if (kode != "ok")
-                MessageBox.Show(this, "Gagal mendaftarkan (" + kode + "): " + AiAccess.Pesan, "Akses AI Modular", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                MessageBox.Show(this, "Gagal mendaftarkan (" + kode + "): " + AiAccess.Alasan, "Akses AI Modular", MessageBoxButtons.OK, MessageBoxIcon.Warning);
         };
         btnOwn.Click += (_, _) =>
         {
@@ -73,18 +73,18 @@ public partial class MainForm : Form
             // other fields are sent as currently entered.
             string kode = AiAccess.Register(em.Text.Trim(), Secret.AdminKey, tier.Text.Trim().ToUpperInvariant(), until.Text.Trim(), note.Text.Trim(), true);
             if (kode != "ok")
-                MessageBox.Show(this, "Gagal melepas ikatan HWID (" + kode + "): " + AiAccess.Pesan, "Akses AI Modular", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                MessageBox.Show(this, "Gagal melepas ikatan HWID (" + kode + "): " + AiAccess.Alasan, "Akses AI Modular", MessageBoxButtons.OK, MessageBoxIcon.Warning);
         };
         btnDel.Click += (_, _) =>
         {
             string kode = AiAccess.Delete(em.Text.Trim(), Secret.AdminKey);
             if (kode != "ok")
-                MessageBox.Show(this, "Gagal menghapus seat (" + kode + "): " + AiAccess.Pesan, "Akses AI Modular", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                MessageBox.Show(this, "Gagal menghapus seat (" + kode + "): " + AiAccess.Alasan, "Akses AI Modular", MessageBoxButtons.OK, MessageBoxIcon.Warning);
         };
         // The session is set up again right after login or logout so the status line follows the
         // new account.
-        btnLogin.Click += (_, _) => { AiAccess.OpenLogin(); AiAccess.AutoSetupSession(); };
-        btnOut.Click += (_, _) => { AiAccess.OpenLogout(); AiAccess.AutoSetupSession(); };
+        btnLogin.Click += (_, _) => { AiLogin.Buka(this); AiAccess.Pulihkan(); };
+        btnOut.Click += (_, _) => { AiAccess.Keluar(); AiAccess.Pulihkan(); };
         daftar.DoubleClick += (_, _) =>
         {
             string isi = daftar.SelectedItem as string ?? "";
@@ -99,10 +99,10 @@ public partial class MainForm : Form
             // The status checks run in order of precedence: a ready endpoint means online, a
             // non-empty claim means still connecting, and anything else means waiting for an
             // email.
-            lblStatus.Text = AiAccess.BuatEndpoint() != null ? "●  MODE AI ONLINE — bahan terpilih dipakai"
-                           : AiAccess.Claim() != "" ? "●  MENAUTKAN KONEKSI…"
+            lblStatus.Text = AiAccess.PenuhAktif ? "●  MODE AI ONLINE — bahan terpilih dipakai"
+                           : AiAccess.Email != "" ? "●  MENAUTKAN KONEKSI…"
                                                      : "○  MENUNGGU EMAIL";
-            hw.Text = AiAccess.MyHwid;
+            hw.Text = AiAccess.Hwid();
             // The sync time is refreshed only while the list shows the placeholder row, so a real
             // seat list keeps the time of its own sync.
             if (daftar.Items.Count > 0 && daftar.Items[0] is string s0 && s0.StartsWith("("))
@@ -260,9 +260,9 @@ public partial class MainForm : Form
 
         var docBar = Bar();
         docBar.Controls.Add(Btn("BUKA", (_, _) => BukaServisDoc()));
-        docBar.Controls.Add(Btn("TAUTKAN FILE…", (_, _) => BukaTautFile()));
-        docBar.Controls.Add(Btn("LEPAS TAUTAN", (_, _) => LepasServisFile()));
-        docBar.Controls.Add(Btn("SALIN PATH", (_, _) => SalinServisFile()));
+        docBar.Controls.Add(Btn("TAUTKAN FILE…", async (_, _) => await TautkanFileAsync()));
+        docBar.Controls.Add(Btn("LEPAS TAUTAN", (_, _) => LepasTautan()));
+        docBar.Controls.Add(Btn("SALIN PATH", (_, _) => SalinNamaServisDoc()));
         foreach (var (txt, w, min) in new[] { ("TIPE", 10f, 80), ("KECOCOKAN", 12f, 90),
                                               ("NAMA FILE", 32f, 140), ("GRUP", 13f, 80),
                                               ("HAL", 6f, 44), ("PATH", 27f, 160) })
@@ -449,11 +449,6 @@ public partial class MainForm : Form
             ? "Belum ada file untuk " + perangkat + " — pakai TAUTKAN FILE… atau impor foldernya di tab FILE."
             : $"{sel.Nota}  {perangkat}   ·   {ringkas}" + (sel.Spek == "" ? "" : "   ·   " + sel.Spek);
     }
-
-    /// <summary>
-    /// This holds the document together with its match label as the Tag of a row in the file grid.
-    /// </summary>
-    private class ServisFile { public Db.DocRec Doc; public string Match; public ServisFile(Db.DocRec d, string m) { Doc = d; Match = m; } }
 
     private void BukaServisDoc()
     {

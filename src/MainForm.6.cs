@@ -27,6 +27,8 @@ public partial class MainForm : Form
         public CombGroup Grp;
         public ListBox Pick;
         public RichTextBox Tr;
+        public List<(int Page, string Text)> FindHits = new();
+        public int FindIdx = -1;
         public bool Link = true;           // ikut bagian LINK (cari bareng); no-link berdiri sendiri
     }
     /// <summary>Tab gabungan: sekelompok sesi boardview+PDF dalam satu grid/tab.</summary>
@@ -479,5 +481,8 @@ public partial class MainForm : Form
     }
     private bool IsNotaServis(ServisBuka x) => Sama(x.Nota, _notaServis) || Sama(x.NomerKasus, _notaServis);
 
+    /// <summary>
+    /// This holds the document together with its match label as the Tag of a row in the file grid.
+    /// </summary>
     private sealed record ServisFile(Db.DocRec Doc, string Asal);
 }

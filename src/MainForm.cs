@@ -4,7 +4,7 @@ using System.Data;
 using Microsoft.Data.Sqlite;
 using UglyToad.PdfPig;
 using UglyToad.PdfPig.Content;
-using ZALDELIA.Forms;
+using ZENTATIA_MANAGEMENT.Forms;
 
 namespace ObriTro;
 
@@ -277,7 +277,7 @@ public partial class MainForm : Form
             DrainOpenQueue();
             // The startup paths are taken only once. The field is cleared before they are opened,
             // so a later tick cannot open them a second time.
-            if (_initPaths != null) { var ip = _initPaths; _initPaths = null; if (ip.Count > 0) qp(ip); }
+            if (_initPaths != null) { var ip = _initPaths; _initPaths = null; if (ip.Count > 0) _ = OpenPathsAsync(ip); }
         };
         _openQT.Start();
         Shown += async (_, _) =>
@@ -297,7 +297,7 @@ public partial class MainForm : Form
                 var r = await AiSeats.Sinkron();
                 // The login is refreshed only when the seat sync succeeded and an email is already
                 // known.
-                if (r.Ok && AiAccess.Email != "") AiAccess.Masuk(AiAccess.Email, force: true);
+                if (r.Ok && AiAccess.Email != "") AiAccess.Masuk(AiAccess.Email, senyap: true);
             }
             catch { }
         });

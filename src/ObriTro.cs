@@ -53,6 +53,11 @@ public static class AiAccess
 
     public static void Keluar() => Masuk("", senyap: true);
 
+    // SCAFFOLD: admin seat calls, bodies to be written.
+    public static List<(string Email, string Hwid, string Tier, double Expires)>? FetchSeats() => throw new NotImplementedException();
+    public static string Register(string email, string adminKey, string tier, string until, string note, bool lepasHwid = false) => throw new NotImplementedException();
+    public static string Delete(string email, string adminKey) => throw new NotImplementedException();
+
     /// <summary>Logika pintu (murni, agar teruji tanpa DB): dikembalikan alasan kalau ditolak.</summary>
     public static bool Berlaku(AiSeat? seat, string tanggalHariIni, out string alasan)
     {

@@ -67,8 +67,8 @@ public static class PdfTextMap
     // Circulo 11 MEJORA 2 Y 4
 
     // Texto de la página como (texto, rect) por palabra. Caché por página -- O(1) en consultas repetidas.
-    static readonly Dictionary<string, List<(string w, RectangleF r)>> _wcache = new();
-    public static List<(string w, RectangleF r)> Words(string pdfPath, int page, int imgW, int imgH)
+    static readonly Dictionary<string, List<(string text, RectangleF r)>> _wcache = new();
+    public static List<(string text, RectangleF r)> Words(string pdfPath, int page, int imgW, int imgH)
     {
         // The image size is part of the key, because the rectangles depend on the scale.
         var key = pdfPath + "|" + page + "|" + imgW + "x" + imgH;

@@ -26,7 +26,7 @@ public partial class MainForm : Form
         var part = new TextBox { Width = 120, PlaceholderText = "Part number (opsional)" };
         // "SEMUA" sits at index 0 ahead of the document types and is the initial selection.
         _filter.Items.Add("SEMUA"); _filter.Items.AddRange(DocTypes.All); _filter.SelectedIndex = 0;
-        _filter.SelectedIndexChanged += (_, _) => LoadDocs((string)_filter.SelectedItem!);
+        _filter.SelectedIndexChanged += (_, _) => RefreshDocs();
 
         var res = new TextBox { Dock = DockStyle.Bottom, Height = 250, Multiline = true, ScrollBars = ScrollBars.Vertical, ReadOnly = true }; _resBox = res;
         var bar = Bar();
@@ -92,10 +92,10 @@ public partial class MainForm : Form
         _docs.NodeMouseDoubleClick += async (_, e) =>
         {
             var d = e.Node?.Tag as Db.DocRec; if (d == null) return;
-            if (d.Status == "APPROVED") { OpenForView(d, res); return; }
+            if (d.Status == "APPROVED") { await BukaDocAsync(d); return; }
             // Queued documents get a preview instead of a normal open.
             if (d.Status == "PENDING") { PreviewBeforeApproval(d); return; } // dobel-klik antrian = preview dulu
-            OpenForView(d, res);
+            await BukaDocAsync(d);
         };
         _docs.NodeMouseClick += async (s, e) =>
         {
@@ -104,7 +104,7 @@ public partial class MainForm : Form
             // only while no board viewer window is attached. APPROVED and PENDING documents open
             // on double-click.
             if (d.Status == "APPROVED" || d.Status == "PENDING" || _bvHwnd != IntPtr.Zero) return;
-            OpenForView(d, res);
+            await BukaDocAsync(d);
         };
         _docs.DrawMode = TreeViewDrawMode.OwnerDrawText;
         _docs.DrawNode += (_, e) =>
@@ -166,7 +166,7 @@ public partial class MainForm : Form
             linOpts.Add("TANYAKAN / TELUSURI JALUR (lanjut ke tab TANYA)");
             var pc = AskChoice(t + " — ada kolom link aktif. Pilih aksi:", linOpts, "Istilah " + t);
             if (pc == null) return;
-            if (pc.StartsWith("JELASKAN")) { _srcPdf!.FocusTerm(t); foreach (var ds in dsLinks) ShowMatchPicker(ds, t, term: true, exact: true); BackToSesTab(srcC!); return; }
+            if (pc.StartsWith("JELASKAN")) { _srcPdf!.FocusTerm(t); foreach (var ds in dsLinks) ShowMatchPicker(ds, t, true, true); BackToSesTab(srcC!); return; }
             if (pc.StartsWith("CARI LETAK"))
             {
                 // A nonzero result means the part was located and the flow stops. On zero,
@@ -246,7 +246,7 @@ public partial class MainForm : Form
     {
         // Only one hook is installed. Repeated calls do nothing while one is active.
         if (_mouseHook != IntPtr.Zero) return;
-        _hookProc = rc; // simpan referensi delegate agar tidak di-GC
+        _hookProc = MouseHookProc; // simpan referensi delegate agar tidak di-GC
         _mouseHook = Win32MouseHook.SetHook(_hookProc);
     }
     private async void TanyakanPilihan()

@@ -279,7 +279,7 @@ ORDER BY id DESC LIMIT $n";
     private static bool LemLcdSaja(string kerusakan)
     {
         var parts = (kerusakan ?? "").Split(new[] { '\n', '\r', ';' },
-            StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).Where(x => x != "" && x.Length > 1).ToList();
+            StringSplitOptions.RemoveEmptyEntries).Select(x => x.Trim()).Where(x => x != "" && x.Length > 1).ToList();
         if (parts.Count == 0) return false;
         return parts.All(p => { string k = p.ToLowerInvariant();
             return k.Contains("lem lcd") || k.Contains("lem backlight") || k.StartsWith("jasa pasang") || k.Contains("identitas pemilik"); });

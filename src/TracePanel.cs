@@ -107,6 +107,7 @@ public sealed class TracePanel : Panel
         return sb.ToString();
     }
     public void ResetTrail() { _trail.Clear(); _hist.Clear(); _back.Enabled = false; }
+    public void Redraw() => throw new NotImplementedException(); // SCAFFOLD
 
     // mode KOMPONEN dari schematic PDF: temukan halaman terkait komponen (kata
     // istilah utuh di teks halaman), sisi termodelkan dideteksi pada POSISI TEKS
@@ -237,7 +238,7 @@ public sealed class TracePanel : Panel
                 // are deduplicated by position rounded to two decimals, so duplicate text drawn at
                 // nearly the same spot counts once: 10.123,5.001 and 10.124,5.0 both become
                 // "10.12,5". Any failure leaves c at 0, and the page is then skipped.
-                c = PdfTextMap.Words(d.Path, pg, 1, 1).Where(w => string.Equals(w.t, net, StringComparison.OrdinalIgnoreCase))
+                c = PdfTextMap.Words(d.Path, pg, 1, 1).Where(w => string.Equals(w.text, net, StringComparison.OrdinalIgnoreCase))
                     .Select(w => $"{Math.Round(w.r.X, 2)},{Math.Round(w.r.Y, 2)}").Distinct().Count();
             } catch { }
             if (c == 0) continue;
@@ -286,7 +287,7 @@ public sealed class TracePanel : Panel
                 int c = 0;
                 if (d != null) try {
                     c = PdfTextMap.Words(d.Path, pg, 1, 1)
-                        .Where(w => string.Equals(w.t, net, StringComparison.OrdinalIgnoreCase))
+                        .Where(w => string.Equals(w.text, net, StringComparison.OrdinalIgnoreCase))
                         .Select(w => $"{Math.Round(w.r.X, 2)},{Math.Round(w.r.Y, 2)}").Distinct().Count();
                 } catch { }
                 if (c == 0) continue;

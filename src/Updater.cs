@@ -277,8 +277,8 @@ namespace ObriTro
         public static async Task SalinAsync(string src, string dst, IProgress<int> progres, CancellationToken bt)
         {
             var total = new FileInfo(src).Length;
-            await using var masuk = File.OpenRead(src);
-            await using var keluar = File.Create(dst);
+            using var masuk = File.OpenRead(src);
+            using var keluar = File.Create(dst);
 
             var buf = new byte[1 << 18];
             long sudah = 0;

@@ -5,6 +5,7 @@ using FlaUI.Core.AutomationElements;
 using FlaUI.Core.Conditions;
 using FlaUI.Core.Definitions;
 using FlaUI.UIA3;
+using ZENTATIA_MANAGEMENT.Services;
 
 namespace ZENTATIA_MANAGEMENT.Forms
 {
