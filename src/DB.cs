@@ -52,7 +52,13 @@ public static class Db
     public static double ThinTextRatio(long id) => throw new NotImplementedException();
     public static int AppendOcrPage(long id, string text) => throw new NotImplementedException();
     public static int NormalizePagesOnce() => throw new NotImplementedException();
-    public static string NormalizeDoubled(string s) => throw new NotImplementedException();
+    /// <summary>Teks PDF yang tiap hurufnya tercetak dua kali ("RR1122" → "R12"); teks lain tetap.</summary>
+    public static string NormalizeDoubled(string s)
+    {
+        if (s == null || s.Length < 4 || s.Length % 2 != 0) return s ?? "";
+        for (int i = 0; i < s.Length; i += 2) if (s[i] != s[i + 1]) return s;
+        return string.Concat(Enumerable.Range(0, s.Length / 2).Select(i => s[2 * i]));
+    }
     public static List<(int Page, string Text)> PagesWithFts(long id, string term, int max) => throw new NotImplementedException();
     public static List<(int Page, string Text)> PagesWithAllFts(long id, string terms) => throw new NotImplementedException();
     public static List<(int Page, string Text)> PagesWith(long id, string term, int max) => throw new NotImplementedException();

@@ -1,7 +1,0 @@
-namespace ObriTro.Tests;
-
-public class SmokeTests
-{
-    [Fact]
-    public void Builds() => Assert.Equal(3, "abc".Length);
-}
