@@ -45,6 +45,10 @@ public static class Db
     public static List<DocRec> Docs(string? type = null) => throw new NotImplementedException();
     public static DocRec? GetDoc(long id) => throw new NotImplementedException();
     public static long ImportFile(string path, string type, string group) => throw new NotImplementedException();
+    public static void SetStatus(long id, string status) => throw new NotImplementedException();
+    public static void SetType(long id, string type) => throw new NotImplementedException();
+    public static void SetPart(long id, string part) => throw new NotImplementedException();
+    public static void SetTreeFixes(long docId, string key, List<string> values) => throw new NotImplementedException();
     public static void BindServis(string nota, long docId) => throw new NotImplementedException();
     public static void UnbindServis(string nota, long docId) => throw new NotImplementedException();
     public static List<long> DocsOfServis(string nota) => throw new NotImplementedException();
