@@ -7,5 +7,4 @@ public partial class MainForm
     void ApplySidesAndTrace(string sides) => throw new NotImplementedException();
     void AddContextMenu(ContextMenuStrip m) => throw new NotImplementedException();
     Task OcrAllPagesAsync(Db.DocRec d) => throw new NotImplementedException();
-    void TahunkanHasil() => throw new NotImplementedException();
 }

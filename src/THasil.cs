@@ -9,3 +9,14 @@ internal static class THasil
         catch { return px; }
     }
 }
+
+public partial class MainForm
+{
+    /// <summary>Tahan panel atas SERVIS pada tingginya saat jendela diubah ukurannya; sisanya untuk daftar file.</summary>
+    void TahunkanHasil()
+    {
+        if (_tahapTabs.Parent?.Parent is not SplitContainer s || !s.IsHandleCreated) return;
+        var maks = s.Height - s.Panel2MinSize - s.SplitterWidth;
+        if (maks > s.Panel1MinSize) s.SplitterDistance = Math.Min(THasil.ContentHeight(190), maks);
+    }
+}
