@@ -399,10 +399,10 @@ public static class Db
         return n;
     }
 
-    /// <summary>Teks PDF yang tiap hurufnya tercetak dua kali ("RR1122" → "R12"); teks lain tetap.</summary>
+    /// <summary>Teks PDF yang tiap hurufnya tercetak dua kali ("RR1122" → "R12"); teks lain (juga angka saja, mis. "1100") tetap.</summary>
     public static string NormalizeDoubled(string s)
     {
-        if (s == null || s.Length < 4 || s.Length % 2 != 0) return s ?? "";
+        if (s == null || s.Length < 4 || s.Length % 2 != 0 || !s.Any(char.IsLetter)) return s ?? "";
         for (int i = 0; i < s.Length; i += 2) if (s[i] != s[i + 1]) return s;
         return string.Concat(Enumerable.Range(0, s.Length / 2).Select(i => s[2 * i]));
     }
