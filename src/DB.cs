@@ -141,6 +141,9 @@ public static class Db
     public static AiSeat? AiSeatGet(string email) =>
         Rows("SELECT email,hwid,tier,until,note,updated,source FROM seats WHERE email=$e",
             r => new AiSeat(S(r, 0), S(r, 1), S(r, 2), S(r, 3), S(r, 4), S(r, 5), S(r, 6)), ("$e", (email ?? "").Trim())).FirstOrDefault();
+    public static List<AiSeat> AiSeats() =>
+        Rows("SELECT email,hwid,tier,until,note,updated,source FROM seats ORDER BY email",
+            r => new AiSeat(S(r, 0), S(r, 1), S(r, 2), S(r, 3), S(r, 4), S(r, 5), S(r, 6)));
 
     /// <summary>Tambah/ubah seat. Sumber null: sumber lama tetap (seat baru → LOKAL).</summary>
     public static void AiSeatSet(string email, string hwid, string tier, string until, string note, string? source) =>

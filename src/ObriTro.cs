@@ -53,10 +53,26 @@ public static class AiAccess
 
     public static void Keluar() => Masuk("", senyap: true);
 
-    // SCAFFOLD: admin seat calls, bodies to be written.
-    public static List<(string Email, string Hwid, string Tier, double Expires)>? FetchSeats() => throw new NotImplementedException();
-    public static string Register(string email, string adminKey, string tier, string until, string note, bool lepasHwid = false) => throw new NotImplementedException();
-    public static string Delete(string email, string adminKey) => throw new NotImplementedException();
+    /// <summary>SINKRON SEAT ADMIN: tarik feed seat admin (sbr-seats.json) lalu daftar seat yang tersimpan di PC ini;
+    /// null kalau sinkron gagal. Expires = batas dalam detik Unix, 0 = tanpa batas.</summary>
+    public static List<(string Email, string Hwid, string Tier, double Expires)>? FetchSeats()
+    {
+        var r = Task.Run(AiSeats.Sinkron).GetAwaiter().GetResult();   // Task.Run: tanpa konteks UI, tak macet menunggu
+        if (!r.Ok) return null;
+        return Db.AiSeats().Select(s => (s.Email, s.Hwid, NormalTier(s.Tier),
+            DateTime.TryParse(s.Until, out var u) ? (double)new DateTimeOffset(u.Date, TimeSpan.Zero).ToUnixTimeSeconds() : 0)).ToList();
+    }
+
+    /// <summary>Panggilan admin ke layanan seat butuh kunci admin; program ini tidak membawanya (Secret.AdminKey kosong),
+    /// jadi selalu ditolak — kodenya dikembalikan, alasannya di Alasan. Seat admin datang lewat feed sbr-seats.json.</summary>
+    public static string Register(string email, string adminKey, string tier, string until, string note, bool lepasHwid = false) => TolakAdmin(adminKey);
+    public static string Delete(string email, string adminKey) => TolakAdmin(adminKey);
+    static string TolakAdmin(string adminKey)
+    {
+        Alasan = adminKey == "" ? "program ini tidak membawa kunci admin — seat diatur admin lewat feed sbr-seats.json (SINKRON SEAT ADMIN)"
+                                : "kunci admin ditolak";
+        return adminKey == "" ? "tanpa-kunci-admin" : "kunci-ditolak";
+    }
 
     /// <summary>Logika pintu (murni, agar teruji tanpa DB): dikembalikan alasan kalau ditolak.</summary>
     public static bool Berlaku(AiSeat? seat, string tanggalHariIni, out string alasan)
