@@ -222,7 +222,7 @@ public static class Asisten
     {
         var hits = new List<Hit>();
         var sb = new StringBuilder();
-        var istilah = TautanPat.Matches(q).Cast<Match>().Select(m => m.Value)
+        var istilah = TautanPat.Matches(q.ToUpperInvariant()).Cast<Match>().Select(m => m.Value)   // "u5" diketik kecil juga
             .Concat(Regex.Matches(q, @"(?<![\w+])[A-Z][A-Z0-9]{1,}(?![\w+])").Cast<Match>().Select(m => m.Value))  // net tanpa angka, mis. VIN
             .Distinct().Take(6).ToList();
         var pin = Regex.Match(q, @"\bpin\s*#?\s*([A-Za-z]?\d+)", RegexOptions.IgnoreCase);
