@@ -92,14 +92,10 @@ public static class Asisten
     /// <summary>Isi netlist untuk istilah: pin/net komponen, atau komponen di net; null kalau tak ada.</summary>
     static string? Netlist(long docId, string term)
     {
-        foreach (var t in new[] { term, term.ToUpperInvariant() }.Distinct())
-        {
-            var pins = Db.NetsOfPart(docId, t);
-            if (pins.Count > 0) return t + ": " + string.Join(" · ", pins.Select(p => "pin " + p.Pin + " → " + p.Net));
-            var parts = Db.PartsOnNet(docId, t);
-            if (parts.Count > 0) return "net " + t + " (" + parts.Count + " pin): " + string.Join(", ", parts.Select(p => p.Comp + "." + p.Pin));
-        }
-        return null;
+        var pins = Db.NetsOfPart(docId, term);
+        if (pins.Count > 0) return term + ": " + string.Join(" · ", pins.Select(p => "pin " + p.Pin + " → " + p.Net));
+        var parts = Db.PartsOnNet(docId, term);
+        return parts.Count > 0 ? "net " + term + " (" + parts.Count + " pin): " + string.Join(", ", parts.Select(p => p.Comp + "." + p.Pin)) : null;
     }
 
     /// <summary>Kalimat di atas kartu: jumlah kemunculan nama persis, berapa berkas, halaman per berkas.</summary>
