@@ -108,7 +108,7 @@ public static class Asisten
             + " kali di " + perDoc.Count + " dari " + nBerkas + " berkas:");
         foreach (var g in perDoc)
         {
-            var hal = g.Where(x => x.Page > 0).Select(x => x.Page + " (" + Math.Max(1, x.Hits) + "×)").ToList();
+            var hal = g.Where(x => x.Page > 0).OrderBy(x => x.Page).Select(x => x.Page + " (" + Math.Max(1, x.Hits) + "×)").ToList();
             sb.Append("\r\n   • " + g.First().Doc + " — "
                 + (hal.Count > 0 ? "halaman " + string.Join(", ", hal) : "")
                 + (g.Any(x => x.Page <= 0) ? (hal.Count > 0 ? " · " : "") + "netlist boardview" : ""));

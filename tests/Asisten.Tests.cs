@@ -31,7 +31,7 @@ public class AsistenTests
     {
         var hasil = new List<Asisten.Temuan>
         {
-            new(1, "skema.pdf", "SCHEMATIC", 1, 2, 0, ""), new(1, "skema.pdf", "SCHEMATIC", 3, 1, 0, ""),
+            new(1, "skema.pdf", "SCHEMATIC", 3, 1, 0, ""), new(1, "skema.pdf", "SCHEMATIC", 1, 2, 0, ""),
             new(2, "board.brd", "BOARDVIEW", 0, 1, -1, ""),
         };
         var s = Asisten.Ringkasan("U5", hasil, 3);
@@ -56,6 +56,15 @@ public class AsistenTests
         var lagi = await Asisten.AskAsync("U5 pin 1 ke mana?", [pdf, bv], [], false, CancellationToken.None);
         Assert.True(lagi.Cached);
         Assert.Equal(r.Answer, lagi.Answer);
+    }
+
+    [Fact]
+    public async Task AskAsync_Stopped_ReturnsNoAnswerWithNote()
+    {
+        var (pdf, bv) = Pustaka();
+        var r = await Asisten.AskAsync("R12 ke mana?", [pdf, bv], [], false, new CancellationToken(true));
+        Assert.Equal("", r.Answer);
+        Assert.Contains("dihentikan (HENTIKAN)", r.Notes);
     }
 
     [Fact]
