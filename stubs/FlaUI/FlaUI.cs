@@ -8,17 +8,11 @@ namespace FlaUI.Core.Definitions
 
 namespace FlaUI.Core.Conditions
 {
-    using FlaUI.Core.Definitions;
-
-    public class ConditionBase
-    {
-        internal ConditionBase(ControlType t) { Type = t; }
-        internal ControlType Type { get; }
-    }
+    public class ConditionBase { }
 
     public sealed class ConditionFactory
     {
-        public ConditionBase ByControlType(ControlType t) => new(t);
+        public ConditionBase ByControlType(FlaUI.Core.Definitions.ControlType t) => new();
     }
 }
 
@@ -26,43 +20,31 @@ namespace FlaUI.Core.AutomationElements
 {
     using FlaUI.Core.Conditions;
 
+    /// <summary>An element with no UI behind it (the only kind here): no name, no box, nothing below it.</summary>
     public class AutomationElement
     {
-        internal readonly List<AutomationElement> Children = new();
-        public string Name { get; internal set; } = "";
-        public string AutomationId { get; internal set; } = "";
-        public string HelpText { get; internal set; } = "";
-        public Rectangle BoundingRectangle { get; internal set; }
-        internal FlaUI.Core.Definitions.ControlType Type { get; set; }
+        public string Name => "";
+        public string AutomationId => "";
+        public string HelpText => "";
+        public Rectangle BoundingRectangle => Rectangle.Empty;
         public ConditionFactory ConditionFactory { get; } = new();
-
-        public AutomationElement[] FindAllDescendants(ConditionBase c) =>
-            Children.SelectMany(x => new[] { x }.Concat(x.FindAllDescendants(c))).Where(x => x.Type == c.Type).ToArray();
-        public TextBox AsTextBox() => new(this);
-        public ComboBox AsComboBox() => new(this);
+        public AutomationElement[] FindAllDescendants(ConditionBase c) => Array.Empty<AutomationElement>();
+        public TextBox AsTextBox() => new();
+        public ComboBox AsComboBox() => new();
     }
 
-    public sealed class TextBox
-    {
-        readonly AutomationElement _e;
-        internal TextBox(AutomationElement e) { _e = e; }
-        public string Text => _e.Name;
-    }
+    public sealed class TextBox { public string Text => ""; }
 
     public sealed class ComboBox
     {
-        readonly AutomationElement _e;
-        internal ComboBox(AutomationElement e) { _e = e; }
-        public ComboBoxItem[] Items => _e.Children.Select(x => new ComboBoxItem(x)).ToArray();
+        public ComboBoxItem[] Items => Array.Empty<ComboBoxItem>();
         public void Expand() { }
         public void Collapse() { }
     }
 
     public sealed class ComboBoxItem
     {
-        readonly AutomationElement _e;
-        internal ComboBoxItem(AutomationElement e) { _e = e; }
-        public string Text => _e.Name;
+        public string Text => "";
         public void Select() { }
     }
 }
@@ -73,7 +55,7 @@ namespace FlaUI.UIA3
 
     public sealed class UIA3Automation : IDisposable
     {
-        /// <summary>The element of a native window; no window of the host program is here, so it has no children.</summary>
+        /// <summary>The element of a native window; no window of the host program is here.</summary>
         public AutomationElement FromHandle(IntPtr hwnd) => new();
         public void Dispose() { }
     }

@@ -10,31 +10,32 @@ namespace Windows.Data.Pdf
     public sealed class PdfDocument
     {
         readonly string _path;
-        readonly List<Size> _sizes;
-        PdfDocument(string path, List<Size> sizes) { _path = path; _sizes = sizes; }
+        PdfDocument(string path, uint count) { _path = path; PageCount = count; }
 
-        public uint PageCount => (uint)_sizes.Count;
+        public uint PageCount { get; }
 
+        /// <summary>Reads the page count only; a page's content is not parsed until it is asked for.</summary>
         public static AsyncOp<PdfDocument> LoadFromFileAsync(StorageFile file) => new(Task.Run(() =>
         {
             using var pdf = UglyToad.PdfPig.PdfDocument.Open(file.Path);
-            var sizes = new List<Size>();
-            for (int i = 1; i <= pdf.NumberOfPages; i++) { var pg = pdf.GetPage(i); sizes.Add(new Size(pg.Width, pg.Height)); }
-            return new PdfDocument(file.Path, sizes);
+            return new PdfDocument(file.Path, (uint)pdf.NumberOfPages);
         }));
 
         public PdfPage GetPage(uint index) =>
-            index < PageCount ? new PdfPage(_path, (int)index + 1, _sizes[(int)index]) : throw new ArgumentOutOfRangeException(nameof(index));
+            index < PageCount ? new PdfPage(_path, (int)index + 1) : throw new ArgumentOutOfRangeException(nameof(index));
     }
 
     public sealed class PdfPage : IDisposable
     {
         readonly string _path;
         readonly int _no;
-        internal PdfPage(string path, int no, Size size) { _path = path; _no = no; Size = size; }
+        internal PdfPage(string path, int no) { _path = path; _no = no; }
 
         /// <summary>Page size in PDF points.</summary>
-        public Size Size { get; }
+        public Size Size
+        {
+            get { using var pdf = UglyToad.PdfPig.PdfDocument.Open(_path); var pg = pdf.GetPage(_no); return new Size(pg.Width, pg.Height); }
+        }
 
         /// <summary>Renders this page as PNG into the stream; the width is DestinationWidth (0 = 96 dpi).</summary>
         public AsyncOp<bool> RenderToStreamAsync(IRandomAccessStream stream, PdfPageRenderOptions? opts = null) => new(Task.Run(() =>
@@ -42,7 +43,10 @@ namespace Windows.Data.Pdf
             uint w = opts?.DestinationWidth ?? 0;
             var scale = w > 0 ? "-scale-to-x " + w + " -scale-to-y -1" : "-r 96";
             var png = Tool.Run("pdftoppm", $"-f {_no} -l {_no} -singlefile -png {scale} {Tool.Quote(_path)}");
-            stream.Inner.Write(png, 0, png.Length);
+            // pdftoppm gives 24-bit RGB at the render's dpi; WinRT gives 32-bit BGRA, which is also the
+            // only form Mono's PictureBox paints reliably: re-encode as that (at 96 dpi).
+            using (var rgb = Image.FromStream(new MemoryStream(png))) using (var bgra = new Bitmap(rgb))
+                bgra.Save(stream.Inner, System.Drawing.Imaging.ImageFormat.Png);
             return true;
         }));
 
