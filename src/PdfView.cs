@@ -68,8 +68,8 @@ public sealed class PdfView : Control
     public void FitPage() { _pas = true; Pas(); Invalidate(); }
 
     /// <summary>
-    /// Tandai kemunculan ke-occ (0-based, urutan ShowMatchPicker) dari istilah di halaman yang tampil; -1 = semua,
-    /// yang pertama dibawa ke layar. protect = true: zoom sekarang dijaga (cuma digeser bila tak terlihat);
+    /// Tandai istilah di halaman yang tampil; kemunculan ke-occ (0-based, urutan ShowMatchPicker) diberi bingkai
+    /// dan dibawa ke layar, -1 = yang pertama. protect = true: zoom sekarang dijaga (cuma digeser bila tak terlihat);
     /// false: zoom diperbesar sampai istilahnya terbaca. Diminta sebelum halamannya siap → dipakai saat siap.
     /// </summary>
     public void FocusTerm(string term, int occ = -1, bool protect = false)
@@ -172,7 +172,7 @@ public sealed class PdfView : Control
         }
         if (_tandaSel < 0) { Status($"\"{term}\" tidak ada di hal {_gbrHal}"); Invalidate(); return; }
         var r = _tanda[_tandaSel];
-        if (!_jaga) { float z = Math.Max(_z, Math.Min(4f, 22f / Math.Max(1, r.Height))); if (z > _z) { _z = z; _pas = false; } }
+        if (!_jaga) { float z = Math.Max(_z, Math.Min(4f, 16f / Math.Max(1, r.Height))); if (z > _z) { _z = z; _pas = false; } }
         var s = KeLayar(r);
         if (!_jaga || !ClientRectangle.Contains(Rectangle.Round(s)))
         {
