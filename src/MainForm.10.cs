@@ -67,10 +67,12 @@ public partial class MainForm
         prov.Items.AddRange(AiSettings.Providers);
         var key = new TextBox { Location = new Point(150, 54), Width = 430, UseSystemPasswordChar = true };
         var model = new TextBox { Location = new Point(150, 84), Width = 250, Text = s.Model };
-        var url = new TextBox { Location = new Point(150, 114), Width = 430, Text = s.BaseUrl };
+        var url = new TextBox { Location = new Point(150, 114), Width = 250, Text = s.BaseUrl };
+        Label defModel = Lbl("", 410, 87), defUrl = Lbl("", 410, 117);
+        defModel.ForeColor = defUrl.ForeColor = Color.FromArgb(120, 140, 170);
         var info = new Label { Location = new Point(150, 146), AutoSize = true, Font = new Font("Segoe UI", 8.5f), ForeColor = Color.FromArgb(30, 90, 40) };
-        // Kosong = bawaan provider (ditunjukkan samar di kotaknya).
-        Action bawaan = () => { var (b, m) = AiSettings.Defaults((string)prov.SelectedItem!); model.PlaceholderText = "kosong = " + m; url.PlaceholderText = "kosong = " + b; };
+        // Kosong = bawaan provider (ditunjukkan di sebelah kotaknya).
+        Action bawaan = () => { var (b, m) = AiSettings.Defaults((string)prov.SelectedItem!); defModel.Text = "kosong = " + m; defUrl.Text = "kosong = " + b; };
         prov.SelectedItem = AiSettings.Providers.Contains(s.Provider) ? s.Provider : AiSettings.Providers[0];
         key.Text = s.ApiKey; bawaan();
         // Tiap provider menyimpan kuncinya sendiri: ganti provider = tampilkan kunci milik provider itu.
@@ -82,13 +84,14 @@ public partial class MainForm
             info.Text = "Tersimpan: " + prov.SelectedItem + " · " + DateTime.Now.ToString("HH:mm:ss");
         };
         ai.Controls.AddRange(new Control[] { Lbl("provider", 14, 27), prov, Lbl("API key", 14, 57), key, Lbl("model", 14, 87), model,
-            Lbl("base URL", 14, 117), url, simpan, info });
+            Lbl("base URL", 14, 117), url, defModel, defUrl, simpan, info });
 
         var api = new GroupBox { Text = "  API LOKAL  ", Dock = DockStyle.Top, Height = 120, Font = new Font("Segoe UI", 9f, FontStyle.Bold) };
         var lan = new CheckBox { Text = "mode LAN — PC lain di jaringan boleh memakai API (wajib token)", Location = new Point(14, 24), AutoSize = true, Checked = Db.Get("api_bind") == "lan" };
         var tok = new TextBox { Location = new Point(150, 52), Width = 300, Text = Db.Get("apitoken"), PlaceholderText = "header X-Atlas-Key" };
-        var apiInfo = new Label { Location = new Point(150, 88), AutoSize = true, Font = new Font("Segoe UI", 8.5f), ForeColor = Color.FromArgb(120, 140, 170),
-            Text = "API sekarang: " + (_api.Running ? _api.BoundPrefix : "mati") };
+        var apiInfo = new Label { Location = new Point(150, 88), AutoSize = true, Font = new Font("Segoe UI", 8.5f), ForeColor = Color.FromArgb(120, 140, 170) };
+        // API baru dinyalakan sesudah tab dibuat: statusnya dibaca saat tab dibuka.
+        page.Enter += (_, _) => apiInfo.Text = "API sekarang: " + (_api.Running ? _api.BoundPrefix : "mati — " + LocalApi.LastError);
         var simpanApi = new Button { Text = "SIMPAN", Location = new Point(14, 84), Size = new Size(120, 28) };
         simpanApi.Click += (_, _) =>
         {

@@ -174,7 +174,7 @@ public sealed class AiLogin : Form
 {
     readonly TextBox _email = new() { Width = 330, BackColor = Color.FromArgb(20, 26, 38), ForeColor = Color.White, Font = new Font("Segoe UI", 11), BorderStyle = BorderStyle.FixedSingle };
     readonly TextBox _hwid = new() { Width = 430, ReadOnly = true, BackColor = Color.FromArgb(16, 20, 30), ForeColor = Color.FromArgb(150, 190, 240), Font = new Font("Consolas", 9.5f), BorderStyle = BorderStyle.FixedSingle };
-    readonly Label _info = new() { AutoSize = false, Height = 74, ForeColor = Color.FromArgb(225, 232, 244), Font = new Font("Segoe UI", 9) };
+    readonly Label _info = new() { AutoSize = false, Width = 438, Height = 74, ForeColor = Color.FromArgb(225, 232, 244), Font = new Font("Segoe UI", 9) };
     readonly Button _masuk = new() { Text = "MASUK", Width = 110, Height = 30, FlatStyle = FlatStyle.Flat, Cursor = Cursors.Hand,
         BackColor = Color.FromArgb(120, 255, 160), ForeColor = Color.Black, Font = new Font("Segoe UI", 9.5f, FontStyle.Bold) };
     readonly Button _keluar = new() { Text = "KELUAR", Width = 110, Height = 30, FlatStyle = FlatStyle.Flat, Cursor = Cursors.Hand,

@@ -40,13 +40,18 @@ public class TanyaTests
         var (key, model) = (All<TextBox>(ai).ElementAt(0), All<TextBox>(ai).ElementAt(1));
         var simpan = All<Button>(ai).First(b => b.Text == "SIMPAN");
 
-        prov.SelectedItem = "Groq (gratis)"; key.Text = "kunci-groq"; simpan.PerformClick();
-        prov.SelectedItem = "OpenAI"; key.Text = "kunci-openai"; model.Text = "gpt-4o"; simpan.PerformClick();
-        prov.SelectedItem = "Groq (gratis)";
+        var semula = AiSettings.Load();
+        try
+        {
+            prov.SelectedItem = "Groq (gratis)"; key.Text = "kunci-groq"; simpan.PerformClick();
+            prov.SelectedItem = "OpenAI"; key.Text = "kunci-openai"; model.Text = "gpt-4o"; simpan.PerformClick();
+            prov.SelectedItem = "Groq (gratis)";
 
-        Assert.Equal("kunci-groq", key.Text);
-        var s = AiSettings.Load();
-        Assert.Equal(("OpenAI", "kunci-openai", "gpt-4o"), (s.Provider, s.ApiKey, s.Model));
+            Assert.Equal("kunci-groq", key.Text);
+            var s = AiSettings.Load();
+            Assert.Equal(("OpenAI", "kunci-openai", "gpt-4o"), (s.Provider, s.ApiKey, s.Model));
+        }
+        finally { semula.Save(); }   // pustaka bersama: provider cloud tak boleh tertinggal untuk tes lain
     }
 
     [Fact]
@@ -76,6 +81,14 @@ public class TanyaTests
             Assert.Equal(ada ? setup : "", h.Sumber);
         }
         finally { File.Delete(Cfg); }
+    }
+
+    [Fact]
+    public void ProgramVersionReadsAsAVersion()   // Updater: new Version(Application.ProductVersion.Split('-')[0])
+    {
+        var v = typeof(MainForm).Assembly.GetCustomAttributes(typeof(System.Reflection.AssemblyInformationalVersionAttribute), false)
+            .Cast<System.Reflection.AssemblyInformationalVersionAttribute>().Single().InformationalVersion;
+        Assert.True(Version.TryParse(v.Split('-')[0], out _), v);
     }
 
     [Fact]
