@@ -49,11 +49,12 @@ public static class ServisLocal
             }
         }
         catch { /* tidak ada → cari sendiri */ }
-        // Folder *MANAJEMEN SERVIS* di akar tiap drive tetap yang siap.
+        // Folder *MANAJEMEN SERVIS* di akar tiap drive tetap yang siap. Jenis drive diperiksa
+        // dulu (tanpa akses disk), supaya drive jaringan/lepasan yang macet tidak disentuh.
         foreach (DriveInfo d in DriveInfo.GetDrives())
         {
             try {
-            if (!d.IsReady || d.DriveType != DriveType.Fixed) continue;
+            if (d.DriveType != DriveType.Fixed || !d.IsReady) continue;
             // Only folders directly under the drive root are searched. Both the Data\ subfolder
             // layout and the flat layout are tried for each match.
             foreach (var dir in Directory.GetDirectories(d.RootDirectory.FullName, "*MANAJEMEN SERVIS*"))
