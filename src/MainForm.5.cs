@@ -215,7 +215,7 @@ public partial class MainForm : Form
         bar.Controls.Add(_servisIkutAms);
         _servisIkutAms.CheckedChanged += (_, _) => RefreshServis();
         bar.Controls.Add(_servisExact);
-        _servisExact.CheckedChanged += (_, _) => RefreshServis();
+        _servisExact.CheckedChanged += (_, _) => RefreshServisDocs();
         bar.Controls.Add(new Label { Text = "IKUT AMS: nota yang dibuka di AMS ikut terpilih · lepas untuk memilih mandiri.",
             AutoSize = true, Padding = new Padding(14, 8, 0, 0), ForeColor = Color.FromArgb(150, 160, 180) });
 
@@ -228,15 +228,20 @@ public partial class MainForm : Form
         };
         foreach (var (nama, g) in tahapGrids)
         {
-            g.SelectionChanged += (_, _) =>
+            EventHandler pilih = (_, _) =>
             {
                 // The handler bails out when the nota is unchanged because refilling a grid fires
                 // SelectionChanged again. Without this check, every refill would reload the file
-                // list for the same ticket.
-                if (g.CurrentRow?.Tag is not ServisBuka sb || sb.Nota == _servisSel?.Nota) return;
+                // list for the same ticket. Closing the window clears the grids' selection too (Mono),
+                // after the file grid may already be gone.
+                if (Disposing || g.CurrentRow?.Tag is not ServisBuka sb || sb.Nota == _servisSel?.Nota) return;
                 _servisSel = sb;
                 RefreshServisDocs();
             };
+            g.SelectionChanged += pilih;
+            // A click on the row that is already current (such as another stage tab's first row)
+            // changes no selection, so the click picks the ticket too.
+            g.CellClick += (s, e) => pilih(s, e);
             _tahapTabs.TabPages.Add(new TabPage(nama) { Tag = g });
             _tahapTabs.TabPages[^1].Controls.Add(g);
         }
@@ -302,10 +307,6 @@ public partial class MainForm : Form
     private void RefreshServis()
     {
         var open = ServisLocal.Open(300);
-        // The selection is cleared before the grids refill so that SelectServisNota or
-        // PilihDefault pick a row from the new data. A leftover record from the previous load
-        // would block both.
-        _servisSel = null;
         var m = open.Where(x => x.Tahap == "MASUK").ToList();
         var a = open.Where(x => x.Tahap == "ANALISA").ToList();
         var p = open.Where(x => x.Tahap == "PENGERJAAN").ToList();
@@ -336,6 +337,10 @@ public partial class MainForm : Form
         IsiGrid(_gridMasuk, m);
         IsiGrid(_gridAnalisa, a);
         IsiGrid(_gridPengerjaan, p);
+        // The selection is cleared after the grids refill (refilling a grid selects its first row)
+        // so that SelectServisNota or PilihDefault pick a row from the new data. A leftover record
+        // would block both.
+        _servisSel = null;
         JudulTahap(0, "SERVIS MASUK", m.Count);
         JudulTahap(1, "ANALISA KERUSAKAN", a.Count);
         JudulTahap(2, "PENGERJAAN", p.Count);
@@ -458,5 +463,7 @@ public partial class MainForm : Form
         if (!File.Exists(f.Doc.Path))
         { MessageBox.Show(this, "File tidak ada lagi di:\n" + f.Doc.Path, "Buka", MessageBoxButtons.OK, MessageBoxIcon.Warning); return; }
         BukaDocAsync(f.Doc);
+        // The viewer stands in the FILE tab.
+        _tabs.SelectedIndex = 0;
     }
 }
