@@ -69,6 +69,8 @@ public class ServisTests
     /// <summary>The program's window, shown on its SERVIS tab.</summary>
     static MainForm Form()
     {
+        // Continuations of the form's async work come back to the UI thread, as under Application.Run.
+        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
         var f = new MainForm();
         f.Disposed += (_, _) => F<LocalApi>(f, "_api").Stop();
         f.Show();
