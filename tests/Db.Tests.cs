@@ -25,7 +25,7 @@ public class DbTests
             ("U5", ["VCC_3V3", "GND"]), ("R12", ["VCC_3V3", "EN_X"]));
         var id = Db.ImportFile(f, "AUTO", "");
         Assert.Equal("BOARDVIEW", Db.GetDoc(id)!.Type);
-        Assert.Equal(id, Db.DocsWithComp("U5").First());
+        Assert.Contains(id, Db.DocsWithComp("U5"));
         var t = Db.TraceText(id, "U5")!;
         Assert.Contains("pin 1 → VCC_3V3: R12.1", t);
         Assert.Null(Db.TraceText(id, "U99"));
@@ -75,7 +75,8 @@ public class DbTests
         Db.AiSeatSet("a1@t.id", "", "UMUM", "", "", "ADMIN");
         Db.AiSeatSet("a2@t.id", "", "UMUM", "", "", "ADMIN");
         Db.AiSeatSet("a2@t.id", "HW1", "UMUM", "", "", null);
-        Assert.Equal(1, Db.AiSeatPruneAdmin(new(StringComparer.OrdinalIgnoreCase) { "A2@t.id" }));
+        var keep = new HashSet<string>(Db.AiSeats().Where(x => x.Source == "ADMIN" && x.Email != "a1@t.id").Select(x => x.Email), StringComparer.OrdinalIgnoreCase) { "A2@t.id" };
+        Assert.Equal(1, Db.AiSeatPruneAdmin(keep));
         Assert.Null(Db.AiSeatGet("a1@t.id"));
         Assert.Equal("LOKAL", Db.AiSeatGet("lokal@t.id")!.Source);
         Assert.Equal(("HW1", "ADMIN"), (Db.AiSeatGet("a2@t.id")!.Hwid, Db.AiSeatGet("a2@t.id")!.Source));

@@ -17,6 +17,13 @@ public static class TestEnv
         Directory.CreateDirectory(Root);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "data"));
         Db.Init();
+        // Under Mono every WindowsFormsSynchronizationContext posts to the thread that first made one:
+        // make it a thread that always pumps, as the program's UI thread does.
+        using var ready = new ManualResetEventSlim();
+        var ui = new Thread(() => { _ = new WindowsFormsSynchronizationContext(); ready.Set(); Application.Run(); }) { IsBackground = true };
+        ui.SetApartmentState(ApartmentState.STA);
+        ui.Start();
+        ready.Wait();
     }
 
     /// <summary>Runs the static setup (idempotent).</summary>
