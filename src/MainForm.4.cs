@@ -350,7 +350,8 @@ public partial class MainForm : Form
     private void UpdateNotaTitle()
     {
         Text = "SCHEMATIC BOARDVIEW READER BY ZENTATIA  v" + Application.ProductVersion
-            + (_notaCtx == "" ? "" : "   ·   NOTA " + _notaCtx);
+            + (_notaCtx == "" ? "" : "   ·   NOTA " + _notaCtx)
+            + (_api.Running ? " — API " + _api.BoundPrefix : "");   // judul tetap menyebut API setelah nota berganti
     }
     // Baca konteks nota + antrean file dari proses lain; tiap file dihapus setelah dibaca
     private void DrainOpenQueue()
