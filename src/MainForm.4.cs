@@ -249,7 +249,7 @@ public partial class MainForm : Form
                         MessageBox.Show(this, "Kata \"" + t + "\" tak ditemukan di file ini.", "Cari", MessageBoxButtons.OK, MessageBoxIcon.Information);
                     }
                     else
-                    { ses.FindIdx = 0; JumpFind(ses); }
+                    { ses.FindIdx = 0; JumpFind(ses, t); }
                     e.Handled = e.SuppressKeyPress = true;
                 }
             };
@@ -419,7 +419,7 @@ public partial class MainForm : Form
     }
     private async Task BukaDocAsync(Db.DocRec d)
     {
-        if (!File.Exists(d.Path)) return;
+        if (!File.Exists(d.Path)) { _resBox?.AppendText("File tidak ditemukan: " + d.Path + Environment.NewLine); return; }
         _zoom = 1.0;
         try { _viewer.ZoomFactor = 1.0; } catch { }
         PasangMouseHook();

@@ -170,7 +170,9 @@ public partial class MainForm : Form
             foreach (var d in g.OrderBy(d => Array.IndexOf(order, d.Type.ToUpperInvariant()))
                                .ThenBy(d => d.Name))
             {
-                var nd = new TreeNode("[" + d.Type + "] " + d.Name) { Tag = d };
+                // DrawNode melukis teks dengan BackColor node: PENDING oranye, selain itu warna per tipe.
+                var nd = new TreeNode("[" + d.Type + "] " + d.Name) { Tag = d, BackColor = d.Status == "PENDING" ? Color.FromArgb(255, 170, 70)
+                    : d.Type == "SCHEMATIC" ? Color.FromArgb(140, 200, 255) : d.Type == "BOARDVIEW" ? Color.FromArgb(130, 235, 160) : Color.FromArgb(235, 225, 180) };
                 gn.Nodes.Add(nd);
             }
             _docs.Nodes.Add(gn);

@@ -32,8 +32,8 @@ public partial class MainForm : Form
         var bar = Bar();
         bar.Controls.Add(new Label { Text = "Tipe:", AutoSize = true, Padding = new Padding(0, 6, 0, 0) });
         bar.Controls.Add(type); bar.Controls.Add(part);
-        bar.Controls.Add(Btn("Impor File...", (_, _) => ImportFair()));
-        bar.Controls.Add(Btn("Impor Folder...", (_, _) => ImportFolderAsync()));
+        bar.Controls.Add(Btn("Impor File...", (_, _) => ImportFair((string)type.SelectedItem!, part.Text.Trim())));
+        bar.Controls.Add(Btn("Impor Folder...", (_, _) => ImportFolderAsync((string)type.SelectedItem!, part.Text.Trim())));
         bar.Controls.Add(new Label { Text = "Filter:", AutoSize = true, Padding = new Padding(10, 6, 0, 0) });
         bar.Controls.Add(_filter);
         bar.Controls.Add(new Label { Text = "Cari:", AutoSize = true, Padding = new Padding(10, 6, 0, 0) });
@@ -122,7 +122,7 @@ public partial class MainForm : Form
             _docs.SelectedNode = _docs.GetNodeAt(e.Location);
         };
         var ctx = new ContextMenuStrip();
-        ctx.Items.Add("Buka (kolom baru, maks. 3)", null, async (_, __) => await AddColumnStackedAsync());
+        ctx.Items.Add("Buka (kolom baru, maks. 3)", null, async (_, __) => await BukaDocAsync());
         var miCombine = new ToolStripMenuItem("COMBINE ▾");
         ctx.Opening += (_, ce) => { if (requireReader()) ce.Cancel = true; };
         ctx.Items.Add(miCombine);
