@@ -170,8 +170,9 @@ public partial class MainForm : Form
             foreach (var d in g.OrderBy(d => Array.IndexOf(order, d.Type.ToUpperInvariant()))
                                .ThenBy(d => d.Name))
             {
-                // DrawNode melukis teks dengan BackColor node: PENDING oranye, selain itu warna per tipe.
-                var nd = new TreeNode("[" + d.Type + "] " + d.Name) { Tag = d, BackColor = d.Status == "PENDING" ? Color.FromArgb(255, 170, 70)
+                // DrawNode melukis teks tebal dengan BackColor node (PENDING oranye, selain itu warna per
+                // tipe); NodeFont yang sama membuat latar gelapnya selebar teks.
+                var nd = new TreeNode("[" + d.Type + "] " + d.Name) { Tag = d, NodeFont = DocNodeFont, BackColor = d.Status == "PENDING" ? Color.FromArgb(255, 170, 70)
                     : d.Type == "SCHEMATIC" ? Color.FromArgb(140, 200, 255) : d.Type == "BOARDVIEW" ? Color.FromArgb(130, 235, 160) : Color.FromArgb(235, 225, 180) };
                 gn.Nodes.Add(nd);
             }

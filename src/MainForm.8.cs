@@ -1,12 +1,14 @@
 namespace ObriTro;
 
 using System.Diagnostics;
+using System.Text.RegularExpressions;
 using ZENTATIA_MANAGEMENT.Forms;
 
 // Tab FILE: impor, cari, pratinjau sebelum disetujui, menu klik-kanan, kolom aktif, web datasheet.
 public partial class MainForm
 {
     const string WebKihongCom = "https://www.kihong.com";
+    static readonly Font DocNodeFont = new("Segoe UI", 9F, FontStyle.Bold);
 
     void ImportFair(string type, string part)
     {
@@ -48,7 +50,8 @@ public partial class MainForm
         // Filter selain SEMUA membatasi hasil ke tipe dokumen itu.
         var hits = Db.Search(q, 200, 0).Where(h => type == "SEMUA" || string.Equals(h.Type, type, StringComparison.OrdinalIgnoreCase)).Take(50).ToList();
         _resBox.AppendText($"CARI \"{q}\"{(type == "SEMUA" ? "" : " di " + type)}: {hits.Count} hasil\r\n");
-        foreach (var h in hits) _resBox.AppendText($"  {h.Doc}  hal {h.Page}: {h.Snippet}\r\n");
+        // Halaman 0 = hit netlist boardview; potongan teks dijadikan satu baris.
+        foreach (var h in hits) _resBox.AppendText($"  {h.Doc}  {(h.Page > 0 ? "hal " + h.Page : "netlist")}: {Regex.Replace(h.Snippet, @"\s+", " ")}\r\n");
     }
 
     void PreviewBeforeApproval(Db.DocRec d)

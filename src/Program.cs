@@ -29,7 +29,7 @@ public partial class MainForm : Form
         _filter.SelectedIndexChanged += (_, _) => RefreshDocs();
 
         var res = new TextBox { Dock = DockStyle.Bottom, Height = 250, Multiline = true, ScrollBars = ScrollBars.Vertical, ReadOnly = true }; _resBox = res;
-        var bar = Bar();
+        var bar = Bar(); bar.AutoSize = true;   // 560 px tak muat satu baris: bar ikut tinggi isinya
         bar.Controls.Add(new Label { Text = "Tipe:", AutoSize = true, Padding = new Padding(0, 6, 0, 0) });
         bar.Controls.Add(type); bar.Controls.Add(part);
         bar.Controls.Add(Btn("Impor File...", (_, _) => ImportFair((string)type.SelectedItem!, part.Text.Trim())));
