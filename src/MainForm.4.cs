@@ -154,9 +154,10 @@ public partial class MainForm : Form
             // ToList copies the list, because MoveSess changes g.Ses while it is being walked.
             foreach (var s in g.Ses.ToList())
                 MoveSess(s, _grps[0]);
+            // Tab utama dipilih sebelum tab ini dilepas: Mono gagal melepas tab terpilih yang terakhir.
+            _tabs.SelectedIndex = 0;
             _tabs.TabPages.Remove(tp);
             _grps.Remove(g);
-            _tabs.SelectedIndex = 0;
         };
         bar.Controls.Add(close);
         bar.Controls.Add(AsistenUi.CreateButton(() => g.Ses.Where(x => x.Doc != null).Select(x => x.Doc), "🤖 ASISTEN SKEMA · BOARDVIEW · DATASHEET"));
@@ -186,6 +187,7 @@ public partial class MainForm : Form
         // An emptied combine tab is removed. The main group has no Page and is never removed.
         if (grp.Ses.Count == 0 && grp.Page != null)
         {
+            if (_tabs.SelectedTab == grp.Page) _tabs.SelectedIndex = 0;   // lihat TUTUP COMBINE
             _tabs.TabPages.Remove(grp.Page);
             _grps.Remove(grp);
         }

@@ -62,14 +62,16 @@ public partial class MainForm
         var info = new Label { Dock = DockStyle.Top, Height = 30, Padding = new Padding(8, 8, 0, 0), ForeColor = Color.FromArgb(255, 210, 120),
             Font = new Font("Segoe UI", 9f, FontStyle.Bold), Text = "[" + d.Type + "] " + d.Name + " — PENDING, belum disetujui" };
         var pic = new PictureBox { Dock = DockStyle.Fill, SizeMode = PictureBoxSizeMode.Zoom, BackColor = Color.FromArgb(14, 18, 26) };
-        var setuju = new Button { Text = "SETUJUI & BUKA", Dock = DockStyle.Bottom, Height = 34, DialogResult = DialogResult.OK,
+        var setuju = new Button { Text = "SETUJUI DAN BUKA", Dock = DockStyle.Bottom, Height = 34, DialogResult = DialogResult.OK,
             BackColor = Color.FromArgb(120, 255, 160), ForeColor = Color.Black, Font = new Font("Segoe UI", 9f, FontStyle.Bold) };
-        f.Controls.Add(pic); f.Controls.Add(info); f.Controls.Add(setuju);
-        f.AcceptButton = setuju;
+        var batal = new Button { Text = "TUTUP (tetap PENDING)", Dock = DockStyle.Bottom, Height = 28, DialogResult = DialogResult.Cancel,
+            BackColor = Color.FromArgb(30, 40, 60), ForeColor = Color.FromArgb(200, 210, 230) };
+        f.Controls.Add(pic); f.Controls.Add(info); f.Controls.Add(setuju); f.Controls.Add(batal);
+        f.AcceptButton = setuju; f.CancelButton = batal;
         // Boardview tak punya halaman: cukup nama + tipe. PDF: halaman pertama dirender setelah dialog tampil.
         if (BoardViewerLauncher.IsCadFile(d.Path))
             pic.Controls.Add(new Label { Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleCenter, ForeColor = Color.FromArgb(200, 210, 230),
-                Font = new Font("Segoe UI", 12f, FontStyle.Bold), Text = "BOARDVIEW\r\n" + d.Name + "\r\n" + d.Type + (d.Part == "" ? "" : " · " + d.Part) });
+                Font = new Font("Segoe UI", 12f, FontStyle.Bold), Text = d.Name + "\r\nTipe: " + d.Type + (d.Part == "" ? "" : "\r\nPart: " + d.Part) });
         else f.Shown += async (_, _) => { var bmp = await PdfRegion.RenderPageAsync(d.Path, 1, 900); if (f.IsDisposed) bmp?.Dispose(); else if (bmp != null) pic.Image = bmp; else info.Text += " — halaman 1 tak bisa dirender"; };
         if (f.ShowDialog(this) != DialogResult.OK) return;
         Db.SetStatus(d.Id, "APPROVED");

@@ -20,6 +20,8 @@ public class FileTabTests : IDisposable
 
     public void Dispose()
     {
+        // Timer form tetap berdetak di DoEvents tes berikutnya (mis. menguras antrean): dihentikan.
+        foreach (var t in new[] { "_openQT", "_corrT", "_panTimer" }) Get<System.Windows.Forms.Timer>(t).Stop();
         Get<LocalApi>("_api").Stop();
         _f.Dispose();
     }
@@ -164,5 +166,10 @@ public class FileTabTests : IDisposable
         Assert.Equal(new[] { docs[2].Id }, Sessions().Select(s => DocOf(s).Id));
         var all = ((IEnumerable<object>)Call("AllSes")!).Select(s => DocOf(s).Id).ToList();
         Assert.Equal(new[] { docs[2].Id, docs[0].Id, docs[1].Id }, all);   // pindah, bukan ditutup
+        // ✕ TUTUP COMBINE: file kembali ke kolom utama, tab combine hilang.
+        var tutup = tabs.SelectedTab!.Controls.OfType<Panel>().SelectMany(p => p.Controls.OfType<Button>()).First(b => b.Text.StartsWith("✕ TUTUP"));
+        typeof(Button).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(tutup, new object[] { EventArgs.Empty });   // form tak tampil: PerformClick diabaikan
+        Assert.Equal(new[] { docs[2].Id, docs[0].Id, docs[1].Id }, Sessions().Select(s => DocOf(s).Id));
+        Assert.DoesNotContain(tabs.TabPages.Cast<TabPage>(), p => p.Text.StartsWith("⇄ COMBINE"));
     }
 }
