@@ -154,9 +154,10 @@ public partial class MainForm : Form
             // ToList copies the list, because MoveSess changes g.Ses while it is being walked.
             foreach (var s in g.Ses.ToList())
                 MoveSess(s, _grps[0]);
+            // Tab utama dipilih sebelum tab ini dilepas: Mono gagal melepas tab terpilih yang terakhir.
+            _tabs.SelectedIndex = 0;
             _tabs.TabPages.Remove(tp);
             _grps.Remove(g);
-            _tabs.SelectedIndex = 0;
         };
         bar.Controls.Add(close);
         bar.Controls.Add(AsistenUi.CreateButton(() => g.Ses.Where(x => x.Doc != null).Select(x => x.Doc), "🤖 ASISTEN SKEMA · BOARDVIEW · DATASHEET"));
@@ -186,6 +187,7 @@ public partial class MainForm : Form
         // An emptied combine tab is removed. The main group has no Page and is never removed.
         if (grp.Ses.Count == 0 && grp.Page != null)
         {
+            if (_tabs.SelectedTab == grp.Page) _tabs.SelectedIndex = 0;   // lihat TUTUP COMBINE
             _tabs.TabPages.Remove(grp.Page);
             _grps.Remove(grp);
         }
@@ -249,7 +251,7 @@ public partial class MainForm : Form
                         MessageBox.Show(this, "Kata \"" + t + "\" tak ditemukan di file ini.", "Cari", MessageBoxButtons.OK, MessageBoxIcon.Information);
                     }
                     else
-                    { ses.FindIdx = 0; JumpFind(ses); }
+                    { ses.FindIdx = 0; JumpFind(ses, t); }
                     e.Handled = e.SuppressKeyPress = true;
                 }
             };
@@ -350,7 +352,8 @@ public partial class MainForm : Form
     private void UpdateNotaTitle()
     {
         Text = "SCHEMATIC BOARDVIEW READER BY ZENTATIA  v" + Application.ProductVersion
-            + (_notaCtx == "" ? "" : "   ·   NOTA " + _notaCtx);
+            + (_notaCtx == "" ? "" : "   ·   NOTA " + _notaCtx)
+            + (_api.Running ? " — API " + _api.BoundPrefix : "");   // judul tetap menyebut API setelah nota berganti
     }
     // Baca konteks nota + antrean file dari proses lain; tiap file dihapus setelah dibaca
     private void DrainOpenQueue()
@@ -419,7 +422,7 @@ public partial class MainForm : Form
     }
     private async Task BukaDocAsync(Db.DocRec d)
     {
-        if (!File.Exists(d.Path)) return;
+        if (!File.Exists(d.Path)) { _resBox?.AppendText("File tidak ditemukan: " + d.Path + Environment.NewLine); return; }
         _zoom = 1.0;
         try { _viewer.ZoomFactor = 1.0; } catch { }
         PasangMouseHook();
