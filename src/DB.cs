@@ -55,6 +55,7 @@ public static class Db
     public static IEnumerable<long> DocsWithComp(string comp) => throw new NotImplementedException();
     public static double ThinTextRatio(long id) => throw new NotImplementedException();
     public static int AppendOcrPage(long id, string text) => throw new NotImplementedException();
+    public static void SetPageText(long id, int page, string text) => throw new NotImplementedException();
     public static int NormalizePagesOnce() => throw new NotImplementedException();
     /// <summary>Teks PDF yang tiap hurufnya tercetak dua kali ("RR1122" → "R12"); teks lain tetap.</summary>
     public static string NormalizeDoubled(string s)

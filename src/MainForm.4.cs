@@ -208,7 +208,7 @@ public partial class MainForm : Form
         // Status and region requests are passed on only while this session is the selected one, so
         // background columns don't write to the shared output.
         ses.Pv.OnStatus += stat => { if (_selSes >= 0 && ReferenceEquals(ses, _sesL[_selSes])) _resBox?.AppendText("SCH/BRD: " + stat + Environment.NewLine); };
-        ses.Pv.OnRegionAsk += req => { if (_selSes >= 0 && ReferenceEquals(ses, _sesL[_selSes])) _ = RegionAskCore(req); };
+        ses.Pv.OnRegionAsk += req => { if (_selSes >= 0 && ReferenceEquals(ses, _sesL[_selSes])) { _srcPdf = ses.Pv; _ = RegionAskCore(req); } };
         ses.Pv.OnBuildMenu = mnu => AddContextMenu(mnu);
         ses.Pv.MouseDown += SelectByMouse;
         ses.Bv.MouseDown += SelectByMouse;

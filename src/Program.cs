@@ -47,7 +47,7 @@ public partial class MainForm : Form
         _trace.OnSidesReady = ApplySidesAndTrace;
         bar.Controls.Add(Btn("TELUSURI JALUR", (_, _) => DoTelusuri()));
         _compQ.KeyDown += (_, e) => { if (e.KeyCode == Keys.Enter) { e.SuppressKeyPress = true; DoTelusuri(); } };
-        _sidesQ.KeyDown += (_, e) => { if (e.KeyCode == Keys.Enter) { e.SuppressKeyPress = true; _trace.Redraw(); } };
+        _sidesQ.KeyDown += (_, e) => { if (e.KeyCode == Keys.Enter) { e.SuppressKeyPress = true; _trace.Redraw(_sidesQ.Text); } };
         var left = new Panel { Dock = DockStyle.Left, Width = 560 };
         _leftPanel = left;
         var docsHost = left;
@@ -232,7 +232,7 @@ public partial class MainForm : Form
     {
         if (_curDoc == null) { res.AppendText("Buka dulu dokumen di viewer (klik 2x daftar)." + Environment.NewLine); return; }
         res.AppendText("OCR tampilan " + _curDoc.Name + " ..." + Environment.NewLine);
-        var target = _bvHost.Visible ? (Control)_bvHost : _viewer;
+        var target = _bvHost.Visible ? (Control)_bvHost : _pdfView;
         var txt = await OcrView.CaptureAndOcrAsync(target);
         // Fewer than 3 non-blank characters counts as no text. Nothing is stored in that case.
         if (txt.Trim().Length < 3) { res.AppendText("OCR tidak menemukan teks di tampilan." + Environment.NewLine); return; }

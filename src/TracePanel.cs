@@ -107,7 +107,16 @@ public sealed class TracePanel : Panel
         return sb.ToString();
     }
     public void ResetTrail() { _trail.Clear(); _hist.Clear(); _back.Enabled = false; }
-    public void Redraw() => throw new NotImplementedException(); // SCAFFOLD
+    /// Telusur ulang komponen yang tampil. Sisi dari kotak Sisi ("kiri=NET; kanan=?") disimpan sebagai
+    /// koreksi "KOMP:"+komp (dibaca ShowCompPdf); kotak kosong menghapus koreksi → deteksi ulang.
+    public void Redraw(string sides)
+    {
+        if (_cur == null) return;
+        if (!_pdfMode) { ShowComp(_docId, _cur, push: false); return; }
+        Db.SetTreeFixes(_docId, "KOMP:" + _cur, sides.Split(';').Select(s => s.Trim().TrimEnd('?').TrimEnd('=').Replace(" ", ""))
+            .Where(s => s != "").ToList());
+        ShowCompPdf(_docId, _cur, push: false);
+    }
 
     // mode KOMPONEN dari schematic PDF: temukan halaman terkait komponen (kata
     // istilah utuh di teks halaman), sisi termodelkan dideteksi pada POSISI TEKS
