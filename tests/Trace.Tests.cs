@@ -11,16 +11,23 @@ namespace ObriTro.Tests;
 public class TraceTests
 {
     static MainForm? _form;
-    readonly MainForm F;
+    MainForm? _f;
+    // one main window for the class, its boxes emptied for each test
+    MainForm F => _f ??= Fresh();
 
     public TraceTests()
     {
         TestEnv.Init();
         if (SynchronizationContext.Current is not WindowsFormsSynchronizationContext)
             SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-        F = _form ??= new MainForm();
-        F.CreateControl();
+    }
+
+    MainForm Fresh()
+    {
+        _f = _form ??= new MainForm();
+        _f.CreateControl();
         Get<TextBox>("_sidesQ").Text = ""; Get<TextBox>("_resBox").Clear();
+        return _f;
     }
 
     // ---- the jobs ----
@@ -228,7 +235,7 @@ public class TraceTests
         var t = new System.Windows.Forms.Timer { Interval = 150 };
         t.Tick += (_, _) =>
         {
-            foreach (var f in Application.OpenForms.Cast<Form>().Where(x => x != F && x.Visible).ToList()) act(f);
+            foreach (var f in Application.OpenForms.Cast<Form>().Where(x => x != _form && x.Visible).ToList()) act(f);
         };
         t.Start();
         return t;
