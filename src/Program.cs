@@ -29,7 +29,7 @@ public partial class MainForm : Form
         _filter.SelectedIndexChanged += (_, _) => RefreshDocs();
 
         var res = new TextBox { Dock = DockStyle.Bottom, Height = 250, Multiline = true, ScrollBars = ScrollBars.Vertical, ReadOnly = true }; _resBox = res;
-        var bar = Bar();
+        var bar = Bar(); bar.Height = 108;   // 3 baris: alat impor/filter, cari, Komponen/Sisi/TELUSURI JALUR
         bar.Controls.Add(new Label { Text = "Tipe:", AutoSize = true, Padding = new Padding(0, 6, 0, 0) });
         bar.Controls.Add(type); bar.Controls.Add(part);
         bar.Controls.Add(Btn("Impor File...", (_, _) => ImportFair()));
@@ -65,6 +65,7 @@ public partial class MainForm : Form
         btnTanya.Click += (_, _) => TanyakanPilihan();
         var btnOcr = new Button { Text = "OCR TAMPILAN", Dock = DockStyle.Right, Width = 140, ForeColor = Color.Black, BackColor = Color.FromArgb(230,230,235), Font = new Font("Segoe UI", 8.5F, FontStyle.Bold) };
         btnOcr.Click += async (_, _) => await OcrTampilanAsync(res);
+        bwh.Controls.Add(hint); bwh.Controls.Add(btnOcr); bwh.Controls.Add(btnTanya);
         bwh.Controls.Add(AsistenUi.CreateButton(() => _sesL.Where(s => s.Pv != null).Select(s => s.Doc!), "🤖 ASISTEN SKEMA · BOARDVIEW · DATASHEET"));
 
         _bvHost.Visible = false; _bvHost.Controls.Add(_bvMsg); _viewerHostL = right;

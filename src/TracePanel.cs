@@ -133,7 +133,7 @@ public sealed class TracePanel : Panel
         // button passes push false, so it does not re-push what it just popped.
         if (push && _cur != null) _hist.Push((_docId, _cur));
         if (push && _trail.Count == 0) _trail.Add((docId, comp));
-        _back.Enabled = _hist.Count > 0;
+        _back.Enabled = _hist.Count > 0; _backAll.Enabled = true;
         _docId = docId; _cur = comp;
         _tree.BeginUpdate(); _tree.Nodes.Clear();
         var root = _tree.Nodes.Add(comp + "   (aproksimasi teks halaman)");
