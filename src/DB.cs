@@ -366,6 +366,11 @@ public static class Db
         return lens.Count == 0 ? 0 : lens.Count(l => l < 20) / (double)lens.Count;
     }
 
+    /// <summary>Teks halaman (mis. hasil OCR) disimpan di halaman itu; FTS ikut lewat trigger.</summary>
+    public static void SetPageText(long id, int page, string text) =>
+        Exec("INSERT INTO pages(doc_id,page,text) VALUES($d,$p,$t) ON CONFLICT(doc_id,page) DO UPDATE SET text=excluded.text",
+            ("$d", id), ("$p", page), ("$t", text ?? ""));
+
     /// <summary>Tambah halaman hasil OCR di akhir dokumen; dikembalikan nomornya.</summary>
     public static int AppendOcrPage(long id, string text)
     {

@@ -47,7 +47,7 @@ public partial class MainForm : Form
         _trace.OnSidesReady = ApplySidesAndTrace;
         bar.Controls.Add(Btn("TELUSURI JALUR", (_, _) => DoTelusuri()));
         _compQ.KeyDown += (_, e) => { if (e.KeyCode == Keys.Enter) { e.SuppressKeyPress = true; DoTelusuri(); } };
-        _sidesQ.KeyDown += (_, e) => { if (e.KeyCode == Keys.Enter) { e.SuppressKeyPress = true; _trace.Redraw(); } };
+        _sidesQ.KeyDown += (_, e) => { if (e.KeyCode == Keys.Enter) { e.SuppressKeyPress = true; _trace.Redraw(_sidesQ.Text); } };
         var left = new Panel { Dock = DockStyle.Left, Width = 560 };
         _leftPanel = left;
         var docsHost = left;
@@ -65,6 +65,7 @@ public partial class MainForm : Form
         btnTanya.Click += (_, _) => TanyakanPilihan();
         var btnOcr = new Button { Text = "OCR TAMPILAN", Dock = DockStyle.Right, Width = 140, ForeColor = Color.Black, BackColor = Color.FromArgb(230,230,235), Font = new Font("Segoe UI", 8.5F, FontStyle.Bold) };
         btnOcr.Click += async (_, _) => await OcrTampilanAsync(res);
+        bwh.Controls.Add(hint); bwh.Controls.Add(btnOcr); bwh.Controls.Add(btnTanya);
         bwh.Controls.Add(AsistenUi.CreateButton(() => _sesL.Where(s => s.Pv != null).Select(s => s.Doc!), "🤖 ASISTEN SKEMA · BOARDVIEW · DATASHEET"));
 
         _bvHost.Visible = false; _bvHost.Controls.Add(_bvMsg); _viewerHostL = right;
@@ -232,7 +233,7 @@ public partial class MainForm : Form
     {
         if (_curDoc == null) { res.AppendText("Buka dulu dokumen di viewer (klik 2x daftar)." + Environment.NewLine); return; }
         res.AppendText("OCR tampilan " + _curDoc.Name + " ..." + Environment.NewLine);
-        var target = _bvHost.Visible ? (Control)_bvHost : _viewer;
+        var target = _bvHost.Visible ? (Control)_bvHost : _pdfView;
         var txt = await OcrView.CaptureAndOcrAsync(target);
         // Fewer than 3 non-blank characters counts as no text. Nothing is stored in that case.
         if (txt.Trim().Length < 3) { res.AppendText("OCR tidak menemukan teks di tampilan." + Environment.NewLine); return; }

@@ -107,7 +107,16 @@ public sealed class TracePanel : Panel
         return sb.ToString();
     }
     public void ResetTrail() { _trail.Clear(); _hist.Clear(); _back.Enabled = false; }
-    public void Redraw() => throw new NotImplementedException(); // SCAFFOLD
+    /// Telusur ulang komponen yang tampil. Sisi dari kotak Sisi ("kiri=NET; kanan=?") disimpan sebagai
+    /// koreksi "KOMP:"+komp (dibaca ShowCompPdf); kotak kosong menghapus koreksi → deteksi ulang.
+    public void Redraw(string sides)
+    {
+        if (_cur == null) return;
+        if (!_pdfMode) { ShowComp(_docId, _cur, push: false); return; }
+        Db.SetTreeFixes(_docId, "KOMP:" + _cur, sides.Split(';').Select(s => s.Trim().TrimEnd('?').TrimEnd('=').Replace(" ", ""))
+            .Where(s => s != "").ToList());
+        ShowCompPdf(_docId, _cur, push: false);
+    }
 
     // mode KOMPONEN dari schematic PDF: temukan halaman terkait komponen (kata
     // istilah utuh di teks halaman), sisi termodelkan dideteksi pada POSISI TEKS
@@ -124,7 +133,7 @@ public sealed class TracePanel : Panel
         // button passes push false, so it does not re-push what it just popped.
         if (push && _cur != null) _hist.Push((_docId, _cur));
         if (push && _trail.Count == 0) _trail.Add((docId, comp));
-        _back.Enabled = _hist.Count > 0;
+        _back.Enabled = _hist.Count > 0; _backAll.Enabled = true;
         _docId = docId; _cur = comp;
         _tree.BeginUpdate(); _tree.Nodes.Clear();
         var root = _tree.Nodes.Add(comp + "   (aproksimasi teks halaman)");
