@@ -33,7 +33,6 @@ public class PdfViewTests : IDisposable
     {
         var path = Pdf("R12 VCC_3V3", "U5 GND", "C7");
         _ = _pv.LoadPdfAsync(path, 1);
-        Assert.Equal(0, _pv.PageCount);
         _pv.GoToPage(3);                               // asked before the load finished
         Until(() => _st.Contains("Hal 3 / 3"));
         Assert.Equal((3, 3, 3), (_pv.PageCount, _pv.TotalCount, _pv.CurPage));

@@ -10,7 +10,7 @@ public class StartTests
         (T)o.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(o)!;
 
     [Fact]
-    public async Task MainFormHasItsFourTabsAndTheApiRuns()
+    public void MainFormHasItsFourTabsAndTheApiRuns()
     {
         AiAccess.Pulihkan();
         using var f = new MainForm();
@@ -21,7 +21,8 @@ public class StartTests
             Assert.Equal(new[] { "FILE", "SERVIS", "TANYA", "PENGATURAN" }, tabs);
             Assert.EndsWith("— API " + api.BoundPrefix, f.Text);
             using var http = new HttpClient();
-            Assert.Contains("\"status\":\"ok\"", await http.GetStringAsync(api.BoundPrefix + "health"));
+            // No await: the form belongs to this thread and is disposed here, not on a continuation's thread.
+            Assert.Contains("\"status\":\"ok\"", http.GetStringAsync(api.BoundPrefix + "health").Result);
         }
         finally { api.Stop(); }
     }
