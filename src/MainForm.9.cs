@@ -44,7 +44,8 @@ public partial class MainForm
             for (int pg = 1; pg <= total; pg++)
             {
                 int p = pg;
-                var txt = await Task.Run(() => PdfOcr.OcrPage(d.Path, p));
+                // thread sendiri: OcrPage menunggu (blocking) render + OCR, jangan menahan thread pool
+                var txt = await Task.Factory.StartNew(() => PdfOcr.OcrPage(d.Path, p), TaskCreationOptions.LongRunning);
                 // Halaman yang teks aslinya sudah lebih banyak dibiarkan.
                 if (txt.Trim().Length < 3 || txt.Trim().Length <= Db.PageText(d.Id, p).Trim().Length) continue;
                 Db.SetPageText(d.Id, p, txt); n++;

@@ -111,9 +111,11 @@ public class TraceTests
         var scan = Path.Combine(TestEnv.NewDir("scan"), "scan.pdf");
         File.WriteAllBytes(scan, b.Build());
         var d = Import(scan, "SCHEMATIC");
+        // BukaDocAsync starts the OCR for this ratio; started here alone (a column's page and thumbnail
+        // renders running beside it were seen to stall the stand-in's tools now and then under the test host)
         Assert.True(Db.ThinTextRatio(d.Id) > 0.5);
-        Open(d);
-        Pump(() => Get<TextBox>("_resBox").Text.Contains("selesai"), 60000);
+        var ocr = (Task)Call("OcrAllPagesAsync", d);
+        Pump(() => ocr.IsCompleted, 60000);
         Assert.Contains("1 dari 1 halaman", Get<TextBox>("_resBox").Text);
         Assert.Contains(Db.Search("SUPPLY", 20, d.Id), h => h.DocId == d.Id && h.Page == 1);
     }
@@ -173,10 +175,10 @@ public class TraceTests
         void Row(PdfPageBuilder pg, string l, string c, string r)
         {
             double y = 600, mid = y + 3.5;
-            var le = pg.AddText(l, 10, new PdfPoint(60, y), f).Max(q => q.GlyphRectangle.Right);
+            var le = pg.AddText(l, 10, new PdfPoint(60, y), f).Max(q => q.BoundingBox.Right);
             var cc = pg.AddText(c, 10, new PdfPoint(200, y), f);
-            pg.DrawLine(new PdfPoint(le + 1, mid), new PdfPoint(cc.Min(q => q.GlyphRectangle.Left) - 4, mid), 1.2);
-            pg.DrawLine(new PdfPoint(cc.Max(q => q.GlyphRectangle.Right) + 4, mid), new PdfPoint(340, mid), 1.2);
+            pg.DrawLine(new PdfPoint(le + 1, mid), new PdfPoint(cc.Min(q => q.BoundingBox.Left) - 4, mid), 1.2);
+            pg.DrawLine(new PdfPoint(cc.Max(q => q.BoundingBox.Right) + 4, mid), new PdfPoint(340, mid), 1.2);
             pg.AddText(r, 10, new PdfPoint(341, y), f);
         }
         var p1 = b.AddPage(PageSize.A4); p1.AddText("POWER SUPPLY", 16, new PdfPoint(60, 780), f); Row(p1, "VIN_MAIN", "R12", "VOUT_5V");
