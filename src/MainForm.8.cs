@@ -23,8 +23,7 @@ public partial class MainForm
         if (dlg.ShowDialog(this) != DialogResult.OK) return;
         // PDF + semua ekstensi boardview, termasuk subfolder; daftar disusun di luar UI thread.
         var files = await Task.Run(() => Directory.EnumerateFiles(dlg.SelectedPath, "*", SearchOption.AllDirectories)
-            .Where(f => f.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase) || BoardViewerLauncher.IsCadFile(f)
-                        || Db.BoardviewExts.Contains(Path.GetExtension(f))).ToList());
+            .Where(f => f.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase) || BoardViewerLauncher.IsCadFile(f)).ToList());
         if (files.Count == 0) { _resBox.AppendText("Tidak ada PDF/boardview di " + dlg.SelectedPath + "\r\n"); return; }
         await ImportPathsAsync(files, type, part);
     }
