@@ -33,11 +33,8 @@ public static class Db
     public record NetPin(string Net, string Pin);
     public record CompPin(string Comp, string Pin);
 
-    /// <summary>Ekstensi CAD boardview (sama dengan BoardViewerLauncher.CadExt).</summary>
-    public static readonly HashSet<string> BoardviewExts = new(StringComparer.OrdinalIgnoreCase)
-    {
-        ".brd", ".cad", ".bdv", ".fz", ".fvx", ".fvb", ".bvr", ".bv", ".asc", ".pcb", ".cae", ".xzz", ".tvw", ".cst", ".gr", ".bd2", ".brd2"
-    };
+    /// <summary>Ekstensi CAD boardview: daftar yang sama dengan BoardViewerLauncher.</summary>
+    public static readonly HashSet<string> BoardviewExts = new(ZENTATIA_MANAGEMENT.Forms.BoardViewerLauncher.CadExt, StringComparer.OrdinalIgnoreCase);
 
     static Db() => SQLitePCL.Batteries_V2.Init();
 

@@ -16,7 +16,7 @@ namespace ZENTATIA_MANAGEMENT.Forms
             public string ExePath { get; set; }
         }
 
-        private static readonly string[] CadExt =
+        internal static readonly string[] CadExt =
         {
             ".brd", ".cad", ".bdv", ".fz", ".fvx", ".fvb", ".bvr", ".bv", ".asc", ".pcb", ".cae", ".xzz", ".tvw", ".cst", ".gr", ".bd2", ".brd2"
         };
