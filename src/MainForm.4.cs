@@ -178,7 +178,10 @@ public partial class MainForm : Form
         // swallow errors, so closing a session always continues.
         try { if (ses.Hwnd != IntPtr.Zero) BoardViewerLauncher.DetachChild(ses.Hwnd); } catch { }
         try { ses.Proc?.Kill(); } catch { }
+        var sel = _selSes >= 0 ? _sesL[_selSes] : null;
         grp.Ses.Remove(ses);
+        // The selected-column index follows its session; -1 when that session was the one closed.
+        _selSes = sel == null ? -1 : _sesL.IndexOf(sel);
         ses.Col.Dispose();
         Relayout(grp);
         // If the closed session held the current document, the current document falls back to any

@@ -150,6 +150,18 @@ public class FileTabTests : IDisposable
         Assert.Equal(group, Call("DocGroup", new Db.DocRec(1, "a.pdf", path, "SCHEMATIC", part, 1, "APPROVED")));
 
     [Fact]
+    public void CloseSelectedColumns_ThenOpen_ShowsNewPdf()
+    {
+        var docs = Enumerable.Range(1, 3).Select(i => Import(Pdf("tutup" + i + ".pdf", "T" + i), "SCHEMATIC", "")).ToList();
+        Call("OpenSessionL", docs[0]); Call("OpenSessionL", docs[1]);   // kolom kanan terpilih
+        Call("CloseSess", Sessions()[1]); Call("CloseSess", Sessions()[0]);
+        Call("OpenSessionL", docs[2]);
+        var pv = (PdfView)Sessions()[0].GetType().GetField("Pv")!.GetValue(Sessions()[0])!;
+        Pump(() => pv.PageCount > 0);
+        Assert.Equal(1, pv.PageCount);
+    }
+
+    [Fact]
     public void Columns_CapAtThree_CombineMovesBothToNewTab()
     {
         var docs = Enumerable.Range(1, 4).Select(i => Import(Pdf("kol" + i + ".pdf", "K" + i), "SCHEMATIC", "")).ToList();
