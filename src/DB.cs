@@ -335,7 +335,7 @@ public static class Db
     /// </summary>
     public static List<Hit> Search(string q, int n, long docId)
     {
-        var words = Regex.Matches(q ?? "", @"[\w+\-./]+").Cast<Match>().Select(m => m.Value.Trim('.', '-', '/'))
+        var words = Regex.Matches(q ?? "", @"[\w+\-./#]+").Cast<Match>().Select(m => m.Value.Trim('.', '-', '/'))
             .Where(w => w.Length >= 2 && HasToken(w)).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
         if (words.Count == 0 || n <= 0) return new();
         var hits = Rows("""

@@ -22,7 +22,7 @@ public class DbTests
     public void ImportBrdout_ThenTrace()
     {
         var f = TestEnv.MakeBrdout(Path.Combine(TestEnv.NewDir("db"), "b.brd"),
-            ("U5", ["VCC_3V3", "GND"]), ("R12", ["VCC_3V3", "EN_X"]));
+            ("U5", ["VCC_3V3", "GND"]), ("R12", ["VCC_3V3", "EC_RST#"]));
         var id = Db.ImportFile(f, "AUTO", "");
         Assert.Equal("BOARDVIEW", Db.GetDoc(id)!.Type);
         Assert.Contains(id, Db.DocsWithComp("U5"));
@@ -30,6 +30,7 @@ public class DbTests
         Assert.Contains("pin 1 → VCC_3V3: R12.1", t);
         Assert.Null(Db.TraceText(id, "U99"));
         Assert.Contains(Db.Search("R12", 10, id), h => h.Page == 0 && h.Snippet == "R12");
+        Assert.Contains(Db.Search("EC_RST#", 10, id), h => h.Page == 0 && h.Snippet == "EC_RST#");   // net aktif-rendah
     }
 
     [Fact]
