@@ -238,7 +238,7 @@ namespace ObriTro
                                 net = nn.Net,
                                 pin = nn.Pin,
                                 connected = Db.PartsOnNet(docId, nn.Net)
-                                    .Where(x => x.Comp != comp)
+                                    .Where(x => !string.Equals(x.Comp, comp, StringComparison.OrdinalIgnoreCase))
                                     .Select(x => new
                                     {
                                         part = x.Comp,

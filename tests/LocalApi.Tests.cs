@@ -31,6 +31,7 @@ public class LocalApiTests
             Assert.Equal(File.ReadAllBytes(Path.Combine(dir, "api.pdf")), await h.GetByteArrayAsync($"docfile?id={pdf}"));
             var tr = (await Get($"trace?part=U5&doc={bv}")).Item2;
             Assert.Equal("R12", tr["nets"]![0]!["connected"]![0]!["part"]!.ToString());
+            Assert.Equal(tr["nets"]!.ToJsonString(), (await Get($"trace?part=u5&doc={bv}")).Item2["nets"]!.ToJsonString());   // huruf kecil: U5 tak terhubung ke dirinya
             Assert.Equal(400, (await Get("trace")).Item1);
             Assert.Equal(200, (await Get("cases")).Item1);
             Assert.Contains("MODE OFFLINE", (await Post("ask", "APIWORD_9?")).Item2["answer"]!.ToString());
