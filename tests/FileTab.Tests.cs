@@ -11,20 +11,18 @@ public class FileTabTests : IDisposable
 
     public FileTabTests()
     {
-        TestEnv.Init();
-        // Seperti Application.Run: lanjutan async kembali ke thread UI yang dipompa di Pump().
-        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-        _f = new MainForm();
+        // Form dan semua kerja WinForms di satu thread UI yang selalu dipompa, seperti program.
+        _f = TestEnv.Ui(() => new MainForm());
         _dir = TestEnv.NewDir("filetab");
     }
 
-    public void Dispose()
+    public void Dispose() => TestEnv.Ui(() =>
     {
         // Timer form tetap berdetak di DoEvents tes berikutnya (mis. menguras antrean): dihentikan.
         foreach (var t in new[] { "_openQT", "_corrT", "_panTimer" }) Get<System.Windows.Forms.Timer>(t).Stop();
         Get<LocalApi>("_api").Stop();
         _f.Dispose();
-    }
+    });
 
     T Get<T>(string field) => (T)typeof(MainForm).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(_f)!;
     object? Call(string name, params object?[] args) =>
@@ -35,7 +33,7 @@ public class FileTabTests : IDisposable
         var end = DateTime.Now.AddMilliseconds(ms);
         while (!done() && DateTime.Now < end) { Application.DoEvents(); Thread.Sleep(20); }
     }
-    void Await(object? task) { var t = (Task)task!; Pump(() => t.IsCompleted); t.GetAwaiter().GetResult(); }
+    void Await(object? task) { var t = (Task)task!; Pump(() => t.IsCompleted); Assert.True(t.IsCompleted, "timeout"); t.GetAwaiter().GetResult(); }
 
     /// <summary>Menjalankan aksi pada dialog modal berikutnya yang judulnya cocok (timer UI berdetak di dalam ShowDialog).</summary>
     static void OnDialog(Func<Form, bool> match, Action<Form> act)
@@ -63,7 +61,7 @@ public class FileTabTests : IDisposable
     static Db.DocRec DocOf(object ses) => (Db.DocRec)ses.GetType().GetField("Doc")!.GetValue(ses)!;
 
     [Fact]
-    public void ImportFile_ShowsDocumentUnderItsGroup_Readable()
+    public void ImportFile_ShowsDocumentUnderItsGroup_Readable() => TestEnv.Ui(() =>
     {
         var d = Import(Pdf("mainboard-a.pdf", "PQ101 VCORE"), "SCHEMATIC", "lenovo x1 " + d0());
         Assert.Equal("SCHEMATIC", d.Type);
@@ -73,30 +71,30 @@ public class FileTabTests : IDisposable
         // DrawNode melukis teks dengan BackColor di atas latar gelap: harus terang.
         Assert.True(n.BackColor.GetBrightness() > 0.5f, "warna teks node " + n.BackColor);
         Assert.Contains(Lines(), l => l.StartsWith("Impor selesai: 1 dari 1"));
-    }
+    });
     static string d0() => Guid.NewGuid().ToString("N").Substring(0, 6);
 
     [Theory]
     [InlineData("SEMUA", true)]
     [InlineData("SCHEMATIC", true)]
     [InlineData("DATASHEET", false)]
-    public void Cari_WritesHitLines_LimitedToFilterType(string filter, bool found)
+    public void Cari_WritesHitLines_LimitedToFilterType(string filter, bool found) => TestEnv.Ui(() =>
     {
         var word = "ZQW" + d0().ToUpperInvariant();
         var d = Import(Pdf("cari-" + word + ".pdf", "halaman satu\nnet " + word + " ke PU1"), "SCHEMATIC", "");
         Call("SearchDocs", filter, word);
         Assert.Equal(found, Lines().Any(l => l.Contains(d.Name) && l.Contains("hal 1")));
-    }
+    });
 
     [Fact]
-    public void Cari_EmptyQuery_TellsWhatToDo()
+    public void Cari_EmptyQuery_TellsWhatToDo() => TestEnv.Ui(() =>
     {
         Call("SearchDocs", "SEMUA", "");
         Assert.Contains(Lines(), l => l.StartsWith("Ketik kata"));
-    }
+    });
 
     [Fact]
-    public void Pending_PreviewApprove_BecomesApprovedAndOpens()
+    public void Pending_PreviewApprove_BecomesApprovedAndOpens() => TestEnv.Ui(() =>
     {
         var d = Import(Pdf("antri.pdf", "PENDING PAGE"), "SCHEMATIC", "");
         Db.SetStatus(d.Id, "PENDING");
@@ -106,10 +104,10 @@ public class FileTabTests : IDisposable
         Assert.Equal("APPROVED", Db.GetDoc(d.Id)!.Status);
         Assert.Equal("APPROVED", ((Db.DocRec)NodeOf(d.Id).Tag).Status);
         Assert.Contains(Sessions(), s => DocOf(s).Id == d.Id);
-    }
+    });
 
     [Fact]
-    public void MenuUbahTipeDanGrup_ChangesDocument()
+    public void MenuUbahTipeDanGrup_ChangesDocument() => TestEnv.Ui(() =>
     {
         var a = Import(Pdf("ubah-a.pdf", "A"), "SCHEMATIC", "GRPA" + d0());
         var b = Import(Pdf("ubah-b.pdf", "B"), "SCHEMATIC", "GRPB" + d0());
@@ -127,10 +125,10 @@ public class FileTabTests : IDisposable
         Assert.Equal(b.Part.ToUpperInvariant(), a2.Part.ToUpperInvariant());
         Assert.Equal("[DATASHEET] " + a.Name, NodeOf(a.Id).Text);
         Assert.Same(NodeOf(b.Id).Parent, NodeOf(a.Id).Parent);
-    }
+    });
 
     [Fact]
-    public void QueueFile_ImportsAndOpens()
+    public void QueueFile_ImportsAndOpens() => TestEnv.Ui(() =>
     {
         var file = Pdf("antrean-" + d0() + ".pdf", "QUEUE");
         var qf = (string)typeof(MainForm).Assembly.GetType("ObriTro.Program")!.GetProperty("QueueFile")!.GetValue(null)!;
@@ -139,7 +137,7 @@ public class FileTabTests : IDisposable
         Pump(() => Sessions().Any(s => DocOf(s).Path == file));
         Assert.Contains(Sessions(), s => DocOf(s).Path == file);
         Assert.Contains(DocNodes(), n => ((Db.DocRec)n.Tag).Path == file);
-    }
+    });
 
     [Theory]
     [InlineData("  thinkpad t480 ", "/x/Downloads/a.pdf", "THINKPAD T480")]
@@ -150,7 +148,7 @@ public class FileTabTests : IDisposable
         Assert.Equal(group, Call("DocGroup", new Db.DocRec(1, "a.pdf", path, "SCHEMATIC", part, 1, "APPROVED")));
 
     [Fact]
-    public void CloseSelectedColumns_ThenOpen_ShowsNewPdf()
+    public void CloseSelectedColumns_ThenOpen_ShowsNewPdf() => TestEnv.Ui(() =>
     {
         var docs = Enumerable.Range(1, 3).Select(i => Import(Pdf("tutup" + i + ".pdf", "T" + i), "SCHEMATIC", "")).ToList();
         Call("OpenSessionL", docs[0]); Call("OpenSessionL", docs[1]);   // kolom kanan terpilih
@@ -159,10 +157,10 @@ public class FileTabTests : IDisposable
         var pv = (PdfView)Sessions()[0].GetType().GetField("Pv")!.GetValue(Sessions()[0])!;
         Pump(() => pv.PageCount > 0);
         Assert.Equal(1, pv.PageCount);
-    }
+    });
 
     [Fact]
-    public void Columns_CapAtThree_CombineMovesBothToNewTab()
+    public void Columns_CapAtThree_CombineMovesBothToNewTab() => TestEnv.Ui(() =>
     {
         var docs = Enumerable.Range(1, 4).Select(i => Import(Pdf("kol" + i + ".pdf", "K" + i), "SCHEMATIC", "")).ToList();
         for (int i = 0; i < 3; i++) Call("OpenSessionL", docs[i]);
@@ -183,5 +181,5 @@ public class FileTabTests : IDisposable
         typeof(Button).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(tutup, new object[] { EventArgs.Empty });   // form tak tampil: PerformClick diabaikan
         Assert.Equal(new[] { docs[2].Id, docs[0].Id, docs[1].Id }, Sessions().Select(s => DocOf(s).Id));
         Assert.DoesNotContain(tabs.TabPages.Cast<TabPage>(), p => p.Text.StartsWith("⇄ COMBINE"));
-    }
+    });
 }

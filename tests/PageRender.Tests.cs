@@ -90,7 +90,7 @@ public class PageRenderTests
     }
 
     [Fact]
-    public void ThumbStrip_shows_one_thumbnail_per_page_and_a_click_passes_its_page()
+    public void ThumbStrip_shows_one_thumbnail_per_page_and_a_click_passes_its_page() => TestEnv.Ui(() =>
     {
         using var form = new Form { Width = 400, Height = 700 };
         var strip = new PdfThumbStrip();
@@ -105,7 +105,7 @@ public class PageRenderTests
         Assert.Equal(132, pic.Image.Width);
         typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(pic, new object[] { EventArgs.Empty });
         Assert.Equal(2, picked);
-    }
+    });
 
     [Fact]
     public void OcrPage_reads_a_scanned_page()

@@ -6,17 +6,16 @@ namespace ObriTro.Tests;
 /// <summary>PdfView in a shown form, as the columns, LinkForm and ShowFullPdf use it (loads not awaited).</summary>
 public class PdfViewTests : IDisposable
 {
-    readonly Form _f = new() { ClientSize = new Size(700, 900) };
-    readonly PdfView _pv = new() { Dock = DockStyle.Fill };
+    readonly Form _f = TestEnv.Ui(() => new Form { ClientSize = new Size(700, 900) });
+    readonly PdfView _pv = TestEnv.Ui(() => new PdfView { Dock = DockStyle.Fill });
     readonly List<string> _st = new();
 
-    public PdfViewTests()
+    public PdfViewTests() => TestEnv.Ui(() =>
     {
-        TestEnv.Init();
         _pv.OnStatus += s => _st.Add(s);
         _f.Controls.Add(_pv); _f.Show();
-    }
-    public void Dispose() => _f.Dispose();
+    });
+    public void Dispose() => TestEnv.Ui(_f.Dispose);
 
     static string Pdf(params string[] pages) => TestEnv.MakePdf(Path.Combine(TestEnv.NewDir("pv"), "sch.pdf"), pages);
     void Until(Func<bool> ok)
@@ -29,7 +28,7 @@ public class PdfViewTests : IDisposable
         typeof(Control).GetMethod(on, BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(_pv, [new MouseEventArgs(b, 1, x, y, 0)]);
 
     [Fact]
-    public void Load_then_page_moves_clamp_and_a_page_asked_during_load_is_shown()
+    public void Load_then_page_moves_clamp_and_a_page_asked_during_load_is_shown() => TestEnv.Ui(() =>
     {
         var path = Pdf("R12 VCC_3V3", "U5 GND", "C7");
         _ = _pv.LoadPdfAsync(path, 1);
@@ -40,10 +39,10 @@ public class PdfViewTests : IDisposable
         _pv.SetPage(-4); Assert.Equal(1, _pv.CurPage);
         _pv.SetPage(1);
         Until(() => _st.Last() == "Hal 2 / 3");
-    }
+    });
 
     [Fact]
-    public void FocusTerm_marks_the_asked_occurrence_or_says_the_term_is_not_on_the_page()
+    public void FocusTerm_marks_the_asked_occurrence_or_says_the_term_is_not_on_the_page() => TestEnv.Ui(() =>
     {
         var path = Pdf("R12 VCC_3V3\nU5 R12", "C7");
         _ = _pv.LoadPdfAsync(path, 1);
@@ -51,10 +50,10 @@ public class PdfViewTests : IDisposable
         Until(() => _st.Contains("\"r12\" di hal 1 (2 dari 2)"));
         _pv.FocusTerm("C7");
         Assert.Equal("\"C7\" tidak ada di hal 1", _st.Last());
-    }
+    });
 
     [Fact]
-    public void Right_drag_around_words_raises_them_in_reading_order()
+    public void Right_drag_around_words_raises_them_in_reading_order() => TestEnv.Ui(() =>
     {
         var path = Pdf("R12 VCC_3V3\nU5 R12\n.\n.\n.\n.\nC7");
         var asked = new List<string>();
@@ -73,5 +72,5 @@ public class PdfViewTests : IDisposable
         Mouse("OnMouseUp", MouseButtons.Right, l, t);
         Until(() => asked.Count > 0);
         Assert.Equal("R12 VCC_3V3 U5 R12", asked.Single());
-    }
+    });
 }

@@ -69,8 +69,6 @@ public class ServisTests
     /// <summary>The program's window, shown on its SERVIS tab.</summary>
     static MainForm Form()
     {
-        // Continuations of the form's async work come back to the UI thread, as under Application.Run.
-        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
         var f = new MainForm();
         f.Disposed += (_, _) => F<LocalApi>(f, "_api").Stop();
         f.Show();
@@ -80,7 +78,7 @@ public class ServisTests
     }
 
     [Fact]
-    public void Tab_servis_membagi_nota_terbuka_ke_tiga_tahap()
+    public void Tab_servis_membagi_nota_terbuka_ke_tiga_tahap() => TestEnv.Ui(() =>
     {
         using var f = Form();
         Assert.Equal(new[] { "SERVIS MASUK (3)", "ANALISA KERUSAKAN (5)", "PENGERJAAN (2)" },
@@ -88,10 +86,10 @@ public class ServisTests
         var info = F<Label>(f, "_servisInfo").Text;
         Assert.Contains("Servis belum selesai: 10 dari 14 nota", info);
         Assert.Contains(Arsip.Value, info);
-    }
+    });
 
     [Fact]
-    public void Servis_terpilih_menampilkan_tautan_lalu_yang_cocok_merk_tipe()
+    public void Servis_terpilih_menampilkan_tautan_lalu_yang_cocok_merk_tipe() => TestEnv.Ui(() =>
     {
         var dir = TestEnv.NewDir("t480");
         var taut = Impor(TestEnv.MakePdf(Path.Combine(dir, "catatan bengkel.pdf"), "catatan"));
@@ -113,10 +111,10 @@ public class ServisTests
         Assert.Equal("SRV-2405-001", Sel(f)!.Nota);
         Assert.DoesNotContain(Files(f), x => x.Level == "KEMUNGKINAN");
         Assert.Contains(Files(f), x => x.Name == tepat.Name);
-    }
+    });
 
     [Fact]
-    public void Klik_baris_yang_sudah_current_memilih_notanya()
+    public void Klik_baris_yang_sudah_current_memilih_notanya() => TestEnv.Ui(() =>
     {
         using var f = Form();
         var tabs = F<TabControl>(f, "_tahapTabs");
@@ -125,10 +123,10 @@ public class ServisTests
         tabs.SelectedIndex = 0; Application.DoEvents();
         Klik(f, "SRV-2405-001");
         Assert.Equal("SRV-2405-001", Sel(f)!.Nota);
-    }
+    });
 
     [Fact]
-    public void Lepas_tautan_melepas_file_dari_nota()
+    public void Lepas_tautan_melepas_file_dari_nota() => TestEnv.Ui(() =>
     {
         var doc = Impor(TestEnv.MakePdf(Path.Combine(TestEnv.NewDir("taut"), "lembar ukur.pdf"), "19V"));
         Db.BindServis("SRV-2405-008", doc.Id);
@@ -141,10 +139,10 @@ public class ServisTests
         M(f, "LepasTautan");
         Assert.DoesNotContain(doc.Id, Db.DocsOfServis("SRV-2405-008"));
         Assert.DoesNotContain(Files(f), x => x.Path == doc.Path);
-    }
+    });
 
     [Fact]
-    public void Nota_dari_AMS_memilih_servis_dan_file_antrean_tertaut_ke_nota()
+    public void Nota_dari_AMS_memilih_servis_dan_file_antrean_tertaut_ke_nota() => TestEnv.Ui(() =>
     {
         using var f = Form();
         File.WriteAllText(ProgramFile("NotaFile"), "{\"nota\":\"SRV-2405-006\",\"merk\":\"HP\",\"type\":\"14-bs0xx\",\"jenis\":\"LAPTOP\"}");
@@ -160,10 +158,10 @@ public class ServisTests
         while (!Db.Docs().Any(d => d.Path == pdf && Db.DocsOfServis("SRV-2405-006").Contains(d.Id)) && DateTime.Now < until)
         { Application.DoEvents(); Thread.Sleep(50); }
         Assert.Contains(Db.Docs().Single(d => d.Path == pdf).Id, Db.DocsOfServis("SRV-2405-006"));
-    }
+    });
 
     [Fact]
-    public void Nota_AMS_di_luar_arsip_tampil_sebagai_dikirim_AMS()
+    public void Nota_AMS_di_luar_arsip_tampil_sebagai_dikirim_AMS() => TestEnv.Ui(() =>
     {
         using var f = Form();
         File.WriteAllText(ProgramFile("NotaFile"), "NT-LUAR-77 · Asus X550");
@@ -174,7 +172,7 @@ public class ServisTests
         File.WriteAllText(ProgramFile("NotaFile"), "-");
         M(f, "DrainOpenQueue");
         Assert.DoesNotContain("NOTA", f.Text);
-    }
+    });
 
     const string Tolak = "{\"konsumenKonfirmasiStatus\":\"tolak\"}";
     const string Kerja = "{\"pengerjaanTeknisi\":\"Ganti IC power PU301\"}";

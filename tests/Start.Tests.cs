@@ -10,7 +10,7 @@ public class StartTests
         (T)o.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(o)!;
 
     [Fact]
-    public void MainFormHasItsFourTabsAndTheApiRuns()
+    public void MainFormHasItsFourTabsAndTheApiRuns() => TestEnv.Ui(() =>
     {
         AiAccess.Pulihkan();
         using var f = new MainForm();
@@ -21,9 +21,9 @@ public class StartTests
             Assert.Equal(new[] { "FILE", "SERVIS", "TANYA", "PENGATURAN" }, tabs);
             Assert.EndsWith("— API " + api.BoundPrefix, f.Text);
             using var http = new HttpClient();
-            // No await: the form belongs to this thread and is disposed here, not on a continuation's thread.
-            Assert.Contains("\"status\":\"ok\"", http.GetStringAsync(api.BoundPrefix + "health").Result);
+            // No await: the form belongs to this thread and is disposed here; the request runs off it.
+            Assert.Contains("\"status\":\"ok\"", Task.Run(() => http.GetStringAsync(api.BoundPrefix + "health")).Result);
         }
         finally { api.Stop(); }
-    }
+    });
 }

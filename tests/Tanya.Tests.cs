@@ -29,7 +29,7 @@ public class TanyaTests
     }
 
     [Fact]
-    public void SettingsTabKeepsAKeyPerProvider()
+    public void SettingsTabKeepsAKeyPerProvider() => TestEnv.Ui(() =>
     {
         using var f = new MainForm();
         var tabs = f.Controls.OfType<TabControl>().First();
@@ -52,7 +52,7 @@ public class TanyaTests
             Assert.Equal(("OpenAI", "kunci-openai", "gpt-4o"), (s.Provider, s.ApiKey, s.Model));
         }
         finally { semula.Save(); }   // pustaka bersama: provider cloud tak boleh tertinggal untuk tes lain
-    }
+    });
 
     [Fact]
     public void AdminSeatCallsAreRefusedWithAReason()

@@ -18,16 +18,40 @@ public static class TestEnv
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "data"));
         Db.Init();
         // Under Mono every WindowsFormsSynchronizationContext posts to the thread that first made one:
-        // make it a thread that always pumps, as the program's UI thread does.
+        // make it a thread that always pumps, as the program's UI thread does; Ui runs the tests' WinForms work there.
         using var ready = new ManualResetEventSlim();
-        var ui = new Thread(() => { _ = new WindowsFormsSynchronizationContext(); ready.Set(); Application.Run(); }) { IsBackground = true };
+        SynchronizationContext ctx = null!;   // a local: that thread can't touch this class until its static setup ends
+        var ui = new Thread(() => { ctx = new WindowsFormsSynchronizationContext(); ready.Set(); Application.Run(); }) { IsBackground = true };
         ui.SetApartmentState(ApartmentState.STA);
         ui.Start();
         ready.Wait();
+        _ui = ctx;
     }
+
+    static SynchronizationContext _ui = null!;
+    static volatile bool _uiBusy;
 
     /// <summary>Runs the static setup (idempotent).</summary>
     public static void Init() { }
+
+    /// <summary>Runs a test's WinForms work on the one UI thread, as the program does all of its own; fails when
+    /// it does not end within ms (the UI thread is then still held, and later calls fail at once).</summary>
+    public static void Ui(Action a, int ms = 120000) => Ui<object?>(() => { a(); return null; }, ms);
+    public static T Ui<T>(Func<T> f, int ms = 120000)
+    {
+        if (_uiBusy) throw new TimeoutException("the UI thread is still held by an earlier test");
+        _uiBusy = true;
+        T r = default!; System.Runtime.ExceptionServices.ExceptionDispatchInfo? err = null;
+        var done = new ManualResetEventSlim();   // not disposed: a late body still sets it
+        _ui.Post(_ =>
+        {
+            try { r = f(); } catch (Exception e) { err = System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(e); }
+            finally { _uiBusy = false; done.Set(); }
+        }, null);
+        if (!done.Wait(ms)) throw new TimeoutException($"UI work did not end within {ms / 1000} s");
+        err?.Throw();
+        return r;
+    }
 
     /// <summary>A new empty folder under the test root.</summary>
     public static string NewDir(string name)

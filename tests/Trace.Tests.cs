@@ -15,12 +15,7 @@ public class TraceTests
     // one main window for the class, its boxes emptied for each test
     MainForm F => _f ??= Fresh();
 
-    public TraceTests()
-    {
-        TestEnv.Init();
-        if (SynchronizationContext.Current is not WindowsFormsSynchronizationContext)
-            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-    }
+    public TraceTests() => TestEnv.Init();
 
     MainForm Fresh()
     {
@@ -35,7 +30,7 @@ public class TraceTests
     // ---- the jobs ----
 
     [Fact]
-    public void Telusuri_boardview_dari_netlist()
+    public void Telusuri_boardview_dari_netlist() => TestEnv.Ui(() =>
     {
         var p = TestEnv.MakeBrdout(Path.Combine(TestEnv.NewDir("bv"), "board.brd"),
             ("R12", new[] { "VIN_MAIN", "VOUT_5V" }), ("C7", new[] { "VOUT_5V", "GND" }));
@@ -48,10 +43,10 @@ public class TraceTests
         Assert.StartsWith("R12", t[0]);
         Assert.Contains(t, x => x.StartsWith("pin 2 → net VOUT_5V"));
         Assert.Contains(t, x => x.StartsWith("C7.1"));
-    }
+    });
 
     [Fact]
-    public void Telusuri_pdf_dari_halaman_dan_gambar()
+    public void Telusuri_pdf_dari_halaman_dan_gambar() => TestEnv.Ui(() =>
     {
         var d = Import(Schematic(), "SCHEMATIC");
         Set("_curDoc", d);
@@ -64,10 +59,10 @@ public class TraceTests
         Assert.Contains(t, x => x.StartsWith("C7") && x.Contains("(hal 2)"));
         // the detected sides come back into the Sisi box
         Assert.Equal("kiri=VIN_MAIN;  kanan=VOUT_5V", Get<TextBox>("_sidesQ").Text);
-    }
+    });
 
     [Fact]
-    public void Sisi_ketik_manual_lalu_Enter_telusur_ulang()
+    public void Sisi_ketik_manual_lalu_Enter_telusur_ulang() => TestEnv.Ui(() =>
     {
         var d = Import(Schematic(), "SCHEMATIC");
         Set("_curDoc", d);
@@ -85,10 +80,10 @@ public class TraceTests
         Assert.Contains("sisi kiri → VIN_MAIN", t);
         Assert.Contains("sisi kanan → (kawat tanpa label)", t);
         Assert.Contains(("KOMP:R12", "kanan", 1), Db.TreeFixes(d.Id));
-    }
+    });
 
     [Fact]
-    public void Area_komponen_ke_TANYA_dengan_jalur_pilihan()
+    public void Area_komponen_ke_TANYA_dengan_jalur_pilihan() => TestEnv.Ui(() =>
     {
         var d = Import(Schematic(), "SCHEMATIC");
         Open(d);
@@ -98,10 +93,10 @@ public class TraceTests
         Pump(() => Get<ComboBox>("_q").Text.Contains("explain component R12"));
         Assert.Contains("connected nets (VIN_MAIN)", Get<ComboBox>("_q").Text);
         Assert.Equal("R12", Get<TextBox>("_compQ").Text);
-    }
+    });
 
     [Fact]
-    public void Pdf_hasil_scan_di_OCR_dan_ditemukan_pencarian()
+    public void Pdf_hasil_scan_di_OCR_dan_ditemukan_pencarian() => TestEnv.Ui(() =>
     {
         var src = Schematic();
         var png = new MemoryStream();
@@ -118,7 +113,7 @@ public class TraceTests
         Pump(() => ocr.IsCompleted, 60000);
         Assert.Contains("1 dari 1 halaman", Get<TextBox>("_resBox").Text);
         Assert.Contains(Db.Search("SUPPLY", 20, d.Id), h => h.DocId == d.Id && h.Page == 1);
-    }
+    });
 
     // ---- the rules they rest on ----
 
@@ -128,20 +123,20 @@ public class TraceTests
     [InlineData("TP3", "TESTPOINT (1 sisi)")]
     [InlineData("P3", "KONEKTOR")]
     [InlineData("R12", "RESISTOR (2 sisi)")]
-    public void Jenis_komponen_area_urutan_awalan(string comp, string kind)
+    public void Jenis_komponen_area_urutan_awalan(string comp, string kind) => TestEnv.Ui(() =>
     {
         Set("_curDoc", Import(Schematic(), "SCHEMATIC"));
         using var t = AutoAnswer(f => Click(f, "No"));
         var ask = (Task)Call("RegionAskCore", comp);
         Pump(() => ask.IsCompleted);
         Assert.Contains("⚠ " + comp + " bukan " + kind, Get<TextBox>("_resBox").Text);
-    }
+    });
 
     [Theory]
     [InlineData("kanan: VOUT_5V", "", "VOUT_5V")]
     [InlineData("VOUT_5V", "", "VOUT_5V")]
     [InlineData("kiri: VIN_MAIN", "pp_x", "pp_x")]
-    public void Pilihan_jalur_membuang_sisi(string item, string typed, string expect)
+    public void Pilihan_jalur_membuang_sisi(string item, string typed, string expect) => TestEnv.Ui(() =>
     {
         using var t = AutoAnswer(f =>
         {
@@ -150,7 +145,7 @@ public class TraceTests
         });
         var m = typeof(MainForm).GetMethod("AskChoice", BindingFlags.NonPublic | BindingFlags.Static)!;
         Assert.Equal(expect, m.Invoke(null, new object[] { "?", new List<string> { item }, "t" }));
-    }
+    });
 
     [Theory]
     [InlineData("VIN_MAIN", true)]
@@ -193,7 +188,8 @@ public class TraceTests
     void Open(Db.DocRec d)
     {
         var m = typeof(MainForm).GetMethod("BukaDocAsync", BindingFlags.NonPublic | BindingFlags.Instance, null, new[] { typeof(Db.DocRec) }, null)!;
-        Pump(() => ((Task)m.Invoke(F, new object[] { d })!).IsCompleted);
+        var t = (Task)m.Invoke(F, new object[] { d })!;
+        Pump(() => t.IsCompleted);
     }
 
     /// <summary>The active column's viewer raises OnRegionAsk, as a right-drag does.</summary>
