@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Drawing;
+using System.Runtime.InteropServices;
 
 namespace ObriTro
 {
@@ -12,7 +13,7 @@ namespace ObriTro
     public static class Updater
     {
         private static string ProcName => Process.GetCurrentProcess().ProcessName;
-        private static Version? Versi => new(Application.ProductVersion.Split('-')[0]);
+        private static Version? Versi => new(Application.ProductVersion.Split('-', '+')[0]);
         private static string NamaSetup(Version? v) => ProcName + "-Setup" + (v != null ? "-" + v : "") + ".exe";
 
         // Diagnostik: alasan mengapa "Cari Update" tidak menemukan pembaruan.
@@ -239,6 +240,11 @@ namespace ObriTro
                 form.Close();
                 PasangDanBuka(tmp);
             }
+            catch (OperationCanceledException) when (!cts.IsCancellationRequested)
+            {
+                // Batas waktu HttpClient habis, bukan Batal: dilaporkan sebagai kegagalan (dengan tawaran browser).
+                throw new TimeoutException("Unduhan melewati batas waktu (15 menit).");
+            }
             finally
             {
                 if (!form.IsDisposed && !bolehTutup)
@@ -326,6 +332,8 @@ namespace ObriTro
             try
             {
                 var exe = Path.Combine(AppContext.BaseDirectory, ProcName + ".exe");
+                // Installer tanpa tanda tangan Authenticode yang sah (mis. diubah di feed atau di jalan) tidak dijalankan.
+                if (!TandaTanganSah(path)) throw new InvalidOperationException("tanda tangan digital installer tidak sah atau tidak ada.");
                 var p = Process.Start(new ProcessStartInfo(path, "/VERYSILENT /NORESTART /SUPPRESSMSGBOXES")
                 {
                     UseShellExecute = true
@@ -344,6 +352,37 @@ namespace ObriTro
                 Application.Exit();
             }
             catch { }
+        }
+
+        // WinVerifyTrust (WINTRUST_ACTION_GENERIC_VERIFY_V2, tanpa UI): 0 = tanda tangan sah dan rantainya dipercaya.
+        private static bool TandaTanganSah(string path)
+        {
+            var file = new WinTrustFileInfo { cbStruct = Marshal.SizeOf<WinTrustFileInfo>(), pcwszFilePath = path };
+            var pFile = Marshal.AllocHGlobal(file.cbStruct);
+            Marshal.StructureToPtr(file, pFile, false);
+            try
+            {
+                var data = new WinTrustData { cbStruct = Marshal.SizeOf<WinTrustData>(), dwUIChoice = 2, dwUnionChoice = 1, pFile = pFile };
+                var aksi = new Guid("00AAC56B-CD44-11d0-8CC2-00C04FC295EE");
+                return WinVerifyTrust(IntPtr.Zero, ref aksi, ref data) == 0;
+            }
+            catch { return false; }   // wintrust tak ada (bukan Windows): tak terverifikasi
+            finally { Marshal.DestroyStructure<WinTrustFileInfo>(pFile); Marshal.FreeHGlobal(pFile); }
+        }
+
+        [DllImport("wintrust.dll", CharSet = CharSet.Unicode)]
+        private static extern int WinVerifyTrust(IntPtr hwnd, ref Guid action, ref WinTrustData data);
+
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+        private struct WinTrustFileInfo { public int cbStruct; public string pcwszFilePath; public IntPtr hFile, pgKnownSubject; }
+
+        [StructLayout(LayoutKind.Sequential)]
+        private struct WinTrustData
+        {
+            public int cbStruct; public IntPtr pPolicyCallbackData, pSIPClientData;
+            public int dwUIChoice, fdwRevocationChecks, dwUnionChoice; public IntPtr pFile;
+            public int dwStateAction; public IntPtr hWVTStateData, pwszURLReference;
+            public int dwProvFlags, dwUIContext; public IntPtr pSignatureSettings;
         }
 
         // Skrip PowerShell: tunggu proses Setup keluar dan exe bisa dibuka, lalu jalankan exe

@@ -84,7 +84,7 @@ public class TanyaTests
     }
 
     [Fact]
-    public void ProgramVersionReadsAsAVersion()   // Updater: new Version(Application.ProductVersion.Split('-')[0])
+    public void ProgramVersionReadsAsAVersion()   // Updater: new Version(Application.ProductVersion.Split('-', '+')[0])
     {
         var v = typeof(MainForm).Assembly.GetCustomAttributes(typeof(System.Reflection.AssemblyInformationalVersionAttribute), false)
             .Cast<System.Reflection.AssemblyInformationalVersionAttribute>().Single().InformationalVersion;
