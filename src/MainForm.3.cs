@@ -128,7 +128,12 @@ public partial class MainForm : Form
     void MoveSess(DocSess ses, CombGroup g)
     {
         // The session is removed from its old group and that grid is laid out again before it
-        // joins the new one, so the old group's columns close the gap.
+        // joins the new one, so the old group's columns close the gap. The old group's maximized
+        // column keeps its session; when that session is the one leaving, the maximize ends (as in
+        // CloseSess).
+        var old = ses.Grp!; int i = old.Ses.IndexOf(ses);
+        if (old.MaxIdx >= i) old.MaxIdx = old.MaxIdx == i ? -1 : old.MaxIdx - 1;
+        if (old == _grps[0] && _leftPanel != null) _leftPanel.Visible = old.MaxIdx < 0 && !_fullCombine;
         ses.Grp!.Ses.Remove(ses); Relayout(ses.Grp);
         g.Ses.Add(ses); ses.Grp = g; Relayout(g);
     }

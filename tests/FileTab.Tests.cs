@@ -182,4 +182,20 @@ public class FileTabTests : IDisposable
         Assert.Equal(new[] { docs[2].Id, docs[0].Id, docs[1].Id }, Sessions().Select(s => DocOf(s).Id));
         Assert.DoesNotContain(tabs.TabPages.Cast<TabPage>(), p => p.Text.StartsWith("⇄ COMBINE"));
     });
+
+    [Fact]
+    public void MaximizedColumn_ClosedOrMovedAway_LeavesOthersShown() => TestEnv.Ui(() =>
+    {
+        var d = Enumerable.Range(1, 4).Select(i => Import(Pdf("maks" + i + ".pdf", "M" + i), "SCHEMATIC", "")).ToList();
+        object S(int i) => ((IEnumerable<object>)Call("AllSes")!).First(s => DocOf(s).Id == d[i].Id);
+        float[] Lebar(int i) { var g = S(i).GetType().GetField("Grp")!.GetValue(S(i))!;
+            return ((TableLayoutPanel)g.GetType().GetField("Grid")!.GetValue(g)!).ColumnStyles.Cast<ColumnStyle>().Select(c => c.Width).ToArray(); }
+        for (int i = 0; i < 3; i++) Call("OpenSessionL", d[i]);
+        Call("ToggleMax", S(2)); Call("CloseSess", S(2));
+        Assert.Equal(new[] { 50f, 50f, 0f }, Lebar(0));
+        Call("CombineInto", S(0), d[1]); Call("ToggleMax", S(1));        // combine [d0, d1], d1 dimaksimalkan
+        Call("OpenSessionL", d[2]); Call("CombineInto", S(2), d[3]);     // combine kedua [d2, d3]
+        Call("CombineInto", S(2), d[1]);                                  // d1 pindah ke combine kedua
+        Assert.Equal(new[] { 100f, 0f, 0f }, Lebar(0));
+    });
 }
