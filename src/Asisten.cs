@@ -129,7 +129,7 @@ public static class Asisten
         var notes = new List<string>();
         if (docs.Count == 0) return new Jawaban("", ["cakupan kosong — buka skematik/datasheet/boardview dulu"], "", false, []);
         var boleh = AiAccess.Boleh(AiAccess.Asisten);
-        var key = Key(q, docs, boleh);
+        var key = Key(q, docs, boleh && AiSettings.Load().Provider != "Offline (tanpa AI)");
         var jw = Db.LoadAnswer(key);
         if (jw != null) return new Jawaban(jw.En, notes, boleh ? "cache jawaban sebelumnya" : LokalVia, true, jw.Src);
         try
@@ -176,7 +176,7 @@ public static class Asisten
         }
     }
 
-    /// <summary>Kunci cache: pertanyaan + id cakupan + status akses (jawaban terkunci dan terbuka tidak tercampur).</summary>
+    /// <summary>Kunci cache: pertanyaan + id cakupan + apakah model ditanya (jawaban lokal — terkunci atau provider Offline — dan jawaban model tidak tercampur).</summary>
     static string Key(string q, IReadOnlyList<Db.DocRec> docs, bool boleh) =>
         "asisten|" + q + "|s" + string.Join(",", docs.Select(d => d.Id).OrderBy(x => x)) + (boleh ? "" : "|kunci");
 

@@ -72,11 +72,12 @@ public static class Rag   // tanya dokumen + AI cloud (Gemini/OpenAI/Claude/Grok
         return (answer, hits);
     }
     /// <summary>
-    /// The key includes the document and the access state, so locked and unlocked answers, and
-    /// per-document answers, never share a cache entry.
+    /// The key includes the document and whether a model is asked at all, so offline answers
+    /// (locked, or the offline provider) and model answers, and per-document answers, never share
+    /// a cache entry.
     /// </summary>
     static string Key(string q, long docId) =>
-        q + (docId > 0 ? "|d" + docId : "") + (AiAccess.Boleh("tanya") ? "" : "|kunci");
+        q + (docId > 0 ? "|d" + docId : "") + (AiAccess.Boleh("tanya") && AiSettings.Load().Provider != "Offline (tanpa AI)" ? "" : "|kunci");
     static string OfflineAnswer(StringBuilder sb)   // mode offline: tampilkan fakta terukur + snippet (tanpa AI)
     {
         var t = "[MODE OFFLINE - jawaban dari netlist + teks dokumen lokal, tanpa AI]\r\n\r\n"
