@@ -248,8 +248,9 @@ ORDER BY id DESC LIMIT $n";
         // The same 8-character threshold is applied again after the automatic lines are removed. A
         // note holding only generated lines therefore does not count as work.
         if (sisa.Trim().Length < 8) return AdaItemPengerjaan(payload);
-        // Sisa yang masih berupa teks dokumentasi bawaan belum dihitung sebagai pengerjaan.
-        if (sisa.StartsWith("Dokumentasi pengerjaan:", StringComparison.OrdinalIgnoreCase) &&
+        // Sisa yang masih berupa teks dokumentasi bawaan belum dihitung sebagai pengerjaan (judulnya
+        // sudah tersaring dari sisa, jadi dibaca di catatan asli).
+        if (t.StartsWith("Dokumentasi pengerjaan:", StringComparison.OrdinalIgnoreCase) &&
             sisa.Contains("Catat langkah pengerjaan", StringComparison.OrdinalIgnoreCase))
             return AdaItemPengerjaan(payload);
         return true;
