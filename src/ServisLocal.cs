@@ -425,11 +425,12 @@ ORDER BY id DESC LIMIT $n";
         // With both brand and type empty there is nothing to match on, so no document is treated
         // as related.
         if (tt.Count == 0 && tm.Count == 0) return null;
-        // Every type token must appear as its own token, or all type tokens joined must appear in
-        // the concatenated set. For example, type "Redmi Note 8" gives "redmi","note"; a file
-        // named "redminote8" yields the single token "redminote8", and "redminote" is a substring
-        // of it, so the type matches.
-        bool tipeOk = tt.Count == 0 || tt.All(set.Contains) || hay.Contains(string.Concat(tt));
+        // Every type token must appear as its own token, or, for a type of two or more tokens, all
+        // type tokens joined must appear in the concatenated set. For example, type "Redmi Note 8"
+        // gives "redmi","note"; a file named "redminote8" yields the single token "redminote8",
+        // and "redminote" is a substring of it, so the type matches. A one-token type such as
+        // "T480" must match a whole token, so a "T480s" document is not taken for it.
+        bool tipeOk = tt.Count == 0 || tt.All(set.Contains) || (tt.Count > 1 && hay.Contains(string.Concat(tt)));
         bool merkOk = tm.Count == 0 || tm.All(set.Contains) || hay.Contains(string.Concat(tm));
         if (tt.Count > 0 && !tipeOk) return null;
         // If the brand is given but does not match while the type does, the level drops to
