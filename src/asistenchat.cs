@@ -243,6 +243,8 @@ public sealed class AsistenChat : Form
             // The singleton slot is cleared only if it still refers to this window, so Toggle
             // creates a new one next time.
             if (ReferenceEquals(_open, this)) _open = null;
+            // Pertanyaan yang masih berjalan dibatalkan; jawabannya tak punya jendela lagi.
+            try { _cts?.Cancel(); } catch { }
             foreach (var g in _gambar) { try { g.Dispose(); } catch { } }
             _gambar.Clear();
             foreach (var k in _kartu) { try { k.Dispose(); } catch { } }
@@ -840,6 +842,8 @@ public sealed class AsistenChat : Form
         try
         {
             var r = await Asisten.AskAsync(q, docs, hist, _cloud.Checked, _cts.Token);
+            // Jendela ditutup selagi menunggu (pertanyaannya dibatalkan saat tutup): log sudah dilepas.
+            if (IsDisposed) return;
             if (r.Answer == "")
             {
                 Say("ASISTEN", Color.FromArgb(255, 140, 140), "Tidak ada tahap yang berhasil:\n- " + string.Join("\n- ", r.Notes));
@@ -863,6 +867,7 @@ public sealed class AsistenChat : Form
         }
         catch (Exception ex)
         {
+            if (IsDisposed) return;
             Say("ASISTEN", Color.FromArgb(255, 140, 140), "ERROR: " + ex.Message);
             _status.Text = "berhenti karena galat";
         }

@@ -68,6 +68,21 @@ public class AsistenTests
     }
 
     [Fact]
+    public void ChatWindow_ClosedWhileAnswering_WritesNothingAfter() => TestEnv.Ui(() =>
+    {
+        var (pdf, bv) = Pustaka();
+        var w = new AsistenChat(null, () => [pdf, bv]);
+        object F(string n) => typeof(AsistenChat).GetField(n, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(w)!;
+        w.Show();
+        ((TextBox)F("_in")).Text = "U5 pin 1 ke mana? " + Guid.NewGuid().ToString("N");
+        typeof(AsistenChat).GetMethod("Kirim", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.Invoke(w, null);
+        w.Close();
+        for (var end = DateTime.Now.AddSeconds(10); !((Button)F("_send")).Enabled && DateTime.Now < end; Thread.Sleep(20)) Application.DoEvents();
+        Assert.True(((Button)F("_send")).Enabled);
+        Assert.DoesNotContain("U5 pin 1 → net", ((RichTextBox)F("_log")).Text);   // jawaban tak ditulis ke jendela tertutup
+    });
+
+    [Fact]
     public void CariIstilah_FirstDocHoldingTheTerm()
     {
         var (pdf, bv) = Pustaka();
