@@ -448,6 +448,7 @@ public sealed class AsistenChat : Form
         // The previous selection is copied before the list is rebuilt, so ticks survive a rebuild
         // for documents that are still in scope.
         var lama = _dipilih.ToHashSet();
+        foreach (var c in _berkas.Controls.Cast<Control>().ToList()) c.Dispose();   // kotak lama dilepas, bukan hanya dikeluarkan
         _berkas.Controls.Clear();
         _dipilih.Clear();
         var docs = _scope();
@@ -510,6 +511,8 @@ public sealed class AsistenChat : Form
 
     private async void Cari()
     {
+        // Enter di kotak CARI tidak memulai pencarian kedua selagi yang pertama berjalan.
+        if (!_cariBtn.Enabled) return;
         var term = _cariQ.Text.Trim();
         if (term == "")
         {
