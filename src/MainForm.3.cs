@@ -403,7 +403,8 @@ public partial class MainForm : Form
             {
                 try
                 {
-                    ((Control)shown).Text = term + "\n" + id;
+                    // Hanya bila kotak masih memegang istilah ini: hasil lambat istilah lama tak menimpa yang baru.
+                    if (Equals(shown.Tag, term)) ((Control)shown).Text = term + "\n" + id;
                 }
                 catch { }
             }));
