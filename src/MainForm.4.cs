@@ -72,7 +72,7 @@ public partial class MainForm : Form
             ps.Pv.FocusTerm(term, firstKata.nth, true);
             TranslateTermAsync(ps, term, firstKata.hal);
         }
-        _resBox?.AppendText("  -> " + ps.Doc.Name + ": " + term + " = " + items.Count + " match (pilih di daftar)" + Environment.NewLine);
+        _resBox?.AppendText("  -> " + ps.Doc.Name + ": " + term + " = " + (isDatasheet && includeAppLink ? items.Count - 1 : items.Count) + " match (pilih di daftar)" + Environment.NewLine);
         return true;
     }
 
@@ -420,7 +420,7 @@ public partial class MainForm : Form
             await BukaDocAsync(d);
             Activate();
         }
-        catch { }
+        catch (Exception ex) { _resBox?.AppendText("Gagal membuka " + path + ": " + ex.Message + Environment.NewLine); }
     }
 
     private async Task BukaDocAsync(bool right = false)
