@@ -368,11 +368,13 @@ public partial class MainForm : Form
         // is swallowed just above.
         Text += " — API " + (_api.Running ? _api.BoundPrefix : "GAGAL: " + LocalApi.LastError);
         // Normalizing pages and indexing netlists run in the background. Their results reach the
-        // log through BeginInvoke because the text box belongs to the UI thread.
+        // log through the UI thread's context because the text box belongs to the UI thread; unlike
+        // BeginInvoke, it posts before the form's handle exists.
+        var ui = SynchronizationContext.Current;
         Task.Run(() =>
         {
             int nf = Db.NormalizePagesOnce();
-            if (nf > 0) BeginInvoke(new Action(() => _resBox?.AppendText($"Perbaikan teks halaman: {nf} halaman dinormalisasi.\r\n")));
+            if (nf > 0) ui.Post(_ => _resBox?.AppendText($"Perbaikan teks halaman: {nf} halaman dinormalisasi.\r\n"), null);
         });
         Task.Run(() =>
         {
@@ -384,7 +386,7 @@ public partial class MainForm : Form
                     // not stop indexing of the rest.
                     if (AsistenBrd.Indexed(d.Id)) continue;
                     int n = AsistenBrd.IsBrdout(d.Path) ? AsistenBrd.Index(d.Id, d.Path) : Db.IndexNetlist(d.Id, BoardviewParser.ExtractFullText(d.Path));
-                    if (n > 0) BeginInvoke(new Action(() => _resBox?.AppendText($"Netlist {d.Name}: {n} pin terindeks — jalur bisa ditanyakan ke asisten.\r\n")));
+                    if (n > 0) ui.Post(_ => _resBox?.AppendText($"Netlist {d.Name}: {n} pin terindeks — jalur bisa ditanyakan ke asisten.\r\n"), null);
                 }
                 catch { }
             }
