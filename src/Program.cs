@@ -112,9 +112,10 @@ public partial class MainForm : Form
         {
             if (e.Node?.Tag is not Db.DocRec dr) { e.DrawDefault = true; return; }
             // Draws a dark background, lighter when the node is selected.
-            e.Graphics.FillRectangle(new SolidBrush(e.Node.IsSelected ? Color.FromArgb(40, 28, 12) : Color.FromArgb(16, 20, 30)), e.Bounds);
+            using (var bg = new SolidBrush(e.Node.IsSelected ? Color.FromArgb(40, 28, 12) : Color.FromArgb(16, 20, 30))) e.Graphics.FillRectangle(bg, e.Bounds);
             // The node's BackColor is used as the text colour.
-            e.Graphics.DrawString(e.Node.Text, new Font("Segoe UI", 9F, FontStyle.Bold), new SolidBrush(e.Node.BackColor), e.Bounds.Left + 2, e.Bounds.Top + 3);
+            using var font = new Font("Segoe UI", 9F, FontStyle.Bold); using var fg = new SolidBrush(e.Node.BackColor);
+            e.Graphics.DrawString(e.Node.Text, font, fg, e.Bounds.Left + 2, e.Bounds.Top + 3);
         };
         _docs.MouseClick += (_, e) =>
         {
