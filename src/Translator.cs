@@ -16,11 +16,11 @@ namespace ObriTro
             try
             {
                 var sb = new StringBuilder();
-                // pecah per baris agar URL tak terlalu panjang
+                // pecah per baris agar URL tak terlalu panjang; baris lebih dari 3000 huruf dipotong per 3000
                 var cur = new StringBuilder();
-                foreach (var line in en.Split('\n'))
+                foreach (var line in en.Split('\n').SelectMany(l => Enumerable.Range(0, Math.Max(1, (l.Length + 2999) / 3000)).Select(i => l.Substring(i * 3000, Math.Min(3000, l.Length - i * 3000)))))
                 {
-                    if (cur.Length + line.Length > 3000) { sb.AppendLine(await TranslateChunk(cur.ToString())); cur.Clear(); }
+                    if (cur.Length > 0 && cur.Length + line.Length > 3000) { sb.AppendLine(await TranslateChunk(cur.ToString())); cur.Clear(); }
                     cur.AppendLine(line);
                 }
                 if (cur.Length > 0) sb.AppendLine(await TranslateChunk(cur.ToString()));
