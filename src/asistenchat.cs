@@ -243,6 +243,8 @@ public sealed class AsistenChat : Form
             // The singleton slot is cleared only if it still refers to this window, so Toggle
             // creates a new one next time.
             if (ReferenceEquals(_open, this)) _open = null;
+            // Pertanyaan yang masih berjalan dibatalkan; jawabannya tak punya jendela lagi.
+            try { _cts?.Cancel(); } catch { }
             foreach (var g in _gambar) { try { g.Dispose(); } catch { } }
             _gambar.Clear();
             foreach (var k in _kartu) { try { k.Dispose(); } catch { } }
@@ -446,6 +448,7 @@ public sealed class AsistenChat : Form
         // The previous selection is copied before the list is rebuilt, so ticks survive a rebuild
         // for documents that are still in scope.
         var lama = _dipilih.ToHashSet();
+        foreach (var c in _berkas.Controls.Cast<Control>().ToList()) c.Dispose();   // kotak lama dilepas, bukan hanya dikeluarkan
         _berkas.Controls.Clear();
         _dipilih.Clear();
         var docs = _scope();
@@ -508,6 +511,8 @@ public sealed class AsistenChat : Form
 
     private async void Cari()
     {
+        // Enter di kotak CARI tidak memulai pencarian kedua selagi yang pertama berjalan.
+        if (!_cariBtn.Enabled) return;
         var term = _cariQ.Text.Trim();
         if (term == "")
         {
@@ -840,6 +845,8 @@ public sealed class AsistenChat : Form
         try
         {
             var r = await Asisten.AskAsync(q, docs, hist, _cloud.Checked, _cts.Token);
+            // Jendela ditutup selagi menunggu (pertanyaannya dibatalkan saat tutup): log sudah dilepas.
+            if (IsDisposed) return;
             if (r.Answer == "")
             {
                 Say("ASISTEN", Color.FromArgb(255, 140, 140), "Tidak ada tahap yang berhasil:\n- " + string.Join("\n- ", r.Notes));
@@ -863,6 +870,7 @@ public sealed class AsistenChat : Form
         }
         catch (Exception ex)
         {
+            if (IsDisposed) return;
             Say("ASISTEN", Color.FromArgb(255, 140, 140), "ERROR: " + ex.Message);
             _status.Text = "berhenti karena galat";
         }
