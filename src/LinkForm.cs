@@ -154,11 +154,16 @@ public sealed class LinkForm : Form
             Pesan("Membuka " + _d.Name + " di Board Viewer...");
             var exe = BoardViewerLauncher.FindExe();
             if (exe is null) { Pesan("Board Viewer tidak ditemukan — buka boardview itu sekali di jendela utama supaya path exe tersimpan."); return; }
-            _proc = BoardViewerLauncher.Start(_d.Path, exe);
-            if (_proc is null) { Pesan("Board Viewer gagal dijalankan."); return; }
+            // Viewer lama (masih menunggu jendelanya, atau jendelanya tak muncul) diganti, tak dibiarkan jalan.
+            try { _proc?.Kill(); } catch { }
+            var proc = _proc = BoardViewerLauncher.Start(_d.Path, exe);
+            if (proc is null) { Pesan("Board Viewer gagal dijalankan."); return; }
             // WaitForMainWindow runs on a pool thread so the UI stays responsive for up to 15000
             // ms; the await resumes on the UI thread before the handle is embedded.
-            _hwnd = await Task.Run(() => BoardViewerLauncher.WaitForMainWindow(_proc, 15000));
+            var h = await Task.Run(() => BoardViewerLauncher.WaitForMainWindow(proc, 15000));
+            // Ditutup selagi menunggu (panelnya sudah di-dispose), atau diganti permintaan berikutnya.
+            if (IsDisposed || proc != _proc) return;
+            _hwnd = h;
             if (_hwnd == IntPtr.Zero) { Pesan("Jendela Board Viewer tidak ditemukan."); return; }
             BoardViewerLauncher.EmbedChild(_hwnd, _bv!);
         }

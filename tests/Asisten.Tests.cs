@@ -84,6 +84,38 @@ public class AsistenTests
         Assert.Equal(harap, Asisten.TautanPat.Matches(teks).Cast<System.Text.RegularExpressions.Match>().Select(m => m.Value).ToArray());
 
     [Fact]
+    public void LinkForm_Boardview_AskedAgainWhileLaunching_LeavesNoViewerRunning() => TestEnv.Ui(() =>
+    {
+        // a viewer that never shows a window: it notes its pid and sleeps
+        var dir = TestEnv.NewDir("viewer");
+        var exe = Path.Combine(dir, "BoardViewer.exe");
+        File.WriteAllText(exe, $"#!/bin/sh\necho $$ >> '{dir}/pids'\nexec sleep 30\n");
+        System.Diagnostics.Process.Start("chmod", "+x " + exe)!.WaitForExit();
+        var cfg = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ZentaTia", "MANAJEMEN SERVIS", "board-viewer.json");
+        Directory.CreateDirectory(Path.GetDirectoryName(cfg)!);
+        File.WriteAllText(cfg, "{\"ExePath\":\"" + exe + "\"}");
+        List<int> Ids() => File.Exists(dir + "/pids") ? File.ReadAllLines(dir + "/pids").Select(int.Parse).ToList() : [];
+        static bool Hidup(int pid) => Directory.Exists("/proc/" + pid);
+        static void Pump(Func<bool> ok)
+        {
+            for (var end = DateTime.Now.AddSeconds(10); !ok() && DateTime.Now < end; Thread.Sleep(20)) Application.DoEvents();
+        }
+        try
+        {
+            var bv = Pustaka().Bv;
+            _ = LinkForm.TampilkanAsync(bv, "", 0, -1);
+            Pump(() => Ids().Count == 1);
+            _ = LinkForm.TampilkanAsync(bv, "", 0, -1);   // the first launch is still waiting for its window
+            Pump(() => Ids().Count == 2);
+            LinkForm.TutupSemua();
+            Pump(() => !Ids().Any(Hidup));
+            Assert.Equal(2, Ids().Count);
+            Assert.DoesNotContain(Ids(), Hidup);
+        }
+        finally { File.Delete(cfg); foreach (var p in Ids().Where(Hidup)) System.Diagnostics.Process.GetProcessById(p).Kill(); }
+    });
+
+    [Fact]
     public void Scope_DropsNullsAndDuplicateIds()
     {
         var a = new Db.DocRec(1, "a.pdf", "/a.pdf", "SCHEMATIC", "", 1, "APPROVED");
