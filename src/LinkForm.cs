@@ -129,7 +129,7 @@ public sealed class LinkForm : Form
                   : term == "" ? 1
                   : Db.PagesWithFts(_d.Id, term, 1).FirstOrDefault().Item1;
             if (p > 0) _pv.GoToPage(p);
-            if (term != "")
+            if (term != "" && p > 0)
             {
                 await Task.Delay(120);   // biar halaman di-render dulu sebelum di-cari teksnya
                 _pv.FocusTerm(term, occ, protect: false);
@@ -195,6 +195,7 @@ public sealed class LinkForm : Form
         // remaining cleanup and list removal still run.
         try { if (_hwnd != IntPtr.Zero) BoardViewerLauncher.DetachChild(_hwnd); } catch { }
         try { _proc?.Kill(); } catch { }
+        _proc?.Dispose();
         _hwnd = IntPtr.Zero;
         _pv?.Dispose();
         _bv?.Dispose();
