@@ -45,15 +45,16 @@ namespace ObriTro {
                 string? exe = BoardViewerLauncher.SavedExePath() ?? BoardViewerLauncher.FindExe()
                               ?? BoardViewerLauncher.PromptPickExe(this);
                 if (exe == null) return;
-                // Restarts the viewer when no process exists, it has exited, or a different
-                // document is requested; the same live document is only re-embedded.
-                if (_bvProc == null || _bvProc.HasExited || _curDoc == null || _curDoc.Id != d.Id) {
+                // Restarts the viewer when no process exists, it has exited, its window was never
+                // found, or a different document is requested; the same live document is only
+                // re-embedded.
+                if (_bvProc == null || _bvProc.HasExited || _bvHwnd == IntPtr.Zero || _curDoc == null || _curDoc.Id != d.Id) {
                     try { _bvProc?.Kill(); } catch { }
                     _bvProc = null; _bvHwnd = IntPtr.Zero;
                 }
                 if (_bvProc == null) {
-                    // Set before the window wait, so a viewer whose window never appears is not
-                    // reused for this document on the next call.
+                    // Set before the window wait; a window that never appears leaves _bvHwnd zero,
+                    // so the next call for this document restarts the viewer instead of reusing it.
                     _curDoc = d;
                     _bvProc = BoardViewerLauncher.Start(d.Path, exe);
                     _bvHwnd = _bvProc == null ? IntPtr.Zero
