@@ -34,6 +34,9 @@ namespace ZENTATIA_MANAGEMENT.Forms
         private const string KnownInstallDir = @"F:\BOARDVIEW LAPTOP\BoardViewer 2.1.0.8";
         private const string KnownExe = @"F:\BOARDVIEW LAPTOP\BoardViewer 2.1.0.8\BoardViewer.exe";
         private static bool OwnedDock;
+        // Releases the refit handlers and guard timer of each window EmbedChild placed; run by
+        // DetachChild and by the next EmbedChild of the same window.
+        private static readonly Dictionary<IntPtr, Action> ChildFit = new Dictionary<IntPtr, Action>();
 
         private static readonly System.Text.RegularExpressions.Regex DesignatorRx =
             new System.Text.RegularExpressions.Regex(
@@ -476,6 +479,7 @@ namespace ZENTATIA_MANAGEMENT.Forms
         public static void EmbedChild(IntPtr hwnd, System.Windows.Forms.Control host)
         {
             if (hwnd == IntPtr.Zero || host == null) return;
+            if (ChildFit.TryGetValue(hwnd, out var lama)) lama();
             if (!host.IsHandleCreated) _ = host.Handle;
 
             host.Visible = true;
@@ -506,8 +510,9 @@ namespace ZENTATIA_MANAGEMENT.Forms
                 MoveWindow(hwnd, 0, 0, r.Width, r.Height, true);
             }
             fit();
-            host.Resize += (_, __) => { try { fit(); } catch { } };
-            host.VisibleChanged += (_, __) => { try { fit(); } catch { } };
+            EventHandler refit = (_, __) => { try { fit(); } catch { } };
+            host.Resize += refit;
+            host.VisibleChanged += refit;
             ShowWindow(hwnd, SwShow);
 
             // Every 1.5 s the guard restores the child if it was minimised or hidden. It refits
@@ -538,6 +543,7 @@ namespace ZENTATIA_MANAGEMENT.Forms
                 catch { }
             };
             guard.Start();
+            ChildFit[hwnd] = () => { host.Resize -= refit; host.VisibleChanged -= refit; guard.Stop(); guard.Dispose(); ChildFit.Remove(hwnd); };
             host.Disposed += (_, __) =>
             {
                 try { guard.Stop(); guard.Dispose(); } catch { }
@@ -548,6 +554,7 @@ namespace ZENTATIA_MANAGEMENT.Forms
         {
             try
             {
+                if (ChildFit.TryGetValue(hwnd, out var lepas)) lepas();
                 var style = GetWindowLongPtr(hwnd, GwlStyle).ToInt64();
                 style &= ~WsChild;
                 // The frame, caption and buttons are restored, and the window becomes top-level
