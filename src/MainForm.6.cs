@@ -160,7 +160,7 @@ public partial class MainForm : Form
         _pendY = py; _pendX = px2;
         var pt = Cursor.Position;
         if (sv != 0) Win32MouseHook.WheelTo(_wv2Hwnd, sv, pt);
-        if (sh != 0) Win32MouseHook.WheelTo(_wv2Hwnd, sh, pt);
+        if (sh != 0) Win32MouseHook.WheelTo(_wv2Hwnd, sh, pt, horizontal: true);
     }
 
     /// <summary>Korelasi BV→PDF: baca pilihan tiap boardviewer, ambil nama komponen kandidat, dan

@@ -188,7 +188,7 @@ public partial class MainForm : Form
             // Vertical and horizontal notches go as two separate wheel messages at the current
             // cursor position.
             if (dy != 0) Win32MouseHook.WheelTo(_wv2Hwnd, dy, sp);
-            if (dx != 0) Win32MouseHook.WheelTo(_wv2Hwnd, dx, sp);
+            if (dx != 0) Win32MouseHook.WheelTo(_wv2Hwnd, dx, sp, horizontal: true);
         };
         _panTimer.Start();
         _corrT = new System.Windows.Forms.Timer { Interval = 900 };

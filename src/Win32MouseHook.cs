@@ -69,19 +69,19 @@ public static class Win32MouseHook
         return found;
     }
 
-    // PostMessage WM_MOUSEWHEEL ke hwnd dengan posisi kursor di screenPt
+    // PostMessage WM_MOUSEWHEEL (horizontal: WM_MOUSEHWHEEL) ke hwnd dengan posisi kursor di screenPt
     // (koordinat layar). Mouse fisik TIDAK bergerak. Kalau hwnd kosong,
     // fallback ke SendInput.
-    public static void WheelTo(IntPtr hwnd, int delta, System.Drawing.Point screenPt)
+    public static void WheelTo(IntPtr hwnd, int delta, System.Drawing.Point screenPt, bool horizontal = false)
     {
-        if (hwnd == IntPtr.Zero) { Wheel(delta, false); return; }
+        if (hwnd == IntPtr.Zero) { Wheel(delta, horizontal); return; }
         // Only the low 16 bits of delta go into the high word, so a negative delta such as -120
         // arrives as 0xFF88 and is read back as signed.
         IntPtr wp = (IntPtr)((delta & 0xFFFF) << 16);           // wheel_delta di HIWORD
         // X is masked to 16 bits but Y is not, so a negative Y fills the upper bits with its sign
         // extension.
         IntPtr lp = (IntPtr)((screenPt.Y << 16) | (screenPt.X & 0xFFFF)); // x=LOWORD, y=HIWORD
-        PostMessage(hwnd, 0x020A /*WM_MOUSEWHEEL*/, wp, lp);
+        PostMessage(hwnd, horizontal ? 0x020Eu /*WM_MOUSEHWHEEL*/ : 0x020A /*WM_MOUSEWHEEL*/, wp, lp);
     }
     public static short KeyState(int vKey) => GetAsyncKeyState(vKey);
 
