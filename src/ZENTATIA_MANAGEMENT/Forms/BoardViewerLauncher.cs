@@ -1049,10 +1049,9 @@ namespace ZENTATIA_MANAGEMENT.Forms
             if (varian.Count == 0) { sebab = "istilah kosong"; return false; }
             try
             {
-                // Combos are searched from the top-level window, so a handle to an inner pane
-                // still finds its lists.
-                var outer = GetAncestor(hwnd, GaRoot);
-                if (outer == IntPtr.Zero) outer = hwnd;
+                // Combos are searched from the viewer's top-level window, so a handle to an inner
+                // pane still finds its lists.
+                var outer = ViewerRoot(hwnd);
                 var combos = new List<System.Tuple<IntPtr, int>>();
                 EnumChildWindows(outer, (h, _) =>
                 {
@@ -1079,6 +1078,15 @@ namespace ZENTATIA_MANAGEMENT.Forms
                 sebab = "viewer menolak dicari: " + ex.Message;
                 return false;
             }
+        }
+
+        // The top-level window above hwnd, or hwnd itself when that window belongs to another
+        // process: the host form of a viewer embedded by EmbedChild.
+        private static IntPtr ViewerRoot(IntPtr hwnd)
+        {
+            var outer = GetAncestor(hwnd, GaRoot);
+            GetWindowThreadProcessId(hwnd, out var pid); GetWindowThreadProcessId(outer, out var rootPid);
+            return outer == IntPtr.Zero || pid != rootPid ? hwnd : outer;
         }
 
         private static bool SelectComboQuiet(IntPtr combo, string q, out string itemTerpilih)
@@ -1153,8 +1161,7 @@ namespace ZENTATIA_MANAGEMENT.Forms
 
             try
             {
-                var outer = GetAncestor(hwnd2, GaRoot);
-                if (outer == IntPtr.Zero) outer = hwnd2;
+                var outer = ViewerRoot(hwnd2);
                 // The viewer is brought forward and switched to its Part view only when it has no
                 // parent. A window embedded as a child is left alone.
                 if (GetParent(hwnd2) == IntPtr.Zero)
