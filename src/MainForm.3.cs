@@ -285,7 +285,7 @@ public partial class MainForm : Form
                 " komponen ditelusuri; ejaan dicoba: " + string.Join(", ", varian) + ")";
             // Clearing the pending state here stops a later step from acting on a spelling this
             // viewer does not know.
-            _lastCorr = ""; _pendSig = ""; _pendN = 0; // jangan tulis ke jendela boardview
+            bv.LastCorr = ""; bv.PendSig = ""; bv.PendN = 0; // jangan tulis ke jendela boardview
             return false;
         }
         // The first variant is preferred, and comp itself is used only when NamaVarian yields no
@@ -303,8 +303,8 @@ public partial class MainForm : Form
                              (string.Equals(tulis, comp, StringComparison.OrdinalIgnoreCase) ? "" : " (ejaan boardview)")
                            : comp + " — " + (sebab == "" ? "tidak ada di daftar komponen boardview ini" : sebab);
         // Berhasil: catat ejaan terakhir yang ditandai. Gagal: reset penanda.
-        if (ok) { _lastCorr = tulis; }
-        else { _lastCorr = ""; _pendSig = ""; _pendN = 0; }
+        if (ok) { bv.LastCorr = tulis; }
+        else { bv.LastCorr = ""; bv.PendSig = ""; bv.PendN = 0; }
         return ok;
     }
 

@@ -30,6 +30,8 @@ public partial class MainForm : Form
         public List<(int Page, string Text)> FindHits = new();
         public int FindIdx = -1;
         public bool Link = true;           // ikut bagian LINK (cari bareng); no-link berdiri sendiri
+        public string PendSig = "", LastCorr = "";   // korelasi BV per viewer: pilihan yg menunggu stabil, yg terakhir tampil
+        public int PendN;
     }
     /// <summary>Tab gabungan: sekelompok sesi boardview+PDF dalam satu grid/tab.</summary>
     private class CombGroup
@@ -189,11 +191,11 @@ public partial class MainForm : Form
                 var sig = string.Join("|", cands);
                 // A new signature is only remembered on the first poll; the search runs once the
                 // same signature is seen on a second poll.
-                if (sig != _pendSig) { _pendSig = sig; _pendN = 1; continue; }
+                if (sig != cs.PendSig) { cs.PendSig = sig; cs.PendN = 1; continue; }
                 // A signature that has already been correlated is not searched again until a
                 // different selection has appeared in between.
-                if (++_pendN < 2 || sig == _lastCorr) continue;     // stabil 1 kali poll lagi
-                _corrAt = DateTime.Now; _lastCorr = sig;
+                if (++cs.PendN < 2 || sig == cs.LastCorr) continue;     // stabil 1 kali poll lagi
+                _corrAt = DateTime.Now; cs.LastCorr = sig;
                 _resBox?.AppendText("KORELASI BV: " + buf + " -> " + sig + Environment.NewLine);
                 foreach (var ps2 in pdfs)
                 {

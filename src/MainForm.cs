@@ -104,9 +104,6 @@ public partial class MainForm : Form
     bool _fullCombine;
     Panel _leftPanel = null!;
     System.Windows.Forms.Timer _corrT = null!;
-    string _lastCorr = "";
-    string _pendSig = "";
-    int _pendN;
     DateTime _corrAt = DateTime.MinValue;   // korelasi terakhir yg nyata
     DateTime _bvWriteAt = DateTime.MinValue;  // terakhir viewer nulis file boardview
     System.Windows.Forms.Timer _openQT = null!;
@@ -218,12 +215,12 @@ public partial class MainForm : Form
                 // A new set of candidate names only starts the count. The same signature has to be
                 // read again on the next 900 ms tick before anything is reported, so a selection
                 // caught mid-change is ignored.
-                if (sig != _pendSig) { _pendSig = sig; _pendN = 1; continue; }
-                if (++_pendN < 2) continue;           // stabil 2 siklus berturut
+                if (sig != bv.PendSig) { bv.PendSig = sig; bv.PendN = 1; continue; }
+                if (++bv.PendN < 2) continue;           // stabil 2 siklus berturut
                 // Once a stable signature has been shown, it is not shown again until a different
                 // one appears.
-                if (sig == _lastCorr) continue;       // udah ditampilin
-                _corrAt = DateTime.Now; _lastCorr = sig;
+                if (sig == bv.LastCorr) continue;       // udah ditampilin
+                _corrAt = DateTime.Now; bv.LastCorr = sig;
                 _resBox?.AppendText("KORELASI BV: " + txt + " -> " + sig + Environment.NewLine);
                 foreach (var ps in pdfs)
                 {
