@@ -305,7 +305,7 @@ public partial class MainForm : Form
             try { RemoveClipboardFormatListener(Handle); } catch { }
             _api.Stop();
             try { if (_mouseHook != IntPtr.Zero) Win32MouseHook.Unhook(_mouseHook); } catch { }
-            // detach semua embed dulu supaya CAD tetap hidup sebagai app standalone normal
+            // detach semua embed dulu, baru prosesnya ditutup — tak ada jendela CAD nyasar yg tertinggal
             foreach (var s in AllSes())
             {
                 try { if (s.Hwnd != IntPtr.Zero) BoardViewerLauncher.DetachChild(s.Hwnd); } catch { }
