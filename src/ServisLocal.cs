@@ -249,8 +249,8 @@ ORDER BY id DESC LIMIT $n";
         // note holding only generated lines therefore does not count as work.
         if (sisa.Trim().Length < 8) return AdaItemPengerjaan(payload);
         // Sisa yang masih berupa teks dokumentasi bawaan belum dihitung sebagai pengerjaan (judulnya
-        // sudah tersaring dari sisa, jadi dibaca di catatan asli).
-        if (t.StartsWith("Dokumentasi pengerjaan:", StringComparison.OrdinalIgnoreCase) &&
+        // sudah tersaring dari sisa, jadi dicari di catatan asli).
+        if (t.Contains("Dokumentasi pengerjaan:", StringComparison.OrdinalIgnoreCase) &&
             sisa.Contains("Catat langkah pengerjaan", StringComparison.OrdinalIgnoreCase))
             return AdaItemPengerjaan(payload);
         return true;

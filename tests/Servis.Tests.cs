@@ -186,7 +186,7 @@ public class ServisTests
     [InlineData("KOMPLAIN", "", "", "ANALISA")]
     [InlineData("", "{\"pengerjaanItemsJson\":\"[{}]\"}", "", "PENGERJAAN")]
     [InlineData("", "{\"pengerjaanTeknisi\":\"Pengerjaan sesuai analisa\"}", "", "MASUK")]   // baris otomatis saja
-    [InlineData("", "{\"pengerjaanTeknisi\":\"Dokumentasi pengerjaan:\\nCatat langkah pengerjaan\"}", "", "MASUK")]   // templat saja
+    [InlineData("", "{\"pengerjaanTeknisi\":\"Pengerjaan sesuai analisa\\nDokumentasi pengerjaan:\\nCatat langkah pengerjaan\"}", "", "MASUK")]   // templat saja
     [InlineData("", "{\"konsumenKonfirmasiStatus\":\"pending\"}", "", "ANALISA")]
     [InlineData("", "{\"menungguKonfirmasiBiayaAdmin\":true}", "", "ANALISA")]
     [InlineData("DISETUJUI", "", "Mati total", "ANALISA")]
