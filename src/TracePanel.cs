@@ -16,11 +16,12 @@ public sealed class TracePanel : Panel
     private readonly Label _title;
     private readonly TreeView _tree;
     private readonly Button _back;
-    private readonly Stack<(long doc, string comp)> _hist = new();
+    private readonly Stack<(long doc, string comp, int mode)> _hist = new();
     private readonly List<(long doc, string comp)> _trail = new();
     private Button _backAll;
     private long _docId;
     private string? _cur;
+    private int _mode;   // tampilan _cur: 0 = netlist, 1 = komponen PDF, 2 = net PDF
     public long DocId => _docId;
 
     public Action<string>? OnAskComp;          // minta buka panel pemicu untuk comp
@@ -37,7 +38,8 @@ public sealed class TracePanel : Panel
         _back = new Button { Text = "« KEMBALI", Dock = DockStyle.Left, Width = 110,
             ForeColor = Color.Black, BackColor = Color.FromArgb(230, 230, 235),
             Font = new Font("Segoe UI", 9, FontStyle.Bold), Enabled = false };
-        _back.Click += (_, _) => { if (_hist.Count == 0) return; var p = _hist.Pop(); ShowComp(p.doc, p.comp, push: false); };
+        _back.Click += (_, _) => { if (_hist.Count == 0) return; var p = _hist.Pop();
+            if (p.mode == 2) ShowNetPdf(p.doc, p.comp, push: false); else if (p.mode == 1) ShowCompPdf(p.doc, p.comp, push: false); else ShowComp(p.doc, p.comp, push: false); };
         _title = new Label { Dock = DockStyle.Fill, ForeColor = Color.FromArgb(255, 210, 120),
             Font = new Font("Segoe UI", 10, FontStyle.Bold), Text = "JALUR — klik = lihat posisi komponen di dokumen, 2x klik = telusuri jalur",
             Padding = new Padding(8, 6, 0, 0) };
@@ -71,13 +73,13 @@ public sealed class TracePanel : Panel
             if (e.Node.Tag is string kind) {
                 if (kind.StartsWith("C:")) {
                     var k = kind[2..];
+                    _trail.Add((_docId, k));   // sebelum tampil: ShowComp/ShowCompPdf hanya mengisi jejak kosong
                     if (_pdfMode) ShowCompPdf(_docId, k);
                     else ShowComp(_docId, k);
-                    _trail.Add((_docId, k));
                     // This fires only when the trail reaches exactly five entries, so later
                     // double-clicks extend the trail without raising OnPathReady again until
                     // ResetTrail clears it. The first entry comes from the push in ShowComp or
-                    // ShowCompPdf while the trail is empty.
+                    // ShowCompPdf while the trail is empty, or from the add above.
                     if (_trail.Count == 5) OnPathReady?.Invoke(TrailText());
                     OnAskComp?.Invoke(k);
                 }
@@ -131,10 +133,10 @@ public sealed class TracePanel : Panel
         _pdfMode = true;
         // The previous item goes on the back stack only when this is a fresh navigation. The back
         // button passes push false, so it does not re-push what it just popped.
-        if (push && _cur != null) _hist.Push((_docId, _cur));
+        if (push && _cur != null) _hist.Push((_docId, _cur, _mode));
         if (push && _trail.Count == 0) _trail.Add((docId, comp));
         _back.Enabled = _hist.Count > 0; _backAll.Enabled = true;
-        _docId = docId; _cur = comp;
+        _docId = docId; _cur = comp; _mode = 1;
         _tree.BeginUpdate(); _tree.Nodes.Clear();
         var root = _tree.Nodes.Add(comp + "   (aproksimasi teks halaman)");
         root.Tag = "C:" + comp;
@@ -230,8 +232,8 @@ public sealed class TracePanel : Panel
     public void ShowNetPdf(long docId, string net, bool push = true)
     {
         _pdfMode = true;
-        if (push && _cur != null) _hist.Push((_docId, _cur));
-        _docId = docId; _cur = net; _back.Enabled = _hist.Count > 0;
+        if (push && _cur != null) _hist.Push((_docId, _cur, _mode));
+        _docId = docId; _cur = net; _mode = 2; _back.Enabled = _hist.Count > 0;
         _title.Text = "JALUR: " + net + " — menelusuri...";
         _tree.BeginUpdate(); _tree.Nodes.Clear();
         var root = _tree.Nodes.Add(net + "   (nama jalur)");
@@ -281,8 +283,8 @@ public sealed class TracePanel : Panel
         _pdfMode = true;
         // This pushes history whenever there is a current item, ignoring any push flag, and never
         // touches the trail. Because of that, manual sides do not count toward the five-part path.
-        if (_cur != null) _hist.Push((_docId, _cur));
-        _docId = docId; _cur = comp; _back.Enabled = _hist.Count > 0;
+        if (_cur != null) _hist.Push((_docId, _cur, _mode));
+        _docId = docId; _cur = comp; _mode = 1; _back.Enabled = _hist.Count > 0;
         _tree.BeginUpdate(); _tree.Nodes.Clear();
         var root = _tree.Nodes.Add(comp + "   (sisi manual)");
         root.Tag = "C:" + comp; root.NodeFont = new Font(_tree.Font, FontStyle.Bold);
@@ -320,10 +322,10 @@ public sealed class TracePanel : Panel
     public void ShowComp(long docId, string comp, bool push = true)
     {
         _pdfMode = false;
-        if (push && _cur != null) _hist.Push((_docId, _cur));
+        if (push && _cur != null) _hist.Push((_docId, _cur, _mode));
         if (push && _trail.Count == 0) _trail.Add((docId, comp));
         _back.Enabled = _hist.Count > 0; _backAll.Enabled = true;
-        _docId = docId; _cur = comp;
+        _docId = docId; _cur = comp; _mode = 0;
         _tree.BeginUpdate(); _tree.Nodes.Clear();
         var ci = Db.GetComp(docId, comp);
         // The bracket appears only if at least one of DType, Val or Pkg is non-empty. The Replace

@@ -23,7 +23,7 @@ public class TraceTests
         _f.CreateControl();
         // columns opened by an earlier test are unlinked (linked columns change RegionAskCore's questions)
         foreach (var s in (System.Collections.IList)Get<object>("_sesL")) s.GetType().GetField("Link")!.SetValue(s, false);
-        Get<TextBox>("_sidesQ").Text = ""; Get<TextBox>("_resBox").Clear();
+        Get<TextBox>("_sidesQ").Text = ""; Get<TextBox>("_resBox").Clear(); Get<ComboBox>("_q").Text = "";
         return _f;
     }
 
@@ -113,6 +113,24 @@ public class TraceTests
         Pump(() => ocr.IsCompleted, 60000);
         Assert.Contains("1 dari 1 halaman", Get<TextBox>("_resBox").Text);
         Assert.Contains(Db.Search("SUPPLY", 20, d.Id), h => h.DocId == d.Id && h.Page == 1);
+    });
+
+    [Fact]
+    public void Jalur_pdf_klik_ganda_lalu_kembali() => TestEnv.Ui(() =>
+    {
+        var d = Import(Schematic(), "SCHEMATIC");
+        Set("_curDoc", d);
+        Get<TextBox>("_compQ").Text = "R12";
+        Get<TextBox>("_sidesQ").Text = "kiri=VIN_MAIN";   // manual sides: the trail starts empty
+        Call("DoTelusuri");
+        Dbl("C:R12");
+        Pump(() => Title().Contains("telusur net schematic"));
+        Assert.Equal("R12", Trace.TrailText());
+        Dbl("C:C7");
+        Pump(() => Title().StartsWith("JALUR: C7"));
+        typeof(Button).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(TraceField<Button>("_back"), new object[] { EventArgs.Empty });
+        Pump(() => Title().StartsWith("JALUR: R12"));
+        Assert.Contains("sisi kiri → VIN_MAIN", Tree());
     });
 
     // ---- the rules they rest on ----
@@ -211,6 +229,16 @@ public class TraceTests
         var tv = (TreeView)typeof(TracePanel).GetField("_tree", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(Trace)!;
         IEnumerable<string> Walk(TreeNodeCollection c) => c.Cast<TreeNode>().SelectMany(n => new[] { n.Text }.Concat(Walk(n.Nodes)));
         return Walk(tv.Nodes).ToList();
+    }
+
+    T TraceField<T>(string name) => (T)typeof(TracePanel).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(Trace)!;
+    /// <summary>A double-click on the trace node with this tag.</summary>
+    void Dbl(string tag)
+    {
+        var tv = TraceField<TreeView>("_tree");
+        IEnumerable<TreeNode> Walk(TreeNodeCollection c) => c.Cast<TreeNode>().SelectMany(n => new[] { n }.Concat(Walk(n.Nodes)));
+        var node = Walk(tv.Nodes).First(n => n.Tag as string == tag);
+        typeof(TreeView).GetMethod("OnNodeMouseDoubleClick", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(tv, new object[] { new TreeNodeMouseClickEventArgs(node, MouseButtons.Left, 2, 0, 0) });
     }
 
     static void Pump(Func<bool> done, int ms = 30000)
