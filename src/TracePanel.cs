@@ -21,7 +21,7 @@ public sealed class TracePanel : Panel
     private Button _backAll;
     private long _docId;
     private string? _cur;
-    private int _mode;   // tampilan _cur: 0 = netlist, 1 = komponen PDF, 2 = net PDF
+    private int _mode, _gen;   // tampilan _cur: 0 = netlist, 1 = komponen PDF, 2 = net PDF; _gen = nomor tampilan
     public long DocId => _docId;
 
     public Action<string>? OnAskComp;          // minta buka panel pemicu untuk comp
@@ -126,7 +126,8 @@ public sealed class TracePanel : Panel
     private bool _pdfMode;
     /// <summary>
     /// This is async void, so callers cannot await it or see its exceptions. The tree stays inside
-    /// BeginUpdate across every page render await until EndUpdate at the end.
+    /// BeginUpdate across every page render await until EndUpdate at the end, or until a render
+    /// returns after a later view began, which ends this one there.
     /// </summary>
     public async void ShowCompPdf(long docId, string comp, bool push = true)
     {
@@ -136,7 +137,7 @@ public sealed class TracePanel : Panel
         if (push && _cur != null) _hist.Push((_docId, _cur, _mode));
         if (push && _trail.Count == 0) _trail.Add((docId, comp));
         _back.Enabled = _hist.Count > 0; _backAll.Enabled = true;
-        _docId = docId; _cur = comp; _mode = 1;
+        _docId = docId; _cur = comp; _mode = 1; int gen = ++_gen;
         _tree.BeginUpdate(); _tree.Nodes.Clear();
         var root = _tree.Nodes.Add(comp + "   (aproksimasi teks halaman)");
         root.Tag = "C:" + comp;
@@ -158,11 +159,14 @@ public sealed class TracePanel : Panel
             pageCache[pg] = res;
             return res;
         }
+        // Selesai atau tergantikan tampilan lain: akhiri BeginUpdate di atas, buang gambar halaman.
+        void Lepas() { _tree.EndUpdate(); foreach (var (b, _) in pageCache.Values) b?.Dispose(); }
         foreach (var (pg, _) in pages) {
             var pgNode = root.Nodes.Add("hal " + pg);
             pgNode.ForeColor = Color.FromArgb(255, 210, 120);
             pgNode.Tag = "N:" + comp;
             var (bmpP, wordsP) = await LoadPage(pg);
+            if (gen != _gen) { Lepas(); return; }
             if (bmpP == null || wordsP.Count == 0) { pgNode.Nodes.Add("(halaman gambar tanpa teks)"); pgNode.Expand(); continue; }
             // d is non-null here because a bitmap is only produced when d exists.
             var ctrOpt = PdfTextMap.FindTerm(d!.Path, pg, comp, bmpP.Width, bmpP.Height);
@@ -192,6 +196,7 @@ public sealed class TracePanel : Panel
                 var netPages = Db.PagesWithFts(docId, wire.Net, 8);
                 foreach (var (pn2, _) in netPages) {
                     var (bmp, words) = await LoadPage(pn2);
+                    if (gen != _gen) { Lepas(); return; }
                     if (bmp == null) continue;
                     var comps = words.Where(z => PdfCompRx.IsMatch(z.t)).ToList();
                     // Only the first four occurrences of the net label on each page are followed,
@@ -211,7 +216,7 @@ public sealed class TracePanel : Panel
         }
         if (pages.Count == 0) root.Nodes.Add("(istilah tidak ditemukan sebagai teks — mungkin gambar; coba OCR TAMPILAN)");
         if (_tree.Nodes.Count > 0) _tree.Nodes[0].Expand();
-        _tree.EndUpdate();
+        Lepas();
         _title.Text = "JALUR: " + comp + " — telusur net schematic";
         OnNodePick?.Invoke(docId, comp);
     }
@@ -233,7 +238,7 @@ public sealed class TracePanel : Panel
     {
         _pdfMode = true;
         if (push && _cur != null) _hist.Push((_docId, _cur, _mode));
-        _docId = docId; _cur = net; _mode = 2; _back.Enabled = _hist.Count > 0;
+        _docId = docId; _cur = net; _mode = 2; _gen++; _back.Enabled = _hist.Count > 0;
         _title.Text = "JALUR: " + net + " — menelusuri...";
         _tree.BeginUpdate(); _tree.Nodes.Clear();
         var root = _tree.Nodes.Add(net + "   (nama jalur)");
@@ -284,7 +289,7 @@ public sealed class TracePanel : Panel
         // This pushes history whenever there is a current item, ignoring any push flag, and never
         // touches the trail. Because of that, manual sides do not count toward the five-part path.
         if (_cur != null) _hist.Push((_docId, _cur, _mode));
-        _docId = docId; _cur = comp; _mode = 1; _back.Enabled = _hist.Count > 0;
+        _docId = docId; _cur = comp; _mode = 1; _gen++; _back.Enabled = _hist.Count > 0;
         _tree.BeginUpdate(); _tree.Nodes.Clear();
         var root = _tree.Nodes.Add(comp + "   (sisi manual)");
         root.Tag = "C:" + comp; root.NodeFont = new Font(_tree.Font, FontStyle.Bold);
@@ -325,7 +330,7 @@ public sealed class TracePanel : Panel
         if (push && _cur != null) _hist.Push((_docId, _cur, _mode));
         if (push && _trail.Count == 0) _trail.Add((docId, comp));
         _back.Enabled = _hist.Count > 0; _backAll.Enabled = true;
-        _docId = docId; _cur = comp; _mode = 0;
+        _docId = docId; _cur = comp; _mode = 0; _gen++;
         _tree.BeginUpdate(); _tree.Nodes.Clear();
         var ci = Db.GetComp(docId, comp);
         // The bracket appears only if at least one of DType, Val or Pkg is non-empty. The Replace

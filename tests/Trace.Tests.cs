@@ -133,6 +133,19 @@ public class TraceTests
         Assert.Contains("sisi kiri → VIN_MAIN", Tree());
     });
 
+    [Fact]
+    public void Telusur_baru_saat_render_lama_belum_selesai() => TestEnv.Ui(() =>
+    {
+        Set("_curDoc", Import(Schematic(), "SCHEMATIC"));
+        var ui = SynchronizationContext.Current!; var n = new Hitung(ui);
+        SynchronizationContext.SetSynchronizationContext(n);   // counts the trace's async void runs until they end
+        foreach (var c in new[] { "R12", "C99" }) { Get<TextBox>("_compQ").Text = c; Call("DoTelusuri"); }   // C99: on no page, ends at once
+        SynchronizationContext.SetSynchronizationContext(ui);
+        Pump(() => n.N == 0);
+        Assert.Equal("JALUR: C99 — telusur net schematic", Title());
+        Assert.Equal("", Get<TextBox>("_sidesQ").Text);
+    });
+
     // ---- the rules they rest on ----
 
     [Theory]
@@ -239,6 +252,15 @@ public class TraceTests
         IEnumerable<TreeNode> Walk(TreeNodeCollection c) => c.Cast<TreeNode>().SelectMany(n => new[] { n }.Concat(Walk(n.Nodes)));
         var node = Walk(tv.Nodes).First(n => n.Tag as string == tag);
         typeof(TreeView).GetMethod("OnNodeMouseDoubleClick", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(tv, new object[] { new TreeNodeMouseClickEventArgs(node, MouseButtons.Left, 2, 0, 0) });
+    }
+
+    /// <summary>Counts the async void methods begun under it that have not ended.</summary>
+    sealed class Hitung(SynchronizationContext ui) : SynchronizationContext
+    {
+        public int N;
+        public override void Post(SendOrPostCallback d, object? s) => ui.Post(d, s);
+        public override void OperationStarted() => N++;
+        public override void OperationCompleted() => N--;
     }
 
     static void Pump(Func<bool> done, int ms = 30000)
