@@ -78,7 +78,7 @@ public sealed class TraceAllForm : System.Windows.Forms.Form {
 
   // PDF: aproksimasi dari teks halaman — halaman yang memuat <kode>, net yang muncul di sana,
   // dan komponen pada halaman lain yang juga memuat net itu.
-  static readonly System.Text.RegularExpressions.Regex NetRx = new System.Text.RegularExpressions.Regex(@"\b(?:\+|-)?[A-Z][A-Z0-9_]{4,}(?:_[A-Z0-9]{2,})*\b", System.Text.RegularExpressions.RegexOptions.Compiled);
+  static readonly System.Text.RegularExpressions.Regex NetRx = new System.Text.RegularExpressions.Regex(@"(?:\+|-|\b)[A-Z][A-Z0-9_]{4,}(?:_[A-Z0-9]{2,})*\b", System.Text.RegularExpressions.RegexOptions.Compiled);
   static readonly System.Text.RegularExpressions.Regex CompRx = new System.Text.RegularExpressions.Regex(@"\b(?:R|C|L|U|Q|D|J|P|K|X|Y|Z|N|F|FL|FU|TP|PL|PC|PU|PR|CH|VR|RT|TH|BT)\d{1,6}\b", System.Text.RegularExpressions.RegexOptions.Compiled);
   static readonly HashSet<string> StopTok = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "SIGNAL", "ROUTE", "ATTRIBUTE", "COMPONENT", "TESTPIN", "PADSTACK", "LAYER", "SHAPE", "DEVICE", "PLACE", "ROTATION", "BOTTOM", "TOP", "VALUE", "TECHNOLOGY", "PACKAGE", "COMP_DEVICE_TYPE", "COMP_PACKAGE" };
 

@@ -146,6 +146,15 @@ public class TraceTests
         Assert.Equal("", Get<TextBox>("_sidesQ").Text);
     });
 
+    [Fact]
+    public void Jalur_penuh_pdf_menyimpan_tanda_plus() => TestEnv.Ui(() =>
+    {
+        var d = Import(TestEnv.MakePdf(Path.Combine(TestEnv.NewDir("sch"), "plus.pdf"), "R12 +VCCSA +VCC_CORE"), "SCHEMATIC");
+        using var f = new TraceAllForm(d.Id, "R12", false, d.Name);
+        var t = f.Controls.OfType<TreeView>().Single().Nodes[0].Nodes[0].Nodes.Cast<TreeNode>().Select(x => x.Text).ToList();
+        Assert.Equal(new[] { "net? +VCCSA", "net? +VCC_CORE" }, t);
+    });
+
     // ---- the rules they rest on ----
 
     [Theory]
