@@ -30,9 +30,9 @@ public static class BoardviewParser
     {
         // Deteksi format biner: >10% byte tak tercetak di 4KB pertama
         var first = raw.Take(4096).ToArray();
-        // Zero bytes count as printable here. A first 4 KB that is more than 90% printable is read
-        // as plain text.
-        int printable = first.Count(b => b == 0 || (b >= 9 && b <= 126));
+        // A first 4 KB that is more than 90% printable is read as plain text; zero bytes are not
+        // printable, so a zero-padded binary header reads as binary.
+        int printable = first.Count(b => b >= 9 && b <= 126);
         if (first.Length == 0 || (double)printable / first.Length > 0.9)
             return Encoding.ASCII.GetString(raw);  // teks terbaca apa adanya
 

@@ -44,6 +44,14 @@ public class DbTests
     }
 
     [Fact]
+    public void BinaryBoardview_ZeroHeader_ChunksHoldItsStrings()
+    {
+        var f = Path.Combine(TestEnv.NewDir("db"), "b.bdv");
+        File.WriteAllBytes(f, new byte[] { 0xB5, 0xDA, 1 }.Concat(new byte[2000]).Concat(System.Text.Encoding.ASCII.GetBytes("U7.1 PP3V3_S5\0GND_A\0")).ToArray());
+        Assert.EndsWith("\n\nU7.1 PP3V3_S5\nGND_A\n", Assert.Single(BoardviewParser.ExtractChunks(f)));
+    }
+
+    [Fact]
     public void PagesWithFts_WholeWord_MostHitsFirst()
     {
         var id = Db.ImportFile(Pdf("PQ270 VCC_3V3_EN +3V3_S55", "PQ27 +3V3_S5", "pq27 PQ27 PQ27", "R12 VCC_3V3"), "SCHEMATIC", "");
