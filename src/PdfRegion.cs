@@ -13,7 +13,7 @@ public static class PdfRegion {
             var doc = await PdfDocument.LoadFromFileAsync(file);
             // Page is 1-based; out-of-range pages return null instead of throwing.
             if (page < 1 || page > doc.PageCount) return null;
-            var pg = doc.GetPage((uint)(page - 1));
+            using var pg = doc.GetPage((uint)(page - 1));
             using var ras = new InMemoryRandomAccessStream();
             await pg.RenderToStreamAsync(ras, new PdfPageRenderOptions { DestinationWidth = (uint)renderW });
             // The stream must be rewound after rendering, or the copy reads nothing.
@@ -34,7 +34,7 @@ public static class PdfRegion {
             var file = await Windows.Storage.StorageFile.GetFileFromPathAsync(pdfPath);
             var doc = await PdfDocument.LoadFromFileAsync(file);
             if (page < 1 || page > doc.PageCount) return null;
-            var pg = doc.GetPage((uint)(page - 1));
+            using var pg = doc.GetPage((uint)(page - 1));
             using var ras = new InMemoryRandomAccessStream();
             await pg.RenderToStreamAsync(ras, new PdfPageRenderOptions { DestinationWidth = (uint)renderW });
             ras.Seek(0);

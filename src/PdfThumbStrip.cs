@@ -26,7 +26,8 @@ public sealed class PdfThumbStrip : WinForms.FlowLayoutPanel
     {
         // Each new load cancels the previous one. Otherwise an earlier, slower load would keep
         // adding thumbnails for the wrong file.
-        _cts?.Cancel(); Controls.Clear(); _cts = new(); var ct = _cts.Token; Visible = true;
+        _cts?.Cancel(); foreach (var p in Controls.OfType<WinForms.PictureBox>().ToList()) { p.Image?.Dispose(); p.Dispose(); }
+        Controls.Clear(); _cts = new(); var ct = _cts.Token; Visible = true;
         try
         {
             var file = await StorageFile.GetFileFromPathAsync(path);
@@ -65,7 +66,7 @@ public sealed class PdfThumbStrip : WinForms.FlowLayoutPanel
     {
         try
         {
-            var page = pdf.GetPage(i);
+            using var page = pdf.GetPage(i);
             using var ms = new InMemoryRandomAccessStream();
             await page.RenderToStreamAsync(ms, new PdfPageRenderOptions { DestinationWidth = w });
             // The WinRT stream is copied into a MemoryStream that stays open, because GDI+ needs
