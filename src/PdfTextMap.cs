@@ -81,7 +81,7 @@ public static class PdfTextMap
             foreach (var w in ctx.Value.pg.GetWords())
                 res.Add((Db.NormalizeDoubled(w.Text), ToImg(w.BoundingBox, ctx.Value.H, ctx.Value.kx, ctx.Value.ky)));
         }
-        catch { }
+        catch { return res; }   // gagal (mis. berkas terkunci): tidak disimpan, dicoba lagi nanti
         // When the count passes 120, one entry other than the new one is dropped.
         lock (_gate) { _wcache[key] = res; if (_wcache.Count > 120) { var first = _wcache.Keys.FirstOrDefault(k => k != key); if (first != null) _wcache.Remove(first); } }
         return res;
@@ -109,7 +109,8 @@ public static class PdfTextMap
             // Letters are grouped by rounded baseline Y to form lines, then sorted left to right.
             var lines = pg.Letters.GroupBy(l => Math.Round(l.StartBaseLine.Y))
                                   .Select(g => g.OrderBy(l => l.StartBaseLine.X).ToList()).ToList();
-            var target = term.ToUpperInvariant();
+            var up = term.ToUpperInvariant();
+            var target = new string(up.Where((c, i) => i == 0 || c != up[i - 1]).ToArray());   // diringkas seperti huruf halaman
             foreach (var line in lines)
             {
                 var sb = new StringBuilder(); var idxOf = new List<Letter>();
@@ -117,7 +118,7 @@ public static class PdfTextMap
                 foreach (var ch in line)
                 {
                     // A letter equal to the one before it is skipped, so doubled glyphs collapse.
-                    // This also collapses real double letters, such as "LL".
+                    // This also collapses real double letters, such as "LL", as in the target.
                     if (ch.Value == last) { last = ch.Value; continue; }   // dedup de duplicados PDF (TLLOOCC → TLOC)
                     last = ch.Value;
                     sb.Append(ch.Value);
@@ -176,10 +177,10 @@ public static class PdfTextMap
                 // The search grows backward while the gap is small. Repeated identical letters are
                 // skipped without being added to the text. A non-token character such as a space
                 // stops the growth.
-                while (iv >= 0 && (horiz ? rect.Left - lineO[iv].r.Right : rect.Top - lineO[iv].r.Bottom) < margen) { if (lineO[iv].t == lastTok) { lastTok = lineO[iv].t; iv--; continue; } if (!Tok(lineO[iv].t)) break; lastTok = lineO[iv].t; búf.Insert(0, lineO[iv].t); rect = RectangleF.Union(rect, lineO[iv].r); iv--; }
+                while (iv >= 0 && (horiz ? rect.Left - lineO[iv].r.Right : lineO[iv].r.Top - rect.Bottom) < margen) { if (lineO[iv].t == lastTok) { lastTok = lineO[iv].t; iv--; continue; } if (!Tok(lineO[iv].t)) break; lastTok = lineO[iv].t; búf.Insert(0, lineO[iv].t); rect = RectangleF.Union(rect, lineO[iv].r); iv--; }
                 lastTok = hit.t;
                 int iv2 = i + 1;
-                while (iv2 < lineO.Count && (horiz ? lineO[iv2].r.Left - rect.Right : lineO[iv2].r.Top - rect.Bottom) < margen) { if (lineO[iv2].t == lastTok) { lastTok = lineO[iv2].t; iv2++; continue; } if (!Tok(lineO[iv2].t)) break; lastTok = lineO[iv2].t; búf.Append(lineO[iv2].t); rect = RectangleF.Union(rect, lineO[iv2].r); iv2++; }
+                while (iv2 < lineO.Count && (horiz ? lineO[iv2].r.Left - rect.Right : rect.Top - lineO[iv2].r.Bottom) < margen) { if (lineO[iv2].t == lastTok) { lastTok = lineO[iv2].t; iv2++; continue; } if (!Tok(lineO[iv2].t)) break; lastTok = lineO[iv2].t; búf.Append(lineO[iv2].t); rect = RectangleF.Union(rect, lineO[iv2].r); iv2++; }
             }
             return (búf.ToString(), rect);
         }
