@@ -196,14 +196,14 @@ public partial class MainForm : Form
             _q.Focus(); _q.SelectAll();
             return;
         }
-        // Test order matters. "TP" is checked before any single-letter rule, and the PQ/PU tests
-        // come before the generic "P" connector test. Otherwise "PQ5" would be classed as a
+        // Test order matters. "TP" is checked before any single-letter rule, and the PR/PC/PL/PD/PQ/PU
+        // tests come before the generic "P" connector test. Otherwise "PQ5" would be classed as a
         // connector.
         var kind = comp.StartsWith("TP") ? "TESTPOINT (1 sisi)"
-            : comp.StartsWith("R") ? "RESISTOR (2 sisi)"
-            : comp.StartsWith("C") ? "KAPASITOR (2 sisi)"
-            : comp.StartsWith("L") ? "INDUKTOR (2 sisi)"
-            : comp.StartsWith("D") ? "DIODA (2 sisi)"
+            : comp.StartsWith("R") || comp.StartsWith("PR") ? "RESISTOR (2 sisi)"
+            : comp.StartsWith("C") || comp.StartsWith("PC") ? "KAPASITOR (2 sisi)"
+            : comp.StartsWith("L") || comp.StartsWith("PL") ? "INDUKTOR (2 sisi)"
+            : comp.StartsWith("D") || comp.StartsWith("PD") ? "DIODA (2 sisi)"
             : comp.StartsWith("F") ? "FUSE (2 sisi)"
             : comp.StartsWith("Q") || comp.StartsWith("T") || comp.StartsWith("PQ") ? "TRANSISTOR/MOSFET (3 sisi)"
             : comp.StartsWith("U") || comp.StartsWith("PU") ? "IC (banyak pin)"
