@@ -15,7 +15,7 @@ public partial class MainForm : Form
             var locs = Db.PagesWithFts(d.Id, comp, 1);      // pilih halaman yang paling banyak ref-nya (teks terdeteksi)
             if (locs.Count == 0) return new();
             int pg = locs[0].Page;
-            var img = await PdfRegion.RenderPageAsync(d.Path, pg, 1600);
+            using var img = await PdfRegion.RenderPageAsync(d.Path, pg, 1600);
             if (img == null) return new();
             var loc = PdfTextMap.FindTerm(d.Path, pg, comp, img.Width, img.Height);
             if (loc == null) return new();
