@@ -245,23 +245,15 @@ public class TraceTests
     object Call(string name, params object[] a) => typeof(MainForm).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(F, a)!;
 
     TracePanel Trace => Get<TracePanel>("_trace");
-    string Title() => ((Label)typeof(TracePanel).GetField("_title", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(Trace)!).Text;
-    List<string> Tree()
-    {
-        var tv = (TreeView)typeof(TracePanel).GetField("_tree", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(Trace)!;
-        IEnumerable<string> Walk(TreeNodeCollection c) => c.Cast<TreeNode>().SelectMany(n => new[] { n.Text }.Concat(Walk(n.Nodes)));
-        return Walk(tv.Nodes).ToList();
-    }
-
     T TraceField<T>(string name) => (T)typeof(TracePanel).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(Trace)!;
+    string Title() => TraceField<Label>("_title").Text;
+    List<string> Tree() => Nodes().Select(n => n.Text).ToList();
+    IEnumerable<TreeNode> Nodes(TreeNodeCollection? c = null) =>
+        (c ?? TraceField<TreeView>("_tree").Nodes).Cast<TreeNode>().SelectMany(n => new[] { n }.Concat(Nodes(n.Nodes)));
+
     /// <summary>A double-click on the trace node with this tag.</summary>
-    void Dbl(string tag)
-    {
-        var tv = TraceField<TreeView>("_tree");
-        IEnumerable<TreeNode> Walk(TreeNodeCollection c) => c.Cast<TreeNode>().SelectMany(n => new[] { n }.Concat(Walk(n.Nodes)));
-        var node = Walk(tv.Nodes).First(n => n.Tag as string == tag);
-        typeof(TreeView).GetMethod("OnNodeMouseDoubleClick", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(tv, new object[] { new TreeNodeMouseClickEventArgs(node, MouseButtons.Left, 2, 0, 0) });
-    }
+    void Dbl(string tag) => typeof(TreeView).GetMethod("OnNodeMouseDoubleClick", BindingFlags.NonPublic | BindingFlags.Instance)!
+        .Invoke(TraceField<TreeView>("_tree"), new object[] { new TreeNodeMouseClickEventArgs(Nodes().First(n => n.Tag as string == tag), MouseButtons.Left, 2, 0, 0) });
 
     /// <summary>Counts the async void methods begun under it that have not ended.</summary>
     sealed class Hitung(SynchronizationContext ui) : SynchronizationContext
