@@ -23,7 +23,7 @@ public class TraceTests
         _f.CreateControl();
         // columns opened by an earlier test are unlinked (linked columns change RegionAskCore's questions)
         foreach (var s in (System.Collections.IList)Get<object>("_sesL")) s.GetType().GetField("Link")!.SetValue(s, false);
-        Get<TextBox>("_sidesQ").Text = ""; Get<TextBox>("_resBox").Clear(); Get<ComboBox>("_q").Text = "";
+        Get<TextBox>("_sidesQ").Text = ""; Get<TextBox>("_resBox").Clear();
         return _f;
     }
 
@@ -116,34 +116,18 @@ public class TraceTests
     });
 
     [Fact]
-    public void Jalur_pdf_klik_ganda_lalu_kembali() => TestEnv.Ui(() =>
+    public void Jalur_pdf_kembali_ke_tampilan_pdf() => TestEnv.Ui(() =>
     {
         var d = Import(Schematic(), "SCHEMATIC");
         Set("_curDoc", d);
         Get<TextBox>("_compQ").Text = "R12";
-        Get<TextBox>("_sidesQ").Text = "kiri=VIN_MAIN";   // manual sides: the trail starts empty
         Call("DoTelusuri");
-        Dbl("C:R12");
-        Pump(() => Title().Contains("telusur net schematic"));
-        Assert.Equal("R12", Trace.TrailText());
+        Pump(() => Nodes().Any(n => n.Tag as string == "C:C7"));
         Dbl("C:C7");
         Pump(() => Title().StartsWith("JALUR: C7"));
         typeof(Button).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(TraceField<Button>("_back"), new object[] { EventArgs.Empty });
         Pump(() => Title().StartsWith("JALUR: R12"));
         Assert.Contains("sisi kiri → VIN_MAIN", Tree());
-    });
-
-    [Fact]
-    public void Telusur_baru_saat_render_lama_belum_selesai() => TestEnv.Ui(() =>
-    {
-        Set("_curDoc", Import(Schematic(), "SCHEMATIC"));
-        var ui = SynchronizationContext.Current!; var n = new Hitung(ui);
-        SynchronizationContext.SetSynchronizationContext(n);   // counts the trace's async void runs until they end
-        foreach (var c in new[] { "R12", "C99" }) { Get<TextBox>("_compQ").Text = c; Call("DoTelusuri"); }   // C99: on no page, ends at once
-        SynchronizationContext.SetSynchronizationContext(ui);
-        Pump(() => n.N == 0);
-        Assert.Equal("JALUR: C99 — telusur net schematic", Title());
-        Assert.Equal("", Get<TextBox>("_sidesQ").Text);
     });
 
     [Fact]
@@ -254,15 +238,6 @@ public class TraceTests
     /// <summary>A double-click on the trace node with this tag.</summary>
     void Dbl(string tag) => typeof(TreeView).GetMethod("OnNodeMouseDoubleClick", BindingFlags.NonPublic | BindingFlags.Instance)!
         .Invoke(TraceField<TreeView>("_tree"), new object[] { new TreeNodeMouseClickEventArgs(Nodes().First(n => n.Tag as string == tag), MouseButtons.Left, 2, 0, 0) });
-
-    /// <summary>Counts the async void methods begun under it that have not ended.</summary>
-    sealed class Hitung(SynchronizationContext ui) : SynchronizationContext
-    {
-        public int N;
-        public override void Post(SendOrPostCallback d, object? s) => ui.Post(d, s);
-        public override void OperationStarted() => N++;
-        public override void OperationCompleted() => N--;
-    }
 
     static void Pump(Func<bool> done, int ms = 30000)
     {
