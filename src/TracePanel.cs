@@ -16,11 +16,12 @@ public sealed class TracePanel : Panel
     private readonly Label _title;
     private readonly TreeView _tree;
     private readonly Button _back;
-    private readonly Stack<(long doc, string comp)> _hist = new();
+    private readonly Stack<(long doc, string comp, int mode)> _hist = new();
     private readonly List<(long doc, string comp)> _trail = new();
     private Button _backAll;
     private long _docId;
     private string? _cur;
+    private int _mode, _gen;   // tampilan _cur: 0 = netlist, 1 = komponen PDF, 2 = net PDF; _gen = nomor tampilan
     public long DocId => _docId;
 
     public Action<string>? OnAskComp;          // minta buka panel pemicu untuk comp
@@ -37,7 +38,8 @@ public sealed class TracePanel : Panel
         _back = new Button { Text = "« KEMBALI", Dock = DockStyle.Left, Width = 110,
             ForeColor = Color.Black, BackColor = Color.FromArgb(230, 230, 235),
             Font = new Font("Segoe UI", 9, FontStyle.Bold), Enabled = false };
-        _back.Click += (_, _) => { if (_hist.Count == 0) return; var p = _hist.Pop(); ShowComp(p.doc, p.comp, push: false); };
+        _back.Click += (_, _) => { if (_hist.Count == 0) return; var p = _hist.Pop();
+            if (p.mode == 2) ShowNetPdf(p.doc, p.comp, push: false); else if (p.mode == 1) ShowCompPdf(p.doc, p.comp, push: false); else ShowComp(p.doc, p.comp, push: false); };
         _title = new Label { Dock = DockStyle.Fill, ForeColor = Color.FromArgb(255, 210, 120),
             Font = new Font("Segoe UI", 10, FontStyle.Bold), Text = "JALUR — klik = lihat posisi komponen di dokumen, 2x klik = telusuri jalur",
             Padding = new Padding(8, 6, 0, 0) };
@@ -71,13 +73,13 @@ public sealed class TracePanel : Panel
             if (e.Node.Tag is string kind) {
                 if (kind.StartsWith("C:")) {
                     var k = kind[2..];
+                    _trail.Add((_docId, k));   // sebelum tampil: ShowComp/ShowCompPdf hanya mengisi jejak kosong
                     if (_pdfMode) ShowCompPdf(_docId, k);
                     else ShowComp(_docId, k);
-                    _trail.Add((_docId, k));
                     // This fires only when the trail reaches exactly five entries, so later
                     // double-clicks extend the trail without raising OnPathReady again until
                     // ResetTrail clears it. The first entry comes from the push in ShowComp or
-                    // ShowCompPdf while the trail is empty.
+                    // ShowCompPdf while the trail is empty, or from the add above.
                     if (_trail.Count == 5) OnPathReady?.Invoke(TrailText());
                     OnAskComp?.Invoke(k);
                 }
@@ -124,17 +126,18 @@ public sealed class TracePanel : Panel
     private bool _pdfMode;
     /// <summary>
     /// This is async void, so callers cannot await it or see its exceptions. The tree stays inside
-    /// BeginUpdate across every page render await until EndUpdate at the end.
+    /// BeginUpdate across every page render await until EndUpdate at the end, or until a render
+    /// returns after a later view began, which ends this one there.
     /// </summary>
     public async void ShowCompPdf(long docId, string comp, bool push = true)
     {
         _pdfMode = true;
         // The previous item goes on the back stack only when this is a fresh navigation. The back
         // button passes push false, so it does not re-push what it just popped.
-        if (push && _cur != null) _hist.Push((_docId, _cur));
+        if (push && _cur != null) _hist.Push((_docId, _cur, _mode));
         if (push && _trail.Count == 0) _trail.Add((docId, comp));
         _back.Enabled = _hist.Count > 0; _backAll.Enabled = true;
-        _docId = docId; _cur = comp;
+        _docId = docId; _cur = comp; _mode = 1; int gen = ++_gen;
         _tree.BeginUpdate(); _tree.Nodes.Clear();
         var root = _tree.Nodes.Add(comp + "   (aproksimasi teks halaman)");
         root.Tag = "C:" + comp;
@@ -156,11 +159,14 @@ public sealed class TracePanel : Panel
             pageCache[pg] = res;
             return res;
         }
+        // Selesai atau tergantikan tampilan lain: akhiri BeginUpdate di atas, buang gambar halaman.
+        void Lepas() { _tree.EndUpdate(); foreach (var (b, _) in pageCache.Values) b?.Dispose(); }
         foreach (var (pg, _) in pages) {
             var pgNode = root.Nodes.Add("hal " + pg);
             pgNode.ForeColor = Color.FromArgb(255, 210, 120);
             pgNode.Tag = "N:" + comp;
             var (bmpP, wordsP) = await LoadPage(pg);
+            if (gen != _gen) { Lepas(); return; }
             if (bmpP == null || wordsP.Count == 0) { pgNode.Nodes.Add("(halaman gambar tanpa teks)"); pgNode.Expand(); continue; }
             // d is non-null here because a bitmap is only produced when d exists.
             var ctrOpt = PdfTextMap.FindTerm(d!.Path, pg, comp, bmpP.Width, bmpP.Height);
@@ -190,6 +196,7 @@ public sealed class TracePanel : Panel
                 var netPages = Db.PagesWithFts(docId, wire.Net, 8);
                 foreach (var (pn2, _) in netPages) {
                     var (bmp, words) = await LoadPage(pn2);
+                    if (gen != _gen) { Lepas(); return; }
                     if (bmp == null) continue;
                     var comps = words.Where(z => PdfCompRx.IsMatch(z.t)).ToList();
                     // Only the first four occurrences of the net label on each page are followed,
@@ -209,7 +216,7 @@ public sealed class TracePanel : Panel
         }
         if (pages.Count == 0) root.Nodes.Add("(istilah tidak ditemukan sebagai teks — mungkin gambar; coba OCR TAMPILAN)");
         if (_tree.Nodes.Count > 0) _tree.Nodes[0].Expand();
-        _tree.EndUpdate();
+        Lepas();
         _title.Text = "JALUR: " + comp + " — telusur net schematic";
         OnNodePick?.Invoke(docId, comp);
     }
@@ -230,8 +237,8 @@ public sealed class TracePanel : Panel
     public void ShowNetPdf(long docId, string net, bool push = true)
     {
         _pdfMode = true;
-        if (push && _cur != null) _hist.Push((_docId, _cur));
-        _docId = docId; _cur = net; _back.Enabled = _hist.Count > 0;
+        if (push && _cur != null) _hist.Push((_docId, _cur, _mode));
+        _docId = docId; _cur = net; _mode = 2; _gen++; _back.Enabled = _hist.Count > 0;
         _title.Text = "JALUR: " + net + " — menelusuri...";
         _tree.BeginUpdate(); _tree.Nodes.Clear();
         var root = _tree.Nodes.Add(net + "   (nama jalur)");
@@ -281,8 +288,8 @@ public sealed class TracePanel : Panel
         _pdfMode = true;
         // This pushes history whenever there is a current item, ignoring any push flag, and never
         // touches the trail. Because of that, manual sides do not count toward the five-part path.
-        if (_cur != null) _hist.Push((_docId, _cur));
-        _docId = docId; _cur = comp; _back.Enabled = _hist.Count > 0;
+        if (_cur != null) _hist.Push((_docId, _cur, _mode));
+        _docId = docId; _cur = comp; _mode = 1; _gen++; _back.Enabled = _hist.Count > 0;
         _tree.BeginUpdate(); _tree.Nodes.Clear();
         var root = _tree.Nodes.Add(comp + "   (sisi manual)");
         root.Tag = "C:" + comp; root.NodeFont = new Font(_tree.Font, FontStyle.Bold);
@@ -320,10 +327,10 @@ public sealed class TracePanel : Panel
     public void ShowComp(long docId, string comp, bool push = true)
     {
         _pdfMode = false;
-        if (push && _cur != null) _hist.Push((_docId, _cur));
+        if (push && _cur != null) _hist.Push((_docId, _cur, _mode));
         if (push && _trail.Count == 0) _trail.Add((docId, comp));
         _back.Enabled = _hist.Count > 0; _backAll.Enabled = true;
-        _docId = docId; _cur = comp;
+        _docId = docId; _cur = comp; _mode = 0; _gen++;
         _tree.BeginUpdate(); _tree.Nodes.Clear();
         var ci = Db.GetComp(docId, comp);
         // The bracket appears only if at least one of DType, Val or Pkg is non-empty. The Replace

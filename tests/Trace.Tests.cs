@@ -115,6 +115,30 @@ public class TraceTests
         Assert.Contains(Db.Search("SUPPLY", 20, d.Id), h => h.DocId == d.Id && h.Page == 1);
     });
 
+    [Fact]
+    public void Jalur_pdf_kembali_ke_tampilan_pdf() => TestEnv.Ui(() =>
+    {
+        var d = Import(Schematic(), "SCHEMATIC");
+        Set("_curDoc", d);
+        Get<TextBox>("_compQ").Text = "R12";
+        Call("DoTelusuri");
+        Pump(() => Nodes().Any(n => n.Tag as string == "C:C7"));
+        Dbl("C:C7");
+        Pump(() => Title().StartsWith("JALUR: C7"));
+        typeof(Button).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(TraceField<Button>("_back"), new object[] { EventArgs.Empty });
+        Pump(() => Title().StartsWith("JALUR: R12"));
+        Assert.Contains("sisi kiri → VIN_MAIN", Tree());
+    });
+
+    [Fact]
+    public void Jalur_penuh_pdf_menyimpan_tanda_plus() => TestEnv.Ui(() =>
+    {
+        var d = Import(TestEnv.MakePdf(Path.Combine(TestEnv.NewDir("sch"), "plus.pdf"), "R12 +VCCSA +VCC_CORE"), "SCHEMATIC");
+        using var f = new TraceAllForm(d.Id, "R12", false, d.Name);
+        var t = f.Controls.OfType<TreeView>().Single().Nodes[0].Nodes[0].Nodes.Cast<TreeNode>().Select(x => x.Text).ToList();
+        Assert.Equal(new[] { "net? +VCCSA", "net? +VCC_CORE" }, t);
+    });
+
     // ---- the rules they rest on ----
 
     [Theory]
@@ -205,13 +229,15 @@ public class TraceTests
     object Call(string name, params object[] a) => typeof(MainForm).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(F, a)!;
 
     TracePanel Trace => Get<TracePanel>("_trace");
-    string Title() => ((Label)typeof(TracePanel).GetField("_title", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(Trace)!).Text;
-    List<string> Tree()
-    {
-        var tv = (TreeView)typeof(TracePanel).GetField("_tree", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(Trace)!;
-        IEnumerable<string> Walk(TreeNodeCollection c) => c.Cast<TreeNode>().SelectMany(n => new[] { n.Text }.Concat(Walk(n.Nodes)));
-        return Walk(tv.Nodes).ToList();
-    }
+    T TraceField<T>(string name) => (T)typeof(TracePanel).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(Trace)!;
+    string Title() => TraceField<Label>("_title").Text;
+    List<string> Tree() => Nodes().Select(n => n.Text).ToList();
+    IEnumerable<TreeNode> Nodes(TreeNodeCollection? c = null) =>
+        (c ?? TraceField<TreeView>("_tree").Nodes).Cast<TreeNode>().SelectMany(n => new[] { n }.Concat(Nodes(n.Nodes)));
+
+    /// <summary>A double-click on the trace node with this tag.</summary>
+    void Dbl(string tag) => typeof(TreeView).GetMethod("OnNodeMouseDoubleClick", BindingFlags.NonPublic | BindingFlags.Instance)!
+        .Invoke(TraceField<TreeView>("_tree"), new object[] { new TreeNodeMouseClickEventArgs(Nodes().First(n => n.Tag as string == tag), MouseButtons.Left, 2, 0, 0) });
 
     static void Pump(Func<bool> done, int ms = 30000)
     {
