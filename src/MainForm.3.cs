@@ -128,14 +128,18 @@ public partial class MainForm : Form
     void MoveSess(DocSess ses, CombGroup g)
     {
         // The session is removed from its old group and that grid is laid out again before it
-        // joins the new one, so the old group's columns close the gap. The old group's maximized
-        // column keeps its session; when that session is the one leaving, the maximize ends (as in
-        // CloseSess).
-        var old = ses.Grp!; int i = old.Ses.IndexOf(ses);
-        if (old.MaxIdx >= i) old.MaxIdx = old.MaxIdx == i ? -1 : old.MaxIdx - 1;
-        if (old == _grps[0] && _leftPanel != null) _leftPanel.Visible = old.MaxIdx < 0 && !_fullCombine;
-        ses.Grp!.Ses.Remove(ses); Relayout(ses.Grp);
+        // joins the new one, so the old group's columns close the gap.
+        KeluarkanSes(ses.Grp!, ses); Relayout(ses.Grp);
         g.Ses.Add(ses); ses.Grp = g; Relayout(g);
+    }
+
+    /// <summary>Sesi keluar dari grupnya. Kolom yang dimaksimalkan tetap pada sesinya; bila sesi itu
+    /// yang keluar, maksimal berakhir dan panel kiri grup utama tampil lagi.</summary>
+    void KeluarkanSes(CombGroup g, DocSess ses)
+    {
+        int i = g.Ses.IndexOf(ses); g.Ses.Remove(ses);
+        if (g.MaxIdx >= i) g.MaxIdx = g.MaxIdx == i ? -1 : g.MaxIdx - 1;
+        if (g == _grps[0] && _leftPanel != null) _leftPanel.Visible = g.MaxIdx < 0 && !_fullCombine;
     }
 
     // Nama komponen utama ic dokumen — nama file biasanya memuatnya

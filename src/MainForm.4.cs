@@ -179,12 +179,7 @@ public partial class MainForm : Form
         try { if (ses.Hwnd != IntPtr.Zero) BoardViewerLauncher.DetachChild(ses.Hwnd); } catch { }
         try { ses.Proc?.Kill(); } catch { }
         var sel = _selSes >= 0 ? _sesL[_selSes] : null;
-        int i = grp.Ses.IndexOf(ses);
-        grp.Ses.Remove(ses);
-        // A maximized column keeps its session; when that session is the one closed, the maximize
-        // ends and the main group's left panel shows again.
-        if (grp.MaxIdx >= i) grp.MaxIdx = grp.MaxIdx == i ? -1 : grp.MaxIdx - 1;
-        if (grp == _grps[0] && _leftPanel != null) _leftPanel.Visible = grp.MaxIdx < 0 && !_fullCombine;
+        KeluarkanSes(grp, ses);
         // The selected-column index follows its session; -1 when that session was the one closed.
         _selSes = sel == null ? -1 : _sesL.IndexOf(sel);
         ses.Col.Dispose();
