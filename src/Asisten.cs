@@ -129,13 +129,13 @@ public static class Asisten
         var notes = new List<string>();
         if (docs.Count == 0) return new Jawaban("", ["cakupan kosong — buka skematik/datasheet/boardview dulu"], "", false, []);
         var boleh = AiAccess.Boleh(AiAccess.Asisten);
-        var key = Key(q, docs, boleh && AiSettings.Load().Provider != "Offline (tanpa AI)");
+        var set = AiSettings.Load();
+        var key = Key(q, docs, boleh && set.Provider != "Offline (tanpa AI)");
         var jw = Db.LoadAnswer(key);
         if (jw != null) return new Jawaban(jw.En, notes, boleh ? "cache jawaban sebelumnya" : LokalVia, true, jw.Src);
         try
         {
             var (fakta, hits) = await Task.Run(() => Kumpul(q, docs, ct), ct);
-            var set = AiSettings.Load();
             if (!boleh || set.Provider == "Offline (tanpa AI)")
             {
                 if (fakta == "") return new Jawaban("Tidak ada data di cakupan (" + docs.Count + " berkas) yang memuat istilah pertanyaan ini."
