@@ -255,13 +255,13 @@ public partial class MainForm : Form
             Panel1MinSize = 40, Panel2MinSize = 40 };
         split.HandleCreated += (_, _) =>
         {
-            split.SplitterDistance = THasil.ContentHeight(190);
+            split.SplitterDistance = TinggiHasil.ContentHeight(190);
             // The first assignment sizes the panes as soon as the handle exists. The queued second
             // one runs after the pending layout pass has settled the container's real height,
             // which the first value can end up out of step with.
-            split.BeginInvoke((Action)(() => split.SplitterDistance = THasil.ContentHeight(190)));
+            split.BeginInvoke((Action)(() => split.SplitterDistance = TinggiHasil.ContentHeight(190)));
         };
-        split.SizeChanged += (_, _) => TahunkanHasil();
+        split.SizeChanged += (_, _) => TahanHasil();
 
         split.Panel1.Controls.Add(_tahapTabs);
         split.Panel1.Controls.Add(_servisInfo);

@@ -34,7 +34,7 @@ namespace ObriTro {
             try {
                 // Null when no OCR language is installed; callers then get empty text rather than
                 // an exception.
-                OcrEngine? eng = OcrEngine2.Engine();
+                OcrEngine? eng = OcrLokal.Engine();
                 if (eng == null) return "";                                   // bahasa OCR tak ada
                 using var ms = new MemoryStream();
                 // Goes through a PNG encode and decode to obtain a SoftwareBitmap in Bgra8
@@ -57,7 +57,7 @@ namespace ObriTro {
         public static async Task<List<(string Text, System.Drawing.RectangleF Box)>> OcrWordsAsync(Bitmap bmp) {
             var list = new List<(string, System.Drawing.RectangleF)>();
             try {
-                OcrEngine? eng = OcrEngine2.Engine();
+                OcrEngine? eng = OcrLokal.Engine();
                 if (eng == null) return list;
                 using var ms = new MemoryStream();
                 bmp.Save(ms, ImageFormat.Png); ms.Position = 0;

@@ -5,7 +5,7 @@ using Windows.Graphics.Imaging;
 
 namespace ObriTro {
     /// <summary>OCR lokal (Windows.Media.Ocr) — engine dibuat sekali lalu dipakai ulang.</summary>
-    internal static class OcrEngine2 {
+    internal static class OcrLokal {
         private static OcrEngine? _e;
         private static bool _tried;
         /// <summary>

@@ -1,7 +1,7 @@
 namespace ObriTro;
 
 /// <summary>Tinggi panel hasil: ukuran rancangan (piksel pada 96 dpi) mengikuti skala layar.</summary>
-internal static class THasil
+internal static class TinggiHasil
 {
     public static int ContentHeight(int px)
     {
@@ -13,10 +13,10 @@ internal static class THasil
 public partial class MainForm
 {
     /// <summary>Tahan panel atas SERVIS pada tingginya saat jendela diubah ukurannya; sisanya untuk daftar file.</summary>
-    void TahunkanHasil()
+    void TahanHasil()
     {
         if (_tahapTabs.Parent?.Parent is not SplitContainer s || !s.IsHandleCreated) return;
         var maks = s.Height - s.Panel2MinSize - s.SplitterWidth;
-        if (maks > s.Panel1MinSize) s.SplitterDistance = Math.Min(THasil.ContentHeight(190), maks);
+        if (maks > s.Panel1MinSize) s.SplitterDistance = Math.Min(TinggiHasil.ContentHeight(190), maks);
     }
 }
