@@ -168,12 +168,12 @@ public sealed class AsistenChat : Form
         var boundsSimpan = Db.Get("asisten_bounds");
         // An empty stored value means no bounds were saved yet.
         if (boundsSimpan != "" && TryParseBounds(boundsSimpan, out var reco)) Bounds = reco;
-        var nuansaBawah = new Panel { Dock = DockStyle.Top, Height = 66, BackColor = Color.FromArgb(14, 18, 28) };
-        nuansaBawah.Controls.Add(_scopeLbl);
+        var panelCakupan = new Panel { Dock = DockStyle.Top, Height = 66, BackColor = Color.FromArgb(14, 18, 28) };
+        panelCakupan.Controls.Add(_scopeLbl);
         var barOpsi = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 26, FlowDirection = FlowDirection.LeftToRight, WrapContents = false, BackColor = Color.FromArgb(14, 18, 28) };
         barOpsi.Controls.Add(_cloud);
         barOpsi.Controls.Add(_top);
-        nuansaBawah.Controls.Add(barOpsi);
+        panelCakupan.Controls.Add(barOpsi);
         // CARI SEMUA — baris terpisah dari input chat, ketik nama → 🔎
         var barCari = new Panel { Dock = DockStyle.Top, Height = 32, BackColor = Color.FromArgb(14, 18, 28) };
         _cariBar = barCari;
@@ -235,7 +235,7 @@ public sealed class AsistenChat : Form
         Controls.Add(_ringkas);
         Controls.Add(_berkas);
         Controls.Add(_cariBar);
-        Controls.Add(nuansaBawah);
+        Controls.Add(panelCakupan);
         // The bounds are saved as "x,y,w,h", the exact format TryParseBounds reads back.
         FormClosing += (_, _) => Db.Set("asisten_bounds", $"{Bounds.X},{Bounds.Y},{Width},{Height}");
         FormClosed += (_, _) =>

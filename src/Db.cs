@@ -253,9 +253,9 @@ public static class Db
     {
         var t = string.Join("\n", pages.Take(6));
         int kata = DatasheetWords.Count(w => t.Contains(w, StringComparison.OrdinalIgnoreCase));
-        int ref_ = DesRe.Matches(t).Cast<Match>().Select(m => m.Value).Distinct().Count()
+        int refs = DesRe.Matches(t).Cast<Match>().Select(m => m.Value).Distinct().Count()
                  + NetNameRe.Matches(t).Cast<Match>().Select(m => m.Value).Distinct().Count();
-        return kata >= 2 && ref_ < kata * 15 || kata >= 1 && ref_ < 4 ? "DATASHEET" : "SCHEMATIC";
+        return kata >= 2 && refs < kata * 15 || kata >= 1 && refs < 4 ? "DATASHEET" : "SCHEMATIC";
     }
 
     // ---- tautan servis ----
@@ -276,7 +276,7 @@ public static class Db
     static bool HasToken(string term) => term.Any(char.IsLetterOrDigit);
 
     /// <summary>Halaman dokumen yang memuat SEMUA istilah (pra-saring FTS lalu cek kata utuh).</summary>
-    static List<(int Page, string Text, int Hits)> Match_(long id, IList<string> terms)
+    static List<(int Page, string Text, int Hits)> PagesMatching(long id, IList<string> terms)
     {
         var fts = terms.Where(HasToken).Select(Phrase).ToList();
         var rows = fts.Count > 0
@@ -284,10 +284,10 @@ public static class Db
                 r => (r.GetInt32(0), S(r, 1)), ("$q", string.Join(" AND ", fts)), ("$d", id))
             : Rows("SELECT page, text FROM pages WHERE doc_id=$d ORDER BY page", r => (r.GetInt32(0), S(r, 1)), ("$d", id));
         var res = new List<(int, string, int)>();
-        var res_ = terms.Select(WordRe).ToList();
+        var wordRes = terms.Select(WordRe).ToList();
         foreach (var (pg, txt) in rows)
         {
-            var counts = res_.Select(re => re.Matches(txt).Count).ToList();
+            var counts = wordRes.Select(re => re.Matches(txt).Count).ToList();
             if (counts.All(n => n > 0)) res.Add((pg, txt, counts.Sum()));
         }
         return res;
@@ -298,7 +298,7 @@ public static class Db
     {
         term = (term ?? "").Trim();
         if (term == "") return new();
-        return Match_(id, [term]).OrderByDescending(x => x.Hits).ThenBy(x => x.Page).Take(max)
+        return PagesMatching(id, [term]).OrderByDescending(x => x.Hits).ThenBy(x => x.Page).Take(max)
             .Select(x => (x.Page, x.Text)).ToList();
     }
 
@@ -307,7 +307,7 @@ public static class Db
     {
         var w = (terms ?? "").Split((char[])null!, StringSplitOptions.RemoveEmptyEntries);
         if (w.Length == 0) return new();
-        return Match_(id, w).Select(x => (x.Page, x.Text)).ToList();
+        return PagesMatching(id, w).Select(x => (x.Page, x.Text)).ToList();
     }
 
     /// <summary>Halaman yang memuat teks apa adanya (substring), urut halaman.</summary>

@@ -251,14 +251,14 @@ public partial class MainForm : Form
             lb.Items.Add(bv.Doc.Name + "   [kolom " + (bv.Grp?.Utama == true ? "VIEWER" : "COMBINE") + "]");
         if (bvs.Count > 0) lb.SelectedIndex = 0;
         var tombol = new Panel { Dock = DockStyle.Bottom, Height = 44 };
-        var bt = new Button { Text = "BATAL", DialogResult = DialogResult.Cancel, Width = 90, Dock = DockStyle.Right };
-        var bt2 = new Button { Text = "LANJUT JALUR", DialogResult = DialogResult.No, Width = 130, Dock = DockStyle.Right };
+        var batal = new Button { Text = "BATAL", DialogResult = DialogResult.Cancel, Width = 90, Dock = DockStyle.Right };
+        var lanjut = new Button { Text = "LANJUT JALUR", DialogResult = DialogResult.No, Width = 130, Dock = DockStyle.Right };
         var ok = new Button { Text = "TANDAI", DialogResult = DialogResult.OK, Width = 140, Dock = DockStyle.Right,
             Font = new Font("Segoe UI", 9f, FontStyle.Bold) };
-        tombol.Controls.Add(bt); tombol.Controls.Add(bt2); tombol.Controls.Add(ok);
+        tombol.Controls.Add(batal); tombol.Controls.Add(lanjut); tombol.Controls.Add(ok);
         lb.MouseDoubleClick += (_, __) => { f.DialogResult = DialogResult.OK; f.Close(); };
         f.Controls.Add(lb); f.Controls.Add(tombol); f.Controls.Add(lbl);
-        f.AcceptButton = ok; f.CancelButton = bt;
+        f.AcceptButton = ok; f.CancelButton = batal;
         var hsl = f.ShowDialog(this);
         // Double-click and TANDAI both give OK. Max keeps the index at 0 or above when nothing is
         // selected.

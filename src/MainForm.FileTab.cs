@@ -32,7 +32,7 @@ public partial class MainForm : Form
         var bar = Bar(); bar.AutoSize = true;   // 560 px tak muat satu baris: bar ikut tinggi isinya
         bar.Controls.Add(new Label { Text = "Tipe:", AutoSize = true, Padding = new Padding(0, 6, 0, 0) });
         bar.Controls.Add(type); bar.Controls.Add(part);
-        bar.Controls.Add(Btn("Impor File...", (_, _) => ImportFair((string)type.SelectedItem!, part.Text.Trim())));
+        bar.Controls.Add(Btn("Impor File...", (_, _) => ImportFiles((string)type.SelectedItem!, part.Text.Trim())));
         bar.Controls.Add(Btn("Impor Folder...", (_, _) => ImportFolderAsync((string)type.SelectedItem!, part.Text.Trim())));
         bar.Controls.Add(new Label { Text = "Filter:", AutoSize = true, Padding = new Padding(10, 6, 0, 0) });
         bar.Controls.Add(_filter);
@@ -126,13 +126,13 @@ public partial class MainForm : Form
         var ctx = new ContextMenuStrip();
         ctx.Items.Add("Buka (kolom baru, maks. 3)", null, async (_, __) => await BukaDocAsync());
         var miCombine = new ToolStripMenuItem("COMBINE ▾");
-        ctx.Opening += (_, ce) => { if (requireReader()) ce.Cancel = true; };
+        ctx.Opening += (_, ce) => { if (MenuTanpaSasaran()) ce.Cancel = true; };
         ctx.Items.Add(miCombine);
         var miGrp = new ToolStripMenuItem("Ubah grup ▾");
-        ctx.Opening += (_, ce) => { if (requireReader()) ce.Cancel = true; };
+        ctx.Opening += (_, ce) => { if (MenuTanpaSasaran()) ce.Cancel = true; };
         ctx.Items.Add(miGrp);
         var miType = new ToolStripMenuItem("Ubah tipe ▾");
-        ctx.Opening += (_, ce) => { if (requireReader()) ce.Cancel = true; };
+        ctx.Opening += (_, ce) => { if (MenuTanpaSasaran()) ce.Cancel = true; };
         ctx.Items.Add(miType);
         _docs.ContextMenuStrip = ctx;
         docsHost.Controls.Add(_trace);

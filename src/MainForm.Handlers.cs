@@ -169,13 +169,13 @@ public partial class MainForm : Form
     /// setelah stabil cari nama itu di PDF yang di-link.</summary>
     private async void OnCorrelateTick(object? a, EventArgs b)
     {
-        var executors = AllSes().Where(x => x.Hwnd != IntPtr.Zero).ToList();
+        var bvs = AllSes().Where(x => x.Hwnd != IntPtr.Zero).ToList();
         var pdfs = AllSes().Where(x => x.Link && x.Doc != null
             && !BoardViewerLauncher.IsCadFile(x.Doc.Path)).ToList();
-        if (executors.Count == 0 || pdfs.Count == 0) return;
+        if (bvs.Count == 0 || pdfs.Count == 0) return;
         // Pascapemasangan file: jeda sampai boardviewer memuat file barunya.
         if ((DateTime.Now - _bvWriteAt).TotalMilliseconds < 3000) return;
-        foreach (var cs in executors)
+        foreach (var cs in bvs)
         {
                 string? buf = null;
                 // The selection is read on a worker thread; a failed read skips only this

@@ -10,7 +10,7 @@ public partial class MainForm
     const string WebKihongCom = "https://www.kihong.com";
     static readonly Font DocNodeFont = new("Segoe UI", 9F, FontStyle.Bold);
 
-    void ImportFair(string type, string part)
+    void ImportFiles(string type, string part)
     {
         using var dlg = new OpenFileDialog { Multiselect = true, Title = "Impor file ke pustaka",
             Filter = "Dokumen|*.pdf;*.brd;*.bdv;*.fz;*.bv;*.asc;*.cad;*.cst;*.gr;*.tvw;*.bd2;*.bvr;*.brd2|Semua|*.*" };
@@ -79,7 +79,7 @@ public partial class MainForm
     }
 
     /// <summary>true = menu tak punya sasaran (tak ada node dokumen terpilih) → dibatalkan; selain itu submenu diisi.</summary>
-    bool requireReader()
+    bool MenuTanpaSasaran()
     {
         if (SelDoc() is not Db.DocRec d) return true;
         var items = _docs.ContextMenuStrip!.Items;

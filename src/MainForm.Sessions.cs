@@ -328,8 +328,8 @@ public partial class MainForm : Form
     private async Task LoadSessDoc(DocSess ses)
     {
         var d = ses.Doc;
-        bool isCad0 = BoardViewerLauncher.IsCadFile(d.Path);
-        if (!isCad0) { ses.Pv.LoadPdfAsync(d.Path, 1); ses.Th?.LoadPdfAsync(d.Path, p => ses.Pv.GoToPage(p)); } else
+        bool isCad = BoardViewerLauncher.IsCadFile(d.Path);
+        if (!isCad) { ses.Pv.LoadPdfAsync(d.Path, 1); ses.Th?.LoadPdfAsync(d.Path, p => ses.Pv.GoToPage(p)); } else
         {
             ses.BvMsg.Text = "Membuka " + d.Name + " di Board Viewer...";
             try

@@ -163,7 +163,7 @@ public static class PdfTextMap
             bool horiz = line.Count >= byCol.Count;               // agrupa por línea (texto) o por columna (p.ej. texto vertical)
             var lineO = horiz ? line : byCol;
             int i = lineO.IndexOf(hit); if (i < 0) return null;
-            var búf = new StringBuilder(hit.t); var rect = hit.r;
+            var buf = new StringBuilder(hit.t); var rect = hit.r;
             // The allowed gap is about 1.2 times the smaller side of the clicked glyph. Example: a
             // 10x14 px glyph allows gaps under 12 px.
             float margen = Math.Min(hit.r.Width, hit.r.Height) * 1.2f; // hasta ~1 carácter de aire
@@ -177,12 +177,12 @@ public static class PdfTextMap
                 // The search grows backward while the gap is small. Repeated identical letters are
                 // skipped without being added to the text. A non-token character such as a space
                 // stops the growth.
-                while (iv >= 0 && (horiz ? rect.Left - lineO[iv].r.Right : lineO[iv].r.Top - rect.Bottom) < margen) { if (lineO[iv].t == lastTok) { lastTok = lineO[iv].t; iv--; continue; } if (!Tok(lineO[iv].t)) break; lastTok = lineO[iv].t; búf.Insert(0, lineO[iv].t); rect = RectangleF.Union(rect, lineO[iv].r); iv--; }
+                while (iv >= 0 && (horiz ? rect.Left - lineO[iv].r.Right : lineO[iv].r.Top - rect.Bottom) < margen) { if (lineO[iv].t == lastTok) { lastTok = lineO[iv].t; iv--; continue; } if (!Tok(lineO[iv].t)) break; lastTok = lineO[iv].t; buf.Insert(0, lineO[iv].t); rect = RectangleF.Union(rect, lineO[iv].r); iv--; }
                 lastTok = hit.t;
                 int iv2 = i + 1;
-                while (iv2 < lineO.Count && (horiz ? lineO[iv2].r.Left - rect.Right : rect.Top - lineO[iv2].r.Bottom) < margen) { if (lineO[iv2].t == lastTok) { lastTok = lineO[iv2].t; iv2++; continue; } if (!Tok(lineO[iv2].t)) break; lastTok = lineO[iv2].t; búf.Append(lineO[iv2].t); rect = RectangleF.Union(rect, lineO[iv2].r); iv2++; }
+                while (iv2 < lineO.Count && (horiz ? lineO[iv2].r.Left - rect.Right : rect.Top - lineO[iv2].r.Bottom) < margen) { if (lineO[iv2].t == lastTok) { lastTok = lineO[iv2].t; iv2++; continue; } if (!Tok(lineO[iv2].t)) break; lastTok = lineO[iv2].t; buf.Append(lineO[iv2].t); rect = RectangleF.Union(rect, lineO[iv2].r); iv2++; }
             }
-            return (búf.ToString(), rect);
+            return (buf.ToString(), rect);
         }
         catch { return null; }
     }

@@ -18,7 +18,7 @@ public sealed class TracePanel : Panel
     private readonly Button _back;
     private readonly Stack<(long doc, string comp, int mode)> _hist = new();
     private readonly List<(long doc, string comp)> _trail = new();
-    private Button _backAll;
+    private Button _traceAll;
     private long _docId;
     private string? _cur;
     private int _mode, _gen;   // tampilan _cur: 0 = netlist, 1 = komponen PDF, 2 = net PDF; _gen = nomor tampilan
@@ -47,7 +47,7 @@ public sealed class TracePanel : Panel
             ForeColor = Color.Black, BackColor = Color.FromArgb(140, 200, 255),
             Font = new Font("Segoe UI", 8.5f, FontStyle.Bold), Enabled = false };
         all.Click += (_, _) => { if (_cur != null) OnTraceAll?.Invoke(_cur); };
-        _backAll = all;
+        _traceAll = all;
         bar.Controls.Add(_title); bar.Controls.Add(_back); bar.Controls.Add(all);
         _tree = new TreeView { Dock = DockStyle.Fill, BackColor = Color.FromArgb(20, 26, 40),
             ForeColor = Color.FromArgb(205, 220, 245), Font = new Font("Consolas", 11),
@@ -136,7 +136,7 @@ public sealed class TracePanel : Panel
         // button passes push false, so it does not re-push what it just popped.
         if (push && _cur != null) _hist.Push((_docId, _cur, _mode));
         if (push && _trail.Count == 0) _trail.Add((docId, comp));
-        _back.Enabled = _hist.Count > 0; _backAll.Enabled = true;
+        _back.Enabled = _hist.Count > 0; _traceAll.Enabled = true;
         _docId = docId; _cur = comp; _mode = 1; int gen = ++_gen;
         _tree.BeginUpdate(); _tree.Nodes.Clear();
         var root = _tree.Nodes.Add(comp + "   (aproksimasi teks halaman)");
@@ -329,7 +329,7 @@ public sealed class TracePanel : Panel
         _pdfMode = false;
         if (push && _cur != null) _hist.Push((_docId, _cur, _mode));
         if (push && _trail.Count == 0) _trail.Add((docId, comp));
-        _back.Enabled = _hist.Count > 0; _backAll.Enabled = true;
+        _back.Enabled = _hist.Count > 0; _traceAll.Enabled = true;
         _docId = docId; _cur = comp; _mode = 0; _gen++;
         _tree.BeginUpdate(); _tree.Nodes.Clear();
         var ci = Db.GetComp(docId, comp);

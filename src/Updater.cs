@@ -133,7 +133,7 @@ namespace ObriTro
             return Version.TryParse((t ?? "").Trim(), out var v) ? v : null;
         }
 
-        private static string Sementera(string versiBaru)
+        private static string Sementara(string versiBaru)
         {
             return Path.Combine(Path.GetTempPath(), NamaSetup(VersionOf(versiBaru)!));
         }
@@ -177,7 +177,7 @@ namespace ObriTro
 
         private static void Bersihkan(Hasil h)
         {
-            try { File.Delete(Sementera(h.Remote!)); } catch { }
+            try { File.Delete(Sementara(h.Remote!)); } catch { }
         }
 
         // Unduh/salin installer ke %TEMP% sambil menampilkan kemajuan, lalu jalankan.
@@ -211,7 +211,7 @@ namespace ObriTro
             form.Controls.Add(lbl);
             form.Show(pemilik);
 
-            var tmp = Sementera(h.Remote!);
+            var tmp = Sementara(h.Remote!);
             var web = h.Sumber!.StartsWith("http", StringComparison.OrdinalIgnoreCase);
             var kemajuan = new Progress<int>(pct =>
             {

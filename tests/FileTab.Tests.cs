@@ -113,9 +113,9 @@ public class FileTabTests : IDisposable
         var b = Import(Pdf("ubah-b.pdf", "B"), "SCHEMATIC", "GRPB" + d0());
         var docs = Get<TreeView>("_docs");
         docs.SelectedNode = null;
-        Assert.True((bool)Call("requireReader")!);           // tak ada dokumen terpilih → menu batal
+        Assert.True((bool)Call("MenuTanpaSasaran")!);           // tak ada dokumen terpilih → menu batal
         docs.SelectedNode = NodeOf(a.Id);
-        Assert.False((bool)Call("requireReader")!);
+        Assert.False((bool)Call("MenuTanpaSasaran")!);
         var items = docs.ContextMenuStrip!.Items;
         var sub = (string t) => ((ToolStripMenuItem)items.Cast<ToolStripItem>().First(i => i.Text.StartsWith(t))).DropDownItems.Cast<ToolStripItem>();
         sub("Ubah tipe").First(i => i.Text == "DATASHEET").PerformClick();

@@ -640,11 +640,11 @@ namespace ZENTATIA_MANAGEMENT.Forms
 
         public static string TryReadSelection(IntPtr hwnd)
         {
-            var nets = TryReadBothCombos(hwnd);
+            var combo = TryReadBothCombos(hwnd);
             // The part is preferred, and the net is returned only when no part is selected.
-            if (string.IsNullOrWhiteSpace(nets.parts))
-                return nets.nets;
-            return nets.parts;
+            if (string.IsNullOrWhiteSpace(combo.parts))
+                return combo.nets;
+            return combo.parts;
         }
 
         public static (string parts, string nets) TryReadSelectionBoth(IntPtr hwnd)
@@ -1018,16 +1018,16 @@ namespace ZENTATIA_MANAGEMENT.Forms
             var r = new List<string>();
             var t = (q ?? "").Trim();
             if (t.Length == 0) return r;
-            Op(t.ToUpperInvariant());
+            Tambah(t.ToUpperInvariant());
 
             // A leading P is stripped from a prefixed name, and one is added to a bare one. For
             // example, "pr12" gives ["PR12", "R12"], and "c5" gives ["C5", "PC5"]. The first entry
             // is always the upper-cased query itself.
             var m = Rx(t, @"^P([RCLQDU])(\d{1,6}[A-Z]?)$");
-            if (m != null) Op(m.Item1 + m.Item2);
+            if (m != null) Tambah(m.Item1 + m.Item2);
 
             m = Rx(t, @"^([RCLQDU])(\d{1,6}[A-Z]?)$");
-            if (m != null) Op("P" + m.Item1 + m.Item2);
+            if (m != null) Tambah("P" + m.Item1 + m.Item2);
             return r;
 
             System.Tuple<string, string> Rx(string x, string pola) =>
@@ -1036,7 +1036,7 @@ namespace ZENTATIA_MANAGEMENT.Forms
                     : null;
             // Variants are deduplicated case-insensitively, so the same spelling is never tried
             // twice.
-            void Op(string s) { if (!r.Any(x => string.Equals(x, s, StringComparison.OrdinalIgnoreCase))) r.Add(s); }
+            void Tambah(string s) { if (!r.Any(x => string.Equals(x, s, StringComparison.OrdinalIgnoreCase))) r.Add(s); }
         }
 
         public static bool QuietFocusPart(IntPtr hwnd, string q) => QuietFocusPart(hwnd, q, out _);
@@ -1141,8 +1141,8 @@ namespace ZENTATIA_MANAGEMENT.Forms
             var q = (query ?? "").Trim();
             if (q.Length == 0) { sebab = "istilah kosong"; return false; }
 
-            var hwnd2 = hwnd;
-            if (hwnd2 == IntPtr.Zero)
+            var viewer = hwnd;
+            if (viewer == IntPtr.Zero)
             {
                 try
                 {
@@ -1152,19 +1152,19 @@ namespace ZENTATIA_MANAGEMENT.Forms
                         // main window is used.
                         var proc = Process.GetProcessesByName(name).FirstOrDefault();
                         var h = proc?.MainWindowHandle ?? IntPtr.Zero;
-                        if (h != IntPtr.Zero) { hwnd2 = h; break; }
+                        if (h != IntPtr.Zero) { viewer = h; break; }
                     }
                 }
                 catch { }
             }
-            if (hwnd2 == IntPtr.Zero) { sebab = "jendela Board Viewer tidak ditemukan"; return false; }
+            if (viewer == IntPtr.Zero) { sebab = "jendela Board Viewer tidak ditemukan"; return false; }
 
             try
             {
-                var outer = ViewerRoot(hwnd2);
+                var outer = ViewerRoot(viewer);
                 // The viewer is brought forward and switched to its Part view only when it has no
                 // parent. A window embedded as a child is left alone.
-                if (GetParent(hwnd2) == IntPtr.Zero)
+                if (GetParent(viewer) == IntPtr.Zero)
                 {
                     ShowWindow(outer, SwRestore);
                     SetForegroundWindow(outer);
