@@ -99,8 +99,8 @@ public sealed class LinkForm : Form
     private async Task MuatAsync()
     {
         // --- Isi utama: panel boardview atau viewer PDF ---
-        Controls.Add(_cad ? (Control)(_bv = new Panel { Dock = DockStyle.Fill, BackColor = Color.Black })
-                          : (Control)(_pv = new PdfView { Dock = DockStyle.Fill }));
+        Controls.Add(_cad ? (_bv = new Panel { Dock = DockStyle.Fill, BackColor = Color.Black })
+                          : (_pv = new PdfView { Dock = DockStyle.Fill }));
         // Docking is resolved in reverse add order, so the later Top label claims its strip first
         // and the Fill content takes the rest.
         Controls.Add(_msg);   // Ditambah setelah isi Fill, supaya baris pesan menempati bagian atas.

@@ -402,13 +402,13 @@ public partial class MainForm : Form
                         wanted, CancellationToken.None);
                     id = raw.Trim();
                 }
-                catch { var rule = await Translator.ToIndonesianAsync(wanted); id = rule; }
-            ((Control)this).BeginInvoke(new Action(() =>
+                catch { id = await Translator.ToIndonesianAsync(wanted); }
+            BeginInvoke(new Action(() =>
             {
                 try
                 {
                     // Hanya bila kotak masih memegang istilah ini: hasil lambat istilah lama tak menimpa yang baru.
-                    if (Equals(shown.Tag, term)) ((Control)shown).Text = term + "\n" + id;
+                    if (Equals(shown.Tag, term)) shown.Text = term + "\n" + id;
                 }
                 catch { }
             }));

@@ -442,7 +442,7 @@ public partial class MainForm : Form
             _panning = false;
         }
 
-        if (nCode >= 0 && (int)w == WM_MOUSEWHEEL && _viewer.Visible && !_panning)   // wheel: zoom schematic
+        if (nCode >= 0 && msg == WM_MOUSEWHEEL && _viewer.Visible && !_panning)   // wheel: zoom schematic
         {
             // Kalau boardviewer embed terlihat, wheel dibiarkan untuk boardview-nya sendiri.
             if (_bvHwnd == IntPtr.Zero || !_bvHost.Visible)
@@ -466,7 +466,7 @@ public partial class MainForm : Form
         }
 
         // Dobel-klik di panel yang terlihat → tanyakan pilihan ke asisten
-        if (nCode >= 0 && (int)w == WM_LBUTTONDBLCLK && _curDoc != null)
+        if (nCode >= 0 && msg == WM_LBUTTONDBLCLK && _curDoc != null)
         {
             // Tentukan panel yang lagi terlihat: boardview embed (terdocking) atau PDF viewer WebView2
             Control? vis = null;

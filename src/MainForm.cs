@@ -135,8 +135,8 @@ public partial class MainForm : Form
         Inst = this;
         UpdateNotaTitle();
         Width = 1000; Height = 700; StartPosition = FormStartPosition.CenterScreen;
-        TabControl tabs; TabControl tb = new() { Dock = DockStyle.Fill }; _tabs = tb; tabs = tb;
-        tabs.SelectedIndexChanged += (object? _, EventArgs _) =>
+        var tabs = _tabs = new TabControl { Dock = DockStyle.Fill };
+        tabs.SelectedIndexChanged += (_, _) =>
         {
             // Tab 0 has no sessions of its own while another group holds open documents. The
             // switch is deferred with BeginInvoke so the selection change can finish before the

@@ -124,8 +124,7 @@ public static class PdfTextMap
                     sb.Append(ch.Value);
                     idxOf.Add(ch);
                 }
-                int pos = -1;
-                pos = sb.ToString().IndexOf(target, StringComparison.OrdinalIgnoreCase);
+                int pos = sb.ToString().IndexOf(target, StringComparison.OrdinalIgnoreCase);
                 if (pos >= 0)
                 {
                     // Dedup can leave fewer letters than the target length, so end is clamped to

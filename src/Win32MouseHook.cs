@@ -110,7 +110,7 @@ public static class Win32MouseHook
                 // cursor does not move.
                 type = 0, mi = new MOUSEINPUT {
                     mouseData = (uint)delta,
-                    dwFlags = horizontal ? (uint)0x1000 /*HWHEEL*/ : (uint)0x0800 /*WHEEL*/,
+                    dwFlags = horizontal ? 0x1000u /*HWHEEL*/ : 0x0800u /*WHEEL*/,
                     dwExtraInfo = InjectedTag
                 }
             }

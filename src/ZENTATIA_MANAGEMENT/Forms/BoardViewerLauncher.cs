@@ -62,7 +62,7 @@ namespace ZENTATIA_MANAGEMENT.Forms
         private const int WsMaximizeBox = 0x00010000;
         private const int WsMaximize = 0x01000000;
         private const int WsChild = 0x40000000;
-        private const int WsVisible = unchecked((int)0x10000000);
+        private const int WsVisible = 0x10000000;
         private const int WsClipSiblings = 0x04000000;
         private const int WsClipChildren = 0x02000000;
         private const int WsPopup = unchecked((int)0x80000000);
@@ -446,7 +446,7 @@ namespace ZENTATIA_MANAGEMENT.Forms
             // The window becomes a borderless popup rather than a child. It stays top-level and is
             // positioned in screen coordinates by Fit.
             style &= ~(WsCaption | WsSysMenu | WsThickFrame | WsMinimizeBox | WsMaximizeBox | WsMaximize | WsChild);
-            style |= unchecked((int)WsPopup) | WsClipSiblings | WsClipChildren | WsVisible;
+            style |= WsPopup | WsClipSiblings | WsClipChildren | WsVisible;
             SetWindowLongPtr(hwnd, GwlStyle, (IntPtr)style);
 
             var exStyle = GetWindowLongPtr(hwnd, GwlExStyle).ToInt64();
@@ -559,7 +559,7 @@ namespace ZENTATIA_MANAGEMENT.Forms
                 style &= ~WsChild;
                 // The frame, caption and buttons are restored, and the window becomes top-level
                 // again with no parent.
-                style |= unchecked((int)WsPopup) | WsVisible | WsCaption | WsSysMenu | WsThickFrame | WsMinimizeBox | WsMaximizeBox;
+                style |= WsPopup | WsVisible | WsCaption | WsSysMenu | WsThickFrame | WsMinimizeBox | WsMaximizeBox;
                 SetWindowLongPtr(hwnd, GwlStyle, (IntPtr)style);
                 SetParent(hwnd, IntPtr.Zero);
                 ShowWindow(hwnd, SwRestore);
