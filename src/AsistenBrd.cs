@@ -2,7 +2,7 @@ using Microsoft.Data.Sqlite;
 
 namespace ObriTro;
 
-/// <summary>Pembaca file netlist BRDOUT boardview + indeks koneksi pin halus (Fase 3).</summary>
+/// <summary>Pembaca file netlist BRDOUT boardview + indeks koneksi pin halus.</summary>
 /// <remarks>
 /// Format BRDOUT (ASCII, dibaca per blok):
 ///   NETS:  nodeId  namaNet        (sisa baris sesudah nodeId = nama net)

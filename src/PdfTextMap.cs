@@ -11,11 +11,10 @@ namespace ObriTro;
 /// </summary>
 public static class PdfTextMap
 {
-    // Círculo 9
     // PdfPig y la imagen comparten listado de páginas y orientación: sólo cambia la escala.
-    // Círculo 11 Mejora 6 -- DOCUMENTOS CACHEADOS
-    // Círculo 9 -- abrir PdfPig uno solo (caro: el documento parsea las páginas al cargar)
-    // Círculo 11 Mejora 2, 6 -- CACHE de texto por página + mapa página->término, reutilizado por todos los [RESALTAR]:* de la respuesta (y por el click en el visor)
+    // DOCUMENTOS CACHEADOS
+    // abrir PdfPig uno solo (caro: el documento parsea las páginas al cargar)
+    // CACHE de texto por página + mapa página->término, reutilizado por todos los [RESALTAR]:* de la respuesta (y por el click en el visor)
     // ===== Mapa de texto de la página (PdfPig → rects en la imagen del visor) =====
     // PdfPig entrega cajas en puntos del PDF (origen abajo-izq). La imagen mide imgW×imgH px:
     //   kx = imgW/width, ky = imgH/height ;  X_img = x*kx ,  Y_img = (height - y_top)*ky
@@ -31,7 +30,7 @@ public static class PdfTextMap
         // swapped.
         return new RectangleF(Math.Min(x1, x2), Math.Min(y1, y2), Math.Abs(x2 - x1), Math.Abs(y2 - y1));
     }
-    // Circulo 11 Cache de documentos
+    // Cache de documentos
     static readonly object _gate = new();
     static readonly Dictionary<string, UglyToad.PdfPig.PdfDocument> _docs = new();
     static UglyToad.PdfPig.PdfDocument? DocFor(string path)
@@ -64,15 +63,13 @@ public static class PdfTextMap
         return (pg, W, H, imgW / W, imgH / H);
     }
 
-    // Circulo 11 MEJORA 2 Y 4
-
     // Texto de la página como (texto, rect) por palabra. Caché por página -- O(1) en consultas repetidas.
     static readonly Dictionary<string, List<(string text, RectangleF r)>> _wcache = new();
     public static List<(string text, RectangleF r)> Words(string pdfPath, int page, int imgW, int imgH)
     {
         // The image size is part of the key, because the rectangles depend on the scale.
         var key = pdfPath + "|" + page + "|" + imgW + "x" + imgH;
-        lock (_gate) { if (_wcache.TryGetValue(key, out var hit)) return hit; }     // MEJORA 6
+        lock (_gate) { if (_wcache.TryGetValue(key, out var hit)) return hit; }
         var res = new List<(string, RectangleF)>();
         try
         {
@@ -87,7 +84,6 @@ public static class PdfTextMap
         return res;
     }
 
-    // MEJORA 2, 4
     // Encuentra la caja de un término del cuadro-res en la página: alinea palabras de PdfPig con las del
     // la página y coge el/los tokens. Devuelve la UNIÓN de las cajas de todos los tokens del término
     // que aparecen en la página. null -> el llamador deberá mostrar sólo la página.

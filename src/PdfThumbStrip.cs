@@ -19,7 +19,7 @@ public sealed class PdfThumbStrip : WinForms.FlowLayoutPanel
         WrapContents = false; FlowDirection = WinForms.FlowDirection.TopDown;
         BackColor = Color.FromArgb(16, 20, 30); Visible = false;
     }
-    // Círculo 11 Contadores de páginas
+    // Contadores de páginas
     System.Windows.Forms.ToolTip _tip = new System.Windows.Forms.ToolTip();
 
     public async void LoadPdfAsync(string path, Action<int> onPick)
@@ -32,7 +32,7 @@ public sealed class PdfThumbStrip : WinForms.FlowLayoutPanel
         {
             var file = await StorageFile.GetFileFromPathAsync(path);
             var pdf = await PdfDocument.LoadFromFileAsync(file);
-            // Círculo 11 Contadores de páginas
+            // Contadores de páginas
             for (uint i = 0; i < pdf.PageCount; i++)
             {
                 if (ct.IsCancellationRequested) break;
