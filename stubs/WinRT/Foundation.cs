@@ -54,9 +54,3 @@ namespace Windows.Foundation
         public static string Quote(string s) => "\"" + s.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
     }
 }
-
-namespace WinRT.Interop
-{
-    /// <summary>Window handle interop of WinRT; nothing of it is called.</summary>
-    internal static class WindowNative { }
-}
