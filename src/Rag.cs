@@ -20,7 +20,8 @@ public static class Rag   // tanya dokumen + AI cloud (Gemini/OpenAI/Claude/Grok
     public static async Task<(string Answer, List<Hit> Sources)> AskAsync(string q, CancellationToken ct = default, long docId = 0)
     {
         // Jawaban terhitung (hasil pencarian teks) sudah tentu — cukup SATU kali, tanya ulang pakai yg tersimpan
-        var jw = Db.LoadAnswer(Key(q, docId));
+        var set = AiSettings.Load();
+        var jw = Db.LoadAnswer(Key(q, docId, set));
         if (jw != null) return (jw.En, jw.Src);
         var hits = Db.Search(q, 4, docId);
         var sb = new StringBuilder();
@@ -48,7 +49,6 @@ public static class Rag   // tanya dokumen + AI cloud (Gemini/OpenAI/Claude/Grok
                 sb.AppendLine($"- {k.Device}: {k.Symptom} | ukur: {k.Measurement} | solusi: {k.Solution}");
         sb.AppendLine("\nQUESTION: " + q + "\n(Reply in English only — no Indonesian.)");
 
-        var set = AiSettings.Load();
         // Tanpa akses AI → offline (fakta netlist), jangan panggil API sama sekali.
         string answer; bool simpan = true;
         // Without access or with the offline provider, no request is sent and the answer is built
@@ -68,7 +68,7 @@ public static class Rag   // tanya dokumen + AI cloud (Gemini/OpenAI/Claude/Grok
                 answer = $"(AI {set.Provider} gagal: {e.Message})\r\n\r\n" + OfflineAnswer(sb); simpan = false;
             }
         }
-        if (simpan) Db.SaveAnswer(Key(q, docId), answer, hits);
+        if (simpan) Db.SaveAnswer(Key(q, docId, set), answer, hits);
         return (answer, hits);
     }
     /// <summary>
@@ -76,8 +76,8 @@ public static class Rag   // tanya dokumen + AI cloud (Gemini/OpenAI/Claude/Grok
     /// (locked, or the offline provider) and model answers, and per-document answers, never share
     /// a cache entry.
     /// </summary>
-    static string Key(string q, long docId) =>
-        q + (docId > 0 ? "|d" + docId : "") + (AiAccess.Boleh("tanya") && AiSettings.Load().Provider != "Offline (tanpa AI)" ? "" : "|kunci");
+    static string Key(string q, long docId, AiSettings set) =>
+        q + (docId > 0 ? "|d" + docId : "") + (AiAccess.Boleh("tanya") && set.Provider != "Offline (tanpa AI)" ? "" : "|kunci");
     static string OfflineAnswer(StringBuilder sb)   // mode offline: tampilkan fakta terukur + snippet (tanpa AI)
     {
         var t = "[MODE OFFLINE - jawaban dari netlist + teks dokumen lokal, tanpa AI]\r\n\r\n"
